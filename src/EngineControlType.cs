@@ -1,0 +1,8 @@
+/// <summary>
+/// Selects between the petrol lambda path and CalculateDiesel.
+/// </summary>
+public enum EngineControlType
+{
+    Petrol,
+    Diesel,
+}
