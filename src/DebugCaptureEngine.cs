@@ -309,7 +309,7 @@ public class DebugCaptureEngine
         limiterEpisodes.Add(new LimiterEpisode
         {
             time = elapsedTime,
-            mode = config.revLimiterCutMode == RevLimiterCutMode.Fuel ? "FUEL" : "SPARK",
+            mode = config.revLimiterCutMode == LimiterCutMode.Fuel ? "FUEL" : "SPARK",
             duration = physics.LimiterLastDuration_s,
             entryRPM = physics.LimiterLastEntryRPM,
             peakRPM = physics.LimiterLastPeakRPM,
@@ -508,7 +508,7 @@ public class DebugCaptureEngine
         capturedLines.Add($"# Rev Limiter: {config.revLimiterRPM:F0} RPM (player set)" +
             (config.revLimiterRPM > config.redlineRPM ? "  *** OVER MECHANICAL LIMIT ***" : ""));
         capturedLines.Add($"# Limiter Cut Type: {config.revLimiterCutMode.ToString().ToUpperInvariant()}" +
-            (config.revLimiterCutMode == RevLimiterCutMode.Fuel
+            (config.revLimiterCutMode == LimiterCutMode.Fuel
                 ? " (injectors off during cut)"
                 : " (fuel keeps flowing, combustion gated — unburnt charge to exhaust)"));
         // The 100 RPM soft/hard threshold is repeated in WriteLimiterEpisodeLog. Both must stay
@@ -917,7 +917,7 @@ public class DebugCaptureEngine
         // LIM_CUT, LIM_DMD, LIM_DTY, LIM_T, LIM_MIN, LIM_EP, LIM_REL
         string limMode = physics.RevLimiterCutFraction <= 0f
             ? "OFF"
-            : (config.revLimiterCutMode == RevLimiterCutMode.Fuel ? "FUEL" : "SPARK");
+            : (config.revLimiterCutMode == LimiterCutMode.Fuel ? "FUEL" : "SPARK");
         sb.Append(string.Format("{0}\t{1:F2}\t{2:F2}\t{3:F3}\t",
             limMode, physics.RevLimiterCutFraction, physics.LimiterCutDuty, physics.LimiterEngagedTime_s));
         sb.Append(string.Format("{0:F0}\t{1}\t{2:F0}\t",

@@ -238,7 +238,7 @@ public class DevModeController : MonoBehaviour
                      : engineController.cranking           ? "CRANKING"
                      : engineController.ignitionOn && physics.rpm < 50f ? "STALLED" : "OFF";
         window.SetTruthValue("op.state", state,
-            state == "RUNNING" ? DevSeverity.Good : state == "STALLED" ? DevSeverity.Critical : DevSeverity.Neutral);
+            state == "RUNNING" ? DevSeverity.Ok : state == "STALLED" ? DevSeverity.Bad : DevSeverity.Neutral);
 
         // Severity colouring only applies once combustion is enabled and rpm is above 400, so
         // cranking and stalls don't flash red on calibration rows.
@@ -257,9 +257,9 @@ public class DevModeController : MonoBehaviour
         window.SetTruthValue("ve.cmp", $"{veTable_percent:F1}% vs {veTruth_percent:F1}%");
         window.SetTruthValue("ve.err", $"{veErr:+0.0;-0.0}%",
             !running ? DevSeverity.Neutral
-            : Mathf.Abs(veErr) < 3f  ? DevSeverity.Good
+            : Mathf.Abs(veErr) < 3f  ? DevSeverity.Ok
             : Mathf.Abs(veErr) < 8f  ? DevSeverity.Warn
-            : DevSeverity.Critical);
+            : DevSeverity.Bad);
 
         window.SetTruthValue("ve.air", $"{ecu.air_mass_flow_kps * 1000f:F2} vs {physics.realAirMassFlow_kps * 1000f:F2} g/s");
 
@@ -267,15 +267,15 @@ public class DevModeController : MonoBehaviour
         float lamOpt = CombustionCalculator.OptimalLambda(cfg, physics.rpm, load);
         float lamErr = Mathf.Abs(ecu.lambdaTarget - lamOpt);
         window.SetTruthValue("l.tgt", $"{ecu.lambdaTarget:F3} vs {lamOpt:F3}",
-            !running ? DevSeverity.Neutral : lamErr < 0.03f ? DevSeverity.Good : lamErr < 0.08f ? DevSeverity.Warn : DevSeverity.Critical);
+            !running ? DevSeverity.Neutral : lamErr < 0.03f ? DevSeverity.Ok : lamErr < 0.08f ? DevSeverity.Warn : DevSeverity.Bad);
         window.SetTruthValue("l.act", $"{physics.actualLambda:F3} ({physics.sensorLambda:F3})");
         float stftPct = ecu.shortTermFuelTrim * 100f;
         window.SetTruthValue("l.stft", $"{stftPct:+0.0;-0.0}%",
             !ecu.closedLoopActive ? DevSeverity.Neutral
-            : Mathf.Abs(stftPct) < 5f ? DevSeverity.Good : Mathf.Abs(stftPct) < 12f ? DevSeverity.Warn : DevSeverity.Critical);
+            : Mathf.Abs(stftPct) < 5f ? DevSeverity.Ok : Mathf.Abs(stftPct) < 12f ? DevSeverity.Warn : DevSeverity.Bad);
         string cl = petrol != null ? petrol.closedLoopStatus.ToString()
                                    : (ecu.closedLoopActive ? "Active" : "Open loop");
-        window.SetTruthValue("l.cl", cl, ecu.closedLoopActive ? DevSeverity.Good : DevSeverity.Neutral);
+        window.SetTruthValue("l.cl", cl, ecu.closedLoopActive ? DevSeverity.Ok : DevSeverity.Neutral);
         window.SetTruthValue("l.enr", $"{ecu.totalEnrichmentMultiplier:F3}",
             ecu.totalEnrichmentMultiplier > 1.05f ? DevSeverity.Warn : DevSeverity.Neutral);
 
@@ -286,7 +286,7 @@ public class DevModeController : MonoBehaviour
             ? "ACTIVE (fuel cut)"
             : dfcoPend ? $"pending {idleCtl.DfcoCountdown_s:F2}s (still fuelling)" : "off",
             engineController.isDFCOActive ? DevSeverity.Warn
-                : dfcoPend ? DevSeverity.Good : DevSeverity.Neutral);
+                : dfcoPend ? DevSeverity.Ok : DevSeverity.Neutral);
 
         // Spark / knock
         if (petrol != null)
@@ -298,11 +298,11 @@ public class DevModeController : MonoBehaviour
             float margin = limitNow - ecu.sparkDegBTDC;
             window.SetTruthValue("s.cmd", $"{ecu.sparkDegBTDC:F1}° vs {mbtAdvance:F1}°");
             window.SetTruthValue("s.lim", $"{limitNow:F1}° / {margin:+0.0;-0.0}°",
-                !running ? DevSeverity.Neutral : margin > 4f ? DevSeverity.Good : margin > 1f ? DevSeverity.Warn : DevSeverity.Critical);
+                !running ? DevSeverity.Neutral : margin > 4f ? DevSeverity.Ok : margin > 1f ? DevSeverity.Warn : DevSeverity.Bad);
             window.SetTruthValue("s.ret", $"{petrol.KnockRetard:F1}°",
                 petrol.KnockRetard > 0.5f ? DevSeverity.Warn : DevSeverity.Neutral);
             window.SetTruthValue("s.idx", $"{petrol.RawKnockIndex:F2} / {petrol.KnockIndex:F2}",
-                petrol.RawKnockIndex > 1f ? DevSeverity.Critical : petrol.RawKnockIndex > 0.3f ? DevSeverity.Warn : DevSeverity.Neutral);
+                petrol.RawKnockIndex > 1f ? DevSeverity.Bad : petrol.RawKnockIndex > 0.3f ? DevSeverity.Warn : DevSeverity.Neutral);
         }
         else
         {
@@ -315,14 +315,14 @@ public class DevModeController : MonoBehaviour
         // Combustion
         window.SetTruthValue("c.hlt", $"{physics.CombustionHealth:F2}",
             !running ? DevSeverity.Neutral
-            : physics.CombustionHealth > 0.9f ? DevSeverity.Good : physics.CombustionHealth > 0.6f ? DevSeverity.Warn : DevSeverity.Critical);
+            : physics.CombustionHealth > 0.9f ? DevSeverity.Ok : physics.CombustionHealth > 0.6f ? DevSeverity.Warn : DevSeverity.Bad);
         float lean = physics.LeanMisfireSeverity, rich = physics.RichMisfireSeverity;
         window.SetTruthValue("c.msf", $"{lean:F2} / {rich:F2}",
-            Mathf.Max(lean, rich) > 0.3f ? DevSeverity.Critical : Mathf.Max(lean, rich) > 0.1f ? DevSeverity.Warn : DevSeverity.Neutral);
+            Mathf.Max(lean, rich) > 0.3f ? DevSeverity.Bad : Mathf.Max(lean, rich) > 0.1f ? DevSeverity.Warn : DevSeverity.Neutral);
 
         // Rev limiter — config truth + live telemetry
         bool softBand  = cfg.revLimiterSoftBandRPM >= 100f;
-        string cutName = cfg.revLimiterCutMode == EngineConfig.RevLimiterCutMode.Fuel ? "FUEL" : "SPARK";
+        string cutName = cfg.revLimiterCutMode == LimiterCutMode.Fuel ? "FUEL" : "SPARK";
         window.SetTruthValue("rl.cfg", $"{cfg.revLimiterRPM:F0} / {(softBand ? $"{cfg.revLimiterSoftBandRPM:F0} soft" : "hard")} / {cutName}");
         float cutNow  = physics.RevLimiterCutFraction;
         float dutyGap = physics.LimiterCutDuty;
@@ -334,7 +334,7 @@ public class DevModeController : MonoBehaviour
         // and red otherwise; it stays neutral while no cut is demanded.
         window.SetTruthValue("rl.duty", $"{cutNow:F2} vs {dutyGap:F2}",
             cutNow <= 0f ? DevSeverity.Neutral
-            : Mathf.Abs(dutyGap - cutNow) < 0.25f ? DevSeverity.Good : DevSeverity.Critical);
+            : Mathf.Abs(dutyGap - cutNow) < 0.25f ? DevSeverity.Ok : DevSeverity.Bad);
         window.SetTruthValue("rl.ep", physics.LimiterEpisodeCount > 0
                 ? $"#{physics.LimiterEpisodeCount}: {physics.LimiterLastDuration_s*1000f:F0}ms, " +
                   $"{physics.LimiterLastPeakRPM:F0}→{physics.LimiterLastReleaseRPM:F0} rpm, " +
@@ -388,7 +388,7 @@ public class DevModeController : MonoBehaviour
                       * ((physics.ExhaustGasTemp_C + 273f) / 293f);
         window.SetTruthValue("af.egt",
             $"{physics.ExhaustGasTemp_C:F0} / {wallC:F0} °C · {volFlow:F0} L/s",
-            wallC > 350f ? DevSeverity.Good : DevSeverity.Neutral);
+            wallC > 350f ? DevSeverity.Ok : DevSeverity.Neutral);
 
         // Index 0 is the first bank and index 1 the second. BankText appends the second bank only
         // when its data is valid, so single-bank engines show one entry per zone.

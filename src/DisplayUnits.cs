@@ -221,7 +221,7 @@ public static class DisplayUnits
     /// <summary>One click in `dir` (±1) through an input. An on-grid value moves one whole
     /// step; an off-grid value snaps to the next grid line in that direction.
     /// </summary>
-    public static float Nudge(UnitQuantity q, float canonical, int dir, float canonicalStep)
+    public static float Nudge(UnitQuantity q, float canonical, int dir, float canonicalStep = 1f)
     {
         if (dir == 0) return canonical;
         if (q == UnitQuantity.None) return canonical + Mathf.Sign(dir) * canonicalStep;

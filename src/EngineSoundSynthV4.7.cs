@@ -221,8 +221,8 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
             {
                 _orders[i] = (i + 1) * _step;
                 _smoothAmp[i] = _ampTable[i];
-                _perOscFreqNoise[i] = new EngineSoundSynthV4.AR1NoiseSource(31337 + i * 7, smoothness: 0.3f);
-                _perOscAmpNoise[i] = new EngineSoundSynthV4.AR1NoiseSource(98765 + i * 13, smoothness: 0.5f);
+                _perOscFreqNoise[i] = new EngineSoundSynthV4.AR1NoiseSource(31337 + i * 7, rho: 0.3f);
+                _perOscAmpNoise[i] = new EngineSoundSynthV4.AR1NoiseSource(98765 + i * 13, rho: 0.5f);
             }
         }
 

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UIElements;
-using EngineSimulation.Calibration;
 using EngineSimulation.Physics;
 using EngineSimulation.Physics.Calculators;
 using System;

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using EngineSimulation.Data.Enrichment;
-using EngineSimulation.Data.Control;
 using EngineSimulation.Physics;
 using EngineSimulation.Physics.Calculators;
 using UnityEngine;

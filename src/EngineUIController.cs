@@ -1,6 +1,6 @@
 using UnityEngine;
 using UnityEngine.UIElements;
-using DynoSimulation;
+using static DynoSimulation;
 
 public partial class EngineUIController : MonoBehaviour
 {
@@ -316,10 +316,10 @@ public partial class EngineUIController : MonoBehaviour
     // the gauge switch faces without owning a nested stretch-to-fill child.
     private VisualElement boostGaugeFaceElement;
     /// <summary>
-    /// None means no face has been applied yet, so the first style selection always counts as a
+    /// Null means no face has been applied yet, so the first style selection always counts as a
     /// change.
     /// </summary>
-    private BoostGaugeFace _activeBoostFace = BoostGaugeFace.None;
+    private BoostGaugeFace _activeBoostFace = null;
     private StyleBackground _uxmlBoostFace;
     /// <summary>
     /// The face defined in UXML is captured only once, before any style overrides it. This flag

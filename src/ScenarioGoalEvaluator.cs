@@ -247,7 +247,7 @@ public class ScenarioGoalEvaluator
         DrivetrainPhysics dt = ctx.Drive;
         // With no drivetrain clutch modelled, pedal position alone decides.
         if (dt == null || dt.clutch == null) return true;
-        return dt.clutch.currentState != ClutchState.Disengaged;
+        return dt.clutch.currentState != ClutchSimulation.ClutchState.Open;
     }
 
     /// <summary>

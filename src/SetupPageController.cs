@@ -207,7 +207,7 @@ public class SetupPageController : MonoBehaviour
                 $"Unsaved tuning changes will be lost when switching to '{selected.componentName}'.",
                 "Switch",
                 "Cancel",
-                onConfirm: () => DoEngineBaseSwitch(selected));
+                onYes: () => DoEngineBaseSwitch(selected), onNo: null);
             return;
         }
 

@@ -97,8 +97,8 @@ public static class TuneCodec
         p.SetScalar(S_IDLE_TARGET_RPM,  cfg.idleTargetRPM);
         p.SetScalar(S_REV_LIMITER_RPM,  cfg.revLimiterRPM);
         p.SetScalar(S_REV_LIMITER_BAND, cfg.revLimiterSoftBandRPM);
-        // The enum is stored as its integer value; Apply reads 0.5 or above as SparkOnly and
-        // anything lower as SparkAndFuel.
+        // The enum is stored as its integer value; Apply reads 0.5 or above as Spark and
+        // anything lower as Fuel.
         p.SetScalar(S_REV_LIMITER_CUT,  (int)cfg.revLimiterCutMode);
         p.SetScalar(S_DFCO_DELAY,       cfg.dfcoDelay_s);
         p.SetScalar(S_DFCO_MIN_ECT,     cfg.dfcoMinECT_C);
@@ -213,7 +213,7 @@ public static class TuneCodec
         if (payload.TryGetScalar(S_REV_LIMITER_BAND, out float revBand))
             cfg.revLimiterSoftBandRPM = Clamp(revBand, 0, 1500, cfg.revLimiterSoftBandRPM);
         if (payload.TryGetScalar(S_REV_LIMITER_CUT, out float revCut))
-            cfg.revLimiterCutMode = revCut >= 0.5f ? LimiterCutMode.SparkOnly : LimiterCutMode.SparkAndFuel;
+            cfg.revLimiterCutMode = revCut >= 0.5f ? LimiterCutMode.Spark : LimiterCutMode.Fuel;
         if (payload.TryGetScalar(S_DFCO_DELAY, out float dfcoDelay))
             cfg.dfcoDelay_s = Clamp(dfcoDelay, 0, 3, cfg.dfcoDelay_s);
         if (payload.TryGetScalar(S_DFCO_MIN_ECT, out float dfcoEct))

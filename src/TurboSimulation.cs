@@ -82,7 +82,7 @@ public class TurboSimulation
         bool chargeLifted = throttle01 < BOV_THROTTLE_MAX
                             && dischargeGauge > BOV_MIN_GAUGE_BAR;
 
-        if (forcedInduction.bovType != default(ForcedInduction.BovType))
+        if (forcedInduction.bovType != default(ForcedInduction.BOVType))
         {
             // Records the gauge pressure at the moment of the lift so GetVentNorm can report
             // venting progress from 1 down to 0.

@@ -1,0 +1,11 @@
+// Stand-in for the Unity engine API (not Unity's code): a reverb filter that only holds its settings.
+namespace UnityEngine
+{
+    public sealed class AudioReverbFilter : Behaviour
+    {
+        public AudioReverbPreset reverbPreset { get; set; } = AudioReverbPreset.User;
+        public float dryLevel { get; set; }
+        public float room { get; set; }
+        public float decayTime { get; set; } = 1f;
+    }
+}

@@ -1,0 +1,39 @@
+// Stand-in for the Unity engine API (not Unity's code): quality settings held as set, with four
+// presets ("Low", "Medium", "High", "Ultra") that set shadows and antialiasing.
+namespace UnityEngine
+{
+    public enum ShadowQuality { Disable = 0, HardOnly = 1, All = 2 }
+
+    public enum ShadowResolution { Low = 0, Medium = 1, High = 2, VeryHigh = 3 }
+
+    public enum AnisotropicFiltering { Disable, Enable, ForceEnable }
+
+    public sealed class QualitySettings
+    {
+        static int _level = 2;
+
+        public static string[] names => new[] { "Low", "Medium", "High", "Ultra" };
+        public static int vSyncCount { get; set; } = 1;
+        public static int antiAliasing { get; set; } = 4;
+        public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
+        public static ShadowResolution shadowResolution { get; set; } = ShadowResolution.High;
+        public static float shadowDistance { get; set; } = 50f;
+        public static float lodBias { get; set; } = 1f;
+        public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.Enable;
+
+        public static int GetQualityLevel() => _level;
+
+        public static void SetQualityLevel(int index) => SetQualityLevel(index, true);
+
+        /// <summary>Applies the preset: shadows, shadow resolution and antialiasing.</summary>
+        public static void SetQualityLevel(int index, bool applyExpensiveChanges)
+        {
+            if (index < 0 || index >= 4) return;
+            _level = index;
+            shadows = index == 0 ? ShadowQuality.HardOnly : ShadowQuality.All;
+            shadowResolution = (ShadowResolution)index;
+            antiAliasing = index == 0 ? 0 : 1 << index;
+            shadowDistance = 25f * (index + 1);
+        }
+    }
+}

@@ -1,0 +1,194 @@
+// Stand-in for the Unity engine API (not Unity's code): renderers that hold their materials,
+// property blocks and bounds; nothing is drawn.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public class Renderer : Component
+    {
+        Material[] _materials = new Material[0];
+        bool[] _owned = new bool[0];
+        readonly Dictionary<int, MaterialPropertyBlock> _blocks = new Dictionary<int, MaterialPropertyBlock>();
+        Bounds? _localBounds;
+
+        public bool enabled { get; set; } = true;
+        public bool isVisible => false;
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public int sortingOrder { get; set; }
+
+        public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
+        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
+
+        /// <summary>Bounds in the renderer's own space: set explicitly, else from its mesh.</summary>
+        public Bounds localBounds
+        {
+            get => _localBounds ?? MeshBounds();
+            set => _localBounds = value;
+        }
+
+        /// <summary>World-space AABB of localBounds.</summary>
+        public Bounds bounds => TransformBounds(localToWorldMatrix, localBounds);
+
+        public void ResetLocalBounds() => _localBounds = null;
+
+        internal virtual Bounds MeshBounds()
+        {
+            MeshFilter mf = GetComponent<MeshFilter>();
+            Mesh mesh = mf != null ? mf.sharedMesh : null;
+            return mesh != null ? mesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
+        }
+
+        internal static Bounds TransformBounds(Matrix4x4 m, Bounds b)
+        {
+            Vector3 c = b.center, e = b.extents;
+            Vector3 wc = m.MultiplyPoint3x4(c);
+            float ex = Math.Abs(m.m00) * e.x + Math.Abs(m.m01) * e.y + Math.Abs(m.m02) * e.z;
+            float ey = Math.Abs(m.m10) * e.x + Math.Abs(m.m11) * e.y + Math.Abs(m.m12) * e.z;
+            float ez = Math.Abs(m.m20) * e.x + Math.Abs(m.m21) * e.y + Math.Abs(m.m22) * e.z;
+            return new Bounds(wc, new Vector3(ex * 2f, ey * 2f, ez * 2f));
+        }
+
+        public Material[] sharedMaterials
+        {
+            get => (Material[])_materials.Clone();
+            set
+            {
+                _materials = value != null ? (Material[])value.Clone() : new Material[0];
+                _owned = new bool[_materials.Length];
+            }
+        }
+
+        public Material sharedMaterial
+        {
+            get => _materials.Length > 0 ? _materials[0] : null;
+            set
+            {
+                if (_materials.Length == 0)
+                {
+                    _materials = new Material[1];
+                    _owned = new bool[1];
+                }
+                _materials[0] = value;
+                _owned[0] = false;
+            }
+        }
+
+        /// <summary>Per-renderer copies: the first read instances each shared material.</summary>
+        public Material[] materials
+        {
+            get
+            {
+                for (int i = 0; i < _materials.Length; i++) Own(i);
+                return (Material[])_materials.Clone();
+            }
+            set
+            {
+                _materials = value != null ? (Material[])value.Clone() : new Material[0];
+                _owned = new bool[_materials.Length];
+                for (int i = 0; i < _owned.Length; i++) _owned[i] = true;
+            }
+        }
+
+        public Material material
+        {
+            get
+            {
+                if (_materials.Length == 0) return null;
+                Own(0);
+                return _materials[0];
+            }
+            set
+            {
+                sharedMaterial = value;
+                _owned[0] = true;
+            }
+        }
+
+        void Own(int i)
+        {
+            if (_owned[i] || _materials[i] == null) return;
+            Material src = _materials[i];
+            _materials[i] = new Material(src) { name = src.name + " (Instance)" };
+            _owned[i] = true;
+        }
+
+        public bool HasPropertyBlock() => _blocks.Count > 0;
+
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => SetBlock(-1, properties);
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetBlock(materialIndex, properties);
+        public void GetPropertyBlock(MaterialPropertyBlock properties) => GetBlock(-1, properties);
+        public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => GetBlock(materialIndex, properties);
+
+        void SetBlock(int index, MaterialPropertyBlock properties)
+        {
+            if (properties == null || properties.isEmpty)
+            {
+                _blocks.Remove(index);
+                return;
+            }
+            var copy = new MaterialPropertyBlock();
+            copy.props.CopyFrom(properties.props);
+            _blocks[index] = copy;
+        }
+
+        void GetBlock(int index, MaterialPropertyBlock properties)
+        {
+            if (properties == null) throw new ArgumentNullException(nameof(properties));
+            properties.Clear();
+            if (_blocks.TryGetValue(index, out MaterialPropertyBlock b)) properties.props.CopyFrom(b.props);
+        }
+    }
+
+    public class MeshRenderer : Renderer
+    {
+    }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+        public Mesh sharedMesh { get; set; }
+        public Transform rootBone { get; set; }
+        public Transform[] bones { get; set; } = new Transform[0];
+        public bool updateWhenOffscreen { get; set; }
+
+        internal override Bounds MeshBounds()
+            => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
+    }
+
+    public sealed class MeshFilter : Component
+    {
+        Mesh _mesh;
+        bool _ownsMesh;
+
+        public Mesh sharedMesh
+        {
+            get => _mesh;
+            set
+            {
+                _mesh = value;
+                _ownsMesh = false;
+            }
+        }
+
+        /// <summary>The per-filter copy: the first read instances the shared mesh.</summary>
+        public Mesh mesh
+        {
+            get
+            {
+                if (_mesh != null && !_ownsMesh)
+                {
+                    _mesh = _mesh.Copy();
+                    _ownsMesh = true;
+                }
+                return _mesh;
+            }
+            set
+            {
+                _mesh = value;
+                _ownsMesh = true;
+            }
+        }
+    }
+}

@@ -1,0 +1,21 @@
+// Stand-in for the Unity engine API (not Unity's code): UnityEngine.Rendering types. No frame is
+// ever rendered, so the render pipeline events never fire.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+
+    public struct ScriptableRenderContext
+    {
+    }
+
+    public static class RenderPipelineManager
+    {
+        public static event Action<ScriptableRenderContext, List<Camera>> beginContextRendering;
+        public static event Action<ScriptableRenderContext, List<Camera>> endContextRendering;
+        public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
+        public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
+    }
+}
