@@ -380,11 +380,12 @@ public class EnginePhysics
             float flooded = 1f - Mathf.InverseLerp(0.45f, 0.85f, PlugWetness);
             float lightShare = gate * rpmGate * sparkEnergy * flooded * (1f - mixtureMisfire) * (1f - symptomMisfire);
             float fired = lightShare * (1f - sparkCut);
+            // Charges expected to fire: fuelled, key on, not deliberately cut (DFCO, overboost, limiter).
+            float expected = fuelCutActive ? 0f : presence * gate;
 
             // ---- Indicated torque ----
             float oxidised_gps = fired * Mathf.Min(cylFuel * vapor, air_gps / stoich);
-            float lambdaOpt = CombustionCalculator.OptimalLambda(cfg, rpm, load);
-            float lambdaEff = diesel && lambdaBurn >= 1f ? 1f : LambdaEfficiency(cfg, 0.9f * lambdaBurn / lambdaOpt);
+            float mixtureEff = MixtureEfficiency(cfg, lambdaBurn, CombustionCalculator.OptimalLambda(cfg, rpm, load), diesel);
             float mbt = CombustionCalculator.MBT(cfg, rpm, load, residual);
             float sparkError = sparkAdvance_degBTDC - mbt;
             float sparkEff = diesel ? 1f : Mathf.Clamp(1f - (sparkError < 0f ? 0.0004f : 0.0006f) * sparkError * sparkError, 0.2f, 1f);
@@ -392,8 +393,9 @@ public class EnginePhysics
                 mapKPa, baro, lambdaActual, ectC, iatC, rpm, cfg.bore_mm);
             float knockEff = 1f - 0.04f * Mathf.Min(knock, 5f);
             float heatEff = 1f - PART_LOAD_HEAT_LOSS * (1f - load) * (1f - 0.5f * rpmRatio);
-            float power_W = oxidised_gps / 1000f * cfg.fuelLHV_JperKg * etaThermal
-                * lambdaEff * sparkEff * knockEff * heatEff * Mathf.Clamp01(fx.compressionIntegrity);
+            // Energy on the air basis: a stoichiometric charge of the trapped air, scaled by how well this mixture burns.
+            float power_W = fired * air_gps / stoich / 1000f * cfg.fuelLHV_JperKg * etaThermal
+                * mixtureEff * sparkEff * knockEff * heatEff * Mathf.Clamp01(fx.compressionIntegrity);
             float tIndicated = power_W / Mathf.Max(_omega, 5f);
 
             // ---- Losses ----
@@ -463,8 +465,8 @@ public class EnginePhysics
             sumAir += air_gps; sumCylFuel += cylFuel; sumUnburnt += unburnt; sumO2 += O2_MASS_FRACTION * freeO2Air;
             sumLitHC += late * firedHC; sumLitO2 += late * O2_MASS_FRACTION * firedO2Air;
             sumFired += fired; sumLate += late * fired;
-            sumLean += leanSeverity * presence * gate; sumRich += richSeverity * presence * gate;
-            sumDump += (1f - lightShare) * presence * gate; sumPresence += presence * gate;
+            sumLean += leanSeverity * expected; sumRich += richSeverity * expected;
+            sumDump += (1f - lightShare) * expected; sumPresence += expected;
         }
 
         float inv = 1f / steps;
@@ -547,8 +549,8 @@ public class EnginePhysics
 
     /// <summary>
     /// Port wall film: dF/dt = Q·X_eff − min(F/τ, carry) (carry only while running); fuel into the
-    /// cylinders = Q·(1 − X_eff) + release. With no injection (cut) the film boils off at F/(8τ) into
-    /// the air stream; below 50 rpm injected fuel lands on the closed valve. Returns cylinder fuel (g/s).
+    /// cylinders = Q·(1 − X_eff) + release, also during a fuel cut. Below 50 rpm no air moves: the
+    /// spray lands on the closed valve and the film slowly evaporates (8τ). Returns cylinder fuel (g/s).
     /// </summary>
     private float StepFilm(float fuelIn, float air_gps, float stoich, float ectC, bool cranking, float dispL, float h)
     {
@@ -556,7 +558,7 @@ public class EnginePhysics
             Mathf.Clamp01(CrankPuddleAt(ectC)), rpm), 0f, 0.95f);
         float tau = Mathf.Max(0.02f, FilmTauAt(ectC));
         float cylFuel;
-        if (rpm > 50f && fuelIn > 0f)
+        if (rpm > 50f)
         {
             float release = _filmMass_g / tau;
             if (EngineCaught && !cranking) release = Mathf.Min(release, FilmCarryCapacity_gps(air_gps, stoich));
@@ -566,10 +568,9 @@ public class EnginePhysics
         }
         else
         {
-            float boiled = _filmMass_g * (1f - Mathf.Exp(-h / (tau * 8f)));
-            _filmMass_g -= boiled;
-            cylFuel = rpm > 50f ? boiled / h : 0f;
-            if (rpm <= 50f) _filmMass_g += fuelIn * h;
+            // No air moving: the spray lands on the closed valve and the film only slowly evaporates.
+            _filmMass_g = _filmMass_g * Mathf.Exp(-h / (tau * 8f)) + fuelIn * h;
+            cylFuel = 0f;
         }
         // A port can only hold so much; the excess runs into the cylinder as liquid.
         float maxFilm = 2f * dispL;
@@ -721,14 +722,24 @@ public class EnginePhysics
     /// <summary>1 at cranking air speed (below 300 rpm), 0 from 700 rpm.</summary>
     private static float CrankWeight(float rpm) => Mathf.InverseLerp(700f, 300f, rpm);
 
-    /// <summary>Relative combustion efficiency at a lambda rescaled so its peak (0.9) sits at the optimum.</summary>
-    private static float LambdaEfficiency(EngineConfig cfg, float scaledLambda)
+    /// <summary>
+    /// Torque of this mixture relative to a stoichiometric charge of the same air burnt at the optimum.
+    /// The config's efficiency-vs-lambda curve (peak at 0.9) is read on a half-scale axis centred on
+    /// CombustionCalculator.OptimalLambda, so the best torque sits at the optimum; lean of it the
+    /// fuel runs short, and burning leaner may gain at most 12 % efficiency. A diesel burns all its
+    /// fuel lean of stoichiometric.
+    /// </summary>
+    private static float MixtureEfficiency(EngineConfig cfg, float lambdaBurn, float lambdaOpt, bool diesel)
     {
+        if (diesel && lambdaBurn >= 1f) return 1f / lambdaBurn;
+        float ratio = diesel ? lambdaBurn : lambdaBurn / Mathf.Max(lambdaOpt, 0.5f);
+        float x = 0.9f + 0.5f * (ratio - 1f);
         AnimationCurve curve = cfg.combustionEfficiency_vs_Lambda;
         float eff = curve != null && curve.length > 0
-            ? curve.Evaluate(scaledLambda)
-            : Interpolate(LambdaKeys, LambdaEfficiencies, scaledLambda);
-        return Mathf.Clamp(eff, 0f, 1.1f);
+            ? curve.Evaluate(x)
+            : Interpolate(LambdaKeys, LambdaEfficiencies, x);
+        eff = Mathf.Clamp(eff, 0f, 1f);
+        return ratio > 1f ? Mathf.Min(eff, 1.12f / ratio) : eff;
     }
 
     /// <summary>A config curve at x, or a straight line from y0 at 0 rpm to y8000 at 8000 rpm when it is missing.</summary>

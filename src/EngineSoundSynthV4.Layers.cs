@@ -151,7 +151,7 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
             }
             tonal += _beltLP.Process(_beltNoise.Next()) * mech.accessoryLevel * 0.3f * (0.5f + 0.5f * revNorm);
 
-            float sum = (events + bed + tonal) * mech.mechBase * 2.5f;
+            float sum = (events + bed + tonal) * mech.mechBase * 1.5f;
             // Soft limit keeps stacked events within ±1 (the rational tanh overshoots by up to 0.6%).
             return Mathf.Clamp(PolynomialTanh.Tanh(sum), -1f, 1f);
         }
@@ -337,7 +337,7 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
                 _puffDeg[i] = d >= PUFF_DEG ? -1f : d;
             }
             float texture = 1f + 0.6f * _textureLP.Process(_texture.Next());
-            outPuff = puff * puffAmp * texture;
+            outPuff = Mathf.Clamp(puff * puffAmp * texture, -1f, 1f);
             outThump = Mathf.Clamp(PolynomialTanh.Tanh(_thump.Process() + _clunk.Process()), -1f, 1f);
         }
     }

@@ -82,12 +82,25 @@ namespace UnityEngine.UIElements
             foreach (var c in e._children.ToArray()) Repaint(c);
         }
 
+        /// <summary>The element of that name in any panel; else a displayed button or text showing exactly that text.</summary>
         private static VisualElement Find(string name, out RuntimePanel panel)
         {
-            foreach (var p in Sorted())
+            var sorted = Sorted();
+            foreach (var p in sorted)
             {
                 var e = p.visualTree.Q(name);
                 if (e != null) { panel = p; return e; }
+            }
+            foreach (var p in sorted)
+            {
+                VisualElement found = null;
+                p.visualTree.Walk(e =>
+                {
+                    if (e.ResolvedDisplay == DisplayStyle.None) return true;
+                    if (e is TextElement t && t.text == name && (found == null || (e is Button && found is not Button))) found = e;
+                    return true;
+                });
+                if (found != null) { panel = p; return found; }
             }
             panel = null;
             return null;
@@ -108,7 +121,7 @@ namespace UnityEngine.UIElements
             if (!Usable(e, output)) return;
             UpdateLayout(p);
             var c = e.worldBound.center;
-            var target = Pick(e, c) ?? e;
+            var target = Target(p, e, c, output);
             Send(p, "move", c, 0, target);
             Send(p, "down", c, 0, target);
             Send(p, "up", c, 0, target);
@@ -124,7 +137,7 @@ namespace UnityEngine.UIElements
             if (phase == "down" && !Usable(e, output)) return;
             UpdateLayout(p);
             var world = e.LocalToWorld(new Vector2(x, y));
-            var target = Pick(e, world) ?? e;
+            var target = Target(p, e, world, phase == "down" ? output : null);
             if (phase != "move") Send(p, "move", world, button, target);
             Send(p, phase, world, button, target);
         }
@@ -135,6 +148,21 @@ namespace UnityEngine.UIElements
             if (!e.enabledInHierarchy) { output.WriteLine("'" + e.name + "' is disabled"); return false; }
             return true;
         }
+
+        /// <summary>What the pointer at that point really hits: the topmost pickable element, which may cover the named one.</summary>
+        private static VisualElement Target(RuntimePanel p, VisualElement e, Vector2 world, TextWriter output)
+        {
+            var box = e.layout;
+            if (!(box.width > 0f && box.height > 0f)) return e;
+            var hit = Pick(p.visualTree, world);
+            if (hit == null) return e;
+            if (!e.Contains(hit) && !hit.Contains(e))
+                output?.WriteLine("'" + (e.name ?? e.GetType().Name) + "' is covered by " + Describe(hit) + " there");
+            return hit;
+        }
+
+        private static string Describe(VisualElement e) =>
+            e.GetType().Name + (string.IsNullOrEmpty(e.name) ? "" : " #" + e.name);
 
         /// <summary>The deepest pickable element under a world point, within the given element.</summary>
         private static VisualElement Pick(VisualElement e, Vector2 world)
