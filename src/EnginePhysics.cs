@@ -369,7 +369,7 @@ public class EnginePhysics
             float presence = air_gps > 1e-4f ? Mathf.Clamp01(cylFuel * stoich / (0.1f * air_gps)) : 0f;
 
             float qLean = diesel ? 1f : 1f - 0.62f * Mathf.InverseLerp(1.1f, 1.7f, lambdaBurn);
-            float qRich = 1f - 0.62f * Mathf.InverseLerp(0.75f, 0.45f, lambdaBurn);
+            float qRich = 1f - 0.62f * Mathf.InverseLerp(0.65f, 0.35f, lambdaBurn);
             float leanSeverity = CombustionCalculator.MisfireIntensity((1f - residual) * qLean, load, rpmRatio);
             float richSeverity = CombustionCalculator.MisfireIntensity(qRich, load, rpmRatio);
             float mixtureMisfire = Mathf.Max(leanSeverity, richSeverity);
@@ -470,6 +470,11 @@ public class EnginePhysics
         }
 
         float inv = 1f / steps;
+        if (_omega <= 0f)
+        {
+            // A crank at rest: static friction balances whatever tried to turn it.
+            sumTf = sumTp = sumTa = sumTv = sumTnet = 0f;
+        }
         T_indicated = sumTi * inv;
         T_fric = sumTf * inv;
         T_pump = sumTp * inv;

@@ -240,7 +240,7 @@ namespace UnityEngine
             switch (v)
             {
                 case null: return "null";
-                case Object o: return o == null ? "null" : o.name + " (" + o.GetType().Name + ")";
+                case Object o: return o == null ? "null" : (o.name.Length > 0 ? o.name + " " : "") + "(" + o.GetType().Name + ")";
                 case string s: return s;
                 case float f: return f.ToString(CultureInfo.InvariantCulture);
                 case ICollection c: return v.GetType().Name + "[" + c.Count + "]";

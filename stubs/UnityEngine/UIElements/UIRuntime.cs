@@ -18,7 +18,12 @@ namespace UnityEngine.UIElements
             if (p != null && !Panels.Contains(p)) Panels.Add(p);
         }
 
-        internal static void RemovePanel(RuntimePanel p) => Panels.Remove(p);
+        internal static void RemovePanel(RuntimePanel p)
+        {
+            Panels.Remove(p);
+            foreach (var item in ScheduledItem.All.ToArray())
+                if (item.element.panel == p) item.Pause();
+        }
 
         /// <summary>Panels in drawing order: the lowest sorting order first.</summary>
         private static List<RuntimePanel> Sorted()
@@ -154,7 +159,7 @@ namespace UnityEngine.UIElements
         {
             var box = e.layout;
             if (!(box.width > 0f && box.height > 0f)) return e;
-            var hit = Pick(p.visualTree, world);
+            var hit = Pick(p.visualTree, world); Console.Error.WriteLine("DBG " + world + " e=" + e.worldBound + " hit=" + hit?.GetType().Name + " " + hit?.name + " " + hit?.worldBound);
             if (hit == null) return e;
             if (!e.Contains(hit) && !hit.Contains(e))
                 output?.WriteLine("'" + (e.name ?? e.GetType().Name) + "' is covered by " + Describe(hit) + " there");
@@ -379,7 +384,6 @@ namespace UnityEngine.UIElements
             if (!string.IsNullOrEmpty(e.name)) sb.Append(" #").Append(e.name);
             foreach (var c in e.GetClasses()) sb.Append(" .").Append(c);
             if (!e.visible) sb.Append(" (invisible)");
-            if (!e.enabledSelf) sb.Append(" (disabled)");
             var text = e.DumpText;
             if (!string.IsNullOrEmpty(text)) sb.Append(' ').Append(text);
             sb.Append('\n');
