@@ -39,74 +39,124 @@ public static class Scenes
     /// </summary>
     public static void BuildFreeTune()
     {
-        var engineObject = Inactive("Engine");
-        // The controller comes first, as in the scene file: the manager's first rebuild then
-        // reaches its subscriber and builds the drivetrain, thermal model and damage too.
-        var controller = engineObject.AddComponent<EngineController>();
-        var manager = engineObject.AddComponent<EngineManager>();
-        var thermal = engineObject.AddComponent<ThermalManager>();
-        engineObject.AddComponent<DamageSimulation>();
-        var tunes = engineObject.AddComponent<TuneManager>();
-        controller.engineManager = manager;
-        manager.runtimeConfig = ScriptableObject.CreateInstance<EngineConfig>();
-        thermal.thermalProfile = ScriptableObject.CreateInstance<EngineThermalProfile>();
-        var parts = new Parts();
-        parts.Fit(manager);
+        var scene = new FreeTuneScene();
+        scene.BuildEngine();
+        scene.BuildSound();
+        scene.BuildScreen();
+        scene.BuildRig();
+        scene.BuildScenario();
+        scene.Activate();
+    }
 
-        var engineAudio = Inactive("EngineAudio");
-        var synth = engineAudio.AddComponent<EngineSoundSynthV4>();
-        synth.engine = controller;
-        synth.engineManager = manager;
-        var starterAudio = Inactive("StarterAudio");
-        var starter = starterAudio.AddComponent<StarterSoundSynth>();
-        var dynoAudio = Inactive("DynoAudio");
-        var dyno = dynoAudio.AddComponent<DynoSoundSynth>();
-        dyno.engine = controller;
+    /// <summary>The FreeTune scene's objects, each area built inactive and wired, then activated.</summary>
+    private sealed class FreeTuneScene
+    {
+        public GameObject EngineObject, EngineAudio, StarterAudio, DynoAudio, Ui, Camera, Rig, Scenario;
+        public EngineController Controller;
+        public EngineManager Manager;
+        public ThermalManager Thermal;
+        public TuneManager Tunes;
+        public EngineSoundSynthV4 Synth;
+        public StarterSoundSynth Starter;
+        public DynoSoundSynth Dyno;
+        public UIDocument Document;
+        public EngineUIController Screen;
+        public SetupPageController Setup;
+        public OrbitCamera Orbit;
+        public readonly Parts Parts = new Parts();
 
-        var ui = Inactive("UI");
-        var document = View(ui, "UI/FreeTune.uxml");
-        var screen = ui.AddComponent<EngineUIController>();
-        var options = ui.AddComponent<OptionsPageController>();
-        var saveLoad = ui.AddComponent<SaveLoadPageController>();
-        var setup = ui.AddComponent<SetupPageController>();
-        var devMode = ui.AddComponent<DevModeController>();
-        ui.AddComponent<ComponentLoader>();
-        parts.Stock(setup);
+        public void BuildEngine()
+        {
+            EngineObject = Inactive("Engine");
+            // The controller comes first, as in the scene file: the manager's first rebuild then
+            // reaches its subscriber and builds the drivetrain, thermal model and damage too.
+            Controller = EngineObject.AddComponent<EngineController>();
+            Manager = EngineObject.AddComponent<EngineManager>();
+            Thermal = EngineObject.AddComponent<ThermalManager>();
+            EngineObject.AddComponent<DamageSimulation>();
+            Tunes = EngineObject.AddComponent<TuneManager>();
+            Controller.engineManager = Manager;
+            Manager.runtimeConfig = ScriptableObject.CreateInstance<EngineConfig>();
+            Thermal.thermalProfile = ScriptableObject.CreateInstance<EngineThermalProfile>();
+            Parts.Fit(Manager);
+            Wire(Tunes, "engineManager", Manager);
+            Wire(Tunes, "engineController", Controller);
+        }
 
-        var camera = Inactive("Main Camera");
-        camera.AddComponent<Camera>();
-        camera.AddComponent<AudioListener>();
-        var orbit = camera.AddComponent<OrbitCamera>();
-        camera.transform.position = new Vector3(0f, 1f, -2.5f);
+        public void BuildSound()
+        {
+            EngineAudio = Inactive("EngineAudio");
+            Synth = EngineAudio.AddComponent<EngineSoundSynthV4>();
+            Synth.engine = Controller;
+            Synth.engineManager = Manager;
+            StarterAudio = Inactive("StarterAudio");
+            Starter = StarterAudio.AddComponent<StarterSoundSynth>();
+            DynoAudio = Inactive("DynoAudio");
+            Dyno = DynoAudio.AddComponent<DynoSoundSynth>();
+            Dyno.engine = Controller;
+        }
 
-        Wire(tunes, "engineManager", manager);
-        Wire(tunes, "engineController", controller);
-        Wire(tunes, "setupPage", setup);
-        Wire(screen, "engineController", controller);
-        Wire(screen, "uiDocument", document);
-        Wire(screen, "optionsPageController", options);
-        Wire(screen, "saveLoadPageController", saveLoad);
-        Wire(screen, "orbitCamera", orbit);
-        Wire(options, "uiDocument", document);
-        Wire(options, "engineSound", synth);
-        Wire(options, "dynoSound", dyno);
-        Wire(options, "starterSound", starter);
-        Wire(options, "thermalManager", thermal);
-        Wire(saveLoad, "uiDocument", document);
-        Wire(saveLoad, "tuneManager", tunes);
-        Wire(setup, "engineManager", manager);
-        Wire(setup, "uiDocument", document);
-        Wire(setup, "tuneManager", tunes);
-        Wire(devMode, "engineController", controller);
-        Wire(devMode, "uiController", screen);
-        Wire(devMode, "uiDocument", document);
+        public void BuildScreen()
+        {
+            Camera = Inactive("Main Camera");
+            Camera.AddComponent<Camera>();
+            Camera.AddComponent<AudioListener>();
+            Orbit = Camera.AddComponent<OrbitCamera>();
+            Camera.transform.position = new Vector3(0f, 1f, -2.5f);
 
-        engineObject.SetActive(true);
-        engineAudio.SetActive(true);
-        starterAudio.SetActive(true);
-        dynoAudio.SetActive(true);
-        camera.SetActive(true);
-        ui.SetActive(true);
+            Ui = Inactive("UI");
+            Document = View(Ui, "UI/FreeTune.uxml");
+            Screen = Ui.AddComponent<EngineUIController>();
+            var options = Ui.AddComponent<OptionsPageController>();
+            var saveLoad = Ui.AddComponent<SaveLoadPageController>();
+            Setup = Ui.AddComponent<SetupPageController>();
+            var devMode = Ui.AddComponent<DevModeController>();
+            Ui.AddComponent<ComponentLoader>();
+            Parts.Stock(Setup);
+
+            Wire(Tunes, "setupPage", Setup);
+            Wire(Screen, "engineController", Controller);
+            Wire(Screen, "uiDocument", Document);
+            Wire(Screen, "optionsPageController", options);
+            Wire(Screen, "saveLoadPageController", saveLoad);
+            Wire(Screen, "orbitCamera", Orbit);
+            Wire(options, "uiDocument", Document);
+            Wire(options, "engineSound", Synth);
+            Wire(options, "dynoSound", Dyno);
+            Wire(options, "starterSound", Starter);
+            Wire(options, "thermalManager", Thermal);
+            Wire(saveLoad, "uiDocument", Document);
+            Wire(saveLoad, "tuneManager", Tunes);
+            Wire(Setup, "engineManager", Manager);
+            Wire(Setup, "uiDocument", Document);
+            Wire(Setup, "tuneManager", Tunes);
+            Wire(devMode, "engineController", Controller);
+            Wire(devMode, "uiController", Screen);
+            Wire(devMode, "uiDocument", Document);
+        }
+
+        /// <summary>The engine's 3D rig: visuals, damage effects, exhaust, mounts and spinning parts.</summary>
+        public void BuildRig()
+        {
+        }
+
+        /// <summary>The scenario runtime, added after the objects it looks up.</summary>
+        public void BuildScenario()
+        {
+        }
+
+        /// <summary>Activation in an order in which every Awake and OnEnable finds what it needs.</summary>
+        public void Activate()
+        {
+            EngineObject.SetActive(true);
+            EngineAudio.SetActive(true);
+            StarterAudio.SetActive(true);
+            DynoAudio.SetActive(true);
+            Camera.SetActive(true);
+            Rig?.SetActive(true);
+            Ui.SetActive(true);
+            Scenario?.SetActive(true);
+        }
     }
 
     /// <summary>

@@ -506,7 +506,7 @@ public class EnginePhysics
         ResidualFraction = VECalculator.ResidualGasFraction(cfg.camshaft, cfg.exhaustHeader, rpm, mapKPa, cfg.compressionRatio, cfg.baroKPa);
 
         UpdateLambda(airAvg, stoich, dt);
-        UpdateQuality(firedAvg, presenceAvg, dt);
+        UpdateQuality(presenceAvg, dt);
         ExhaustGasTemp_C += (sumEgtTarget * inv - ExhaustGasTemp_C) * (1f - Mathf.Exp(-dt / (rpm > 1f ? EGT_TAU_S : 20f)));
         UpdateCaught(ignitionOn, seized, firedAvg, crankingRPM, dt);
         UpdateLimiterBookkeeping(sparkCutMode ? RevLimiterActive : fuelWasCut, dt);
@@ -616,7 +616,7 @@ public class EnginePhysics
     }
 
     /// <summary>Combustion health (fast drop, slow recovery) and the smoothed misfire rate.</summary>
-    private void UpdateQuality(float firedAvg, float presenceAvg, float dt)
+    private void UpdateQuality(float presenceAvg, float dt)
     {
         float misfireShare = presenceAvg > 0.05f ? Mathf.Clamp01(MisfireDumpFraction / presenceAvg) : 0f;
         float target = 1f - misfireShare;

@@ -135,11 +135,13 @@ namespace UnityEngine.UIElements
     public abstract class TextInputField<T> : BaseField<T>
     {
         private string _editText;
+        private bool _selected;
         protected TextInputField(string label) : base(label) { }
         public bool isDelayed { get; set; }
         public bool isReadOnly { get; set; }
         public string text => _editText ?? ValueText(rawValue);
-        public void SelectAll() { }
+        /// <summary>Selects the whole text: the next key typed replaces it.</summary>
+        public void SelectAll() => _selected = true;
 
         public override void SetValueWithoutNotify(T newValue)
         {
@@ -159,13 +161,15 @@ namespace UnityEngine.UIElements
 
         internal override void DefaultAction(EventBase evt)
         {
+            if (evt is FocusEvent) { _selected = true; return; }
             if (evt is FocusOutEvent) { Commit(); return; }
             if (evt is not KeyDownEvent k || isReadOnly) return;
-            string t = text;
+            string t = _selected ? string.Empty : text;
             if (k.keyCode == KeyCode.Return || k.keyCode == KeyCode.KeypadEnter) { Commit(); return; }
             if (k.keyCode == KeyCode.Backspace) { if (t.Length > 0) t = t.Substring(0, t.Length - 1); }
             else if (k.character >= ' ') t += k.character;
             else return;
+            _selected = false;
             _editText = t;
             if (!isDelayed && TryParse(t, out var v)) { var keep = t; value = v; _editText = keep; }
         }

@@ -233,7 +233,6 @@ namespace UnityEngine.UIElements
     /// <summary>The inline style of an element (Unity's IStyle): holds what is set, read back as set.</summary>
     public sealed class InlineStyle
     {
-        internal VisualElement owner;
         public StyleEnum<DisplayStyle> display { get; set; }
         public StyleEnum<Visibility> visibility { get; set; }
         public StyleEnum<Position> position { get; set; }

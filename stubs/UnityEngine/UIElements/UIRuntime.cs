@@ -159,7 +159,7 @@ namespace UnityEngine.UIElements
         {
             var box = e.layout;
             if (!(box.width > 0f && box.height > 0f)) return e;
-            var hit = Pick(p.visualTree, world); Console.Error.WriteLine("DBG " + world + " e=" + e.worldBound + " hit=" + hit?.GetType().Name + " " + hit?.name + " " + hit?.worldBound);
+            var hit = Pick(p.visualTree, world);
             if (hit == null) return e;
             if (!e.Contains(hit) && !hit.Contains(e))
                 output?.WriteLine("'" + (e.name ?? e.GetType().Name) + "' is covered by " + Describe(hit) + " there");

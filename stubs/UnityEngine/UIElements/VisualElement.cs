@@ -95,7 +95,7 @@ namespace UnityEngine.UIElements
         public string viewDataKey { get; set; }
         public PickingMode pickingMode { get; set; }
         public Action<MeshGenerationContext> generateVisualContent { get; set; }
-        public InlineStyle style => _style ??= new InlineStyle { owner = this };
+        public InlineStyle style => _style ??= new InlineStyle();
         public ResolvedStyle resolvedStyle => _resolved ??= new ResolvedStyle(this);
         public IVisualElementScheduler schedule => _scheduler ??= new Scheduler(this);
 
