@@ -106,6 +106,10 @@ public static class Scenes
 
             Ui = Inactive("UI");
             Document = View(Ui, "UI/FreeTune.uxml");
+            // The document's panel asset, which the UI-scale option scales.
+            Document.panelSettings = ScriptableObject.CreateInstance<PanelSettings>();
+            Document.panelSettings.scaleMode = PanelScaleMode.ScaleWithScreenSize;
+            Document.panelSettings.referenceResolution = new Vector2Int(1920, 1080);
             Screen = Ui.AddComponent<EngineUIController>();
             var options = Ui.AddComponent<OptionsPageController>();
             var saveLoad = Ui.AddComponent<SaveLoadPageController>();
@@ -138,11 +142,142 @@ public static class Scenes
         /// <summary>The engine's 3D rig: visuals, damage effects, exhaust, mounts and spinning parts.</summary>
         public void BuildRig()
         {
+            Rig = Inactive("EngineParent");
+            var visuals = Rig.AddComponent<EngineVisualManager>();
+            var damage = Rig.AddComponent<DamageVisualManager>();
+            var mounts = Rig.AddComponent<EngineMountDriver>();
+            var spinners = Rig.AddComponent<SpinningPartDriver>();
+            var smoke = Rig.AddComponent<ExhaustSmokeController>();
+            visuals.engineManager = Manager;
+            visuals.thermalManager = Thermal;
+            visuals.spinningPartDriver = spinners;
+            visuals.exhaustSmokeController = smoke;
+            visuals.damageVisualManager = damage;
+            damage.engineManager = Manager;
+            mounts.engineController = Controller;
+            mounts.engineManager = Manager;
+            mounts.visualManager = visuals;
+            spinners.engineController = Controller;
+            smoke.engineController = Controller;
+            smoke.engineManager = Manager;
+            smoke.damageVisualManager = damage;
+            EngineObject.GetComponent<DamageSimulation>().damageVisualManager = damage;
+            Orbit.orbitTarget = Rig.transform;
+
+            // The art is missing: blank placeholders stand in for the part models, each with the
+            // child names and components the code looks for and a plain lit box as its mesh. They
+            // sit under an inactive root, as prefab assets sit outside the scene.
+            var lit = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Placeholder" };
+            var library = Inactive("Placeholder Prefabs");
+
+            GameObject Node(GameObject parent, string name, Vector3 position)
+            {
+                var go = new GameObject(name);
+                go.transform.SetParent(parent.transform, false);
+                go.transform.localPosition = position;
+                return go;
+            }
+            MeshRenderer Box(GameObject go, Vector3 size)
+            {
+                var renderer = go.AddComponent<MeshRenderer>();
+                renderer.sharedMaterial = lit;
+                renderer.localBounds = new Bounds(Vector3.zero, size);
+                return renderer;
+            }
+            GameObject Part(string name, Vector3 centre, Vector3 size)
+            {
+                var root = Node(library, name, Vector3.zero);
+                Box(Node(root, "Body", centre), size);
+                return root;
+            }
+            void Spinner(GameObject part, string name, Vector3 position, float ratio)
+            {
+                var hub = Node(part, name, position);
+                var spin = hub.AddComponent<SpinningPart>();
+                spin.realMeshRoot = Node(hub, name + "Mesh", Vector3.zero);
+                Box(spin.realMeshRoot, new Vector3(0.03f, 0.14f, 0.14f));
+                spin.spinRatio = ratio;
+            }
+            void Socket(GameObject part, string id, Vector3 position, bool engineSide)
+            {
+                var socket = Node(part, id, position).AddComponent<PipeSocket>();
+                socket.socketId = id;
+                socket.isEngineSide = engineSide;
+            }
+            GameObject Pipe(string name, string socketA, Vector3 a, string socketB, Vector3 b)
+            {
+                var root = Node(library, name, Vector3.zero);
+                var pipe = root.AddComponent<FlexiblePipe>();
+                pipe.socketA_Id = socketA;
+                pipe.socketB_Id = socketB;
+                pipe.bones = new Transform[4];
+                for (int i = 0; i < 4; i++)
+                    pipe.bones[i] = Node(root, "Bone" + i, Vector3.Lerp(a, b, i / 3f)).transform;
+                return root;
+            }
+
+            var block = Part("Placeholder Block", Vector3.zero, new Vector3(0.5f, 0.4f, 0.3f));
+            Spinner(block, "CrankPulley", new Vector3(-0.28f, -0.1f, 0f), 1f);
+            Socket(block, "Coolant_Upper_Engine", new Vector3(0.2f, 0.15f, 0.18f), true);
+            var head = Part("Placeholder Head", new Vector3(0f, 0.28f, 0f), new Vector3(0.5f, 0.16f, 0.3f));
+            Spinner(head, "CamPulley", new Vector3(-0.28f, 0.28f, 0f), 0.5f);
+            var intake = Part("Placeholder Intake", new Vector3(0f, 0.3f, -0.22f), new Vector3(0.45f, 0.15f, 0.12f));
+            Socket(intake, "Boost_Intake_Engine", new Vector3(0.25f, 0.3f, -0.25f), true);
+            var exhaust = Node(library, "Placeholder Header", Vector3.zero);
+            var pipes = Node(exhaust, "HeaderPipes", new Vector3(0f, 0.2f, 0.22f));
+            Box(pipes, new Vector3(0.45f, 0.12f, 0.1f));
+            pipes.AddComponent<ExhaustGlowSurface>();
+            Node(exhaust, "ExhaustSmoke", new Vector3(0.3f, 0.05f, 0.3f)).transform.localRotation = Quaternion.Euler(0f, 90f, 0f);
+            var gearbox = Part("Placeholder Gearbox", new Vector3(0.4f, -0.05f, 0f), new Vector3(0.3f, 0.3f, 0.25f));
+            var stand = Part("Placeholder Stand", new Vector3(0f, -0.45f, 0f), new Vector3(0.8f, 0.1f, 0.5f));
+            Socket(stand, "Coolant_Upper_Radiator", new Vector3(0.4f, 0.2f, 0.5f), false);
+            Socket(stand, "Boost_Intercooler", new Vector3(0.5f, 0.1f, -0.5f), false);
+            var mount = Node(library, "Placeholder Mount", Vector3.zero);
+            var stretch = mount.AddComponent<EngineMountStretchVisual>();
+            stretch.blockAnchor = Node(mount, "BlockAnchor", new Vector3(0f, -0.2f, 0.12f)).transform;
+            stretch.standAnchor = Node(mount, "StandAnchor", new Vector3(0f, -0.4f, 0.12f)).transform;
+            stretch.rubberMesh = Node(mount, "Rubber", new Vector3(0f, -0.3f, 0.12f)).transform;
+            Box(stretch.rubberMesh.gameObject, new Vector3(0.06f, 0.2f, 0.06f));
+
+            Parts.Block.visualPrefab = block;
+            Parts.Block.engineStandPrefab = stand;
+            Parts.Block.coolantPipePrefabs.Add(Pipe("Placeholder Coolant Hose",
+                "Coolant_Upper_Engine", new Vector3(0.2f, 0.15f, 0.18f), "Coolant_Upper_Radiator", new Vector3(0.4f, 0.2f, 0.5f)));
+            Parts.Head.visualPrefab = head;
+            Parts.Intake.visualPrefab = intake;
+            Parts.Exhaust.visualPrefab = exhaust;
+            Parts.TurboHeader.visualPrefab = exhaust;
+            Parts.Gearbox.visualPrefab = gearbox;
+            Parts.Mounts.visualPrefab = mount;
+            Parts.Turbo.boostPipePrefabs.Add(Pipe("Placeholder Boost Pipe",
+                "Boost_Intake_Engine", new Vector3(0.25f, 0.3f, -0.25f), "Boost_Intercooler", new Vector3(0.5f, 0.1f, -0.5f)));
+
+            // The radiator fan, spun by the thermal manager's fan switch, and the dyno's drum.
+            var fan = Node(Rig, "RadiatorFan", new Vector3(0f, 0.1f, 0.7f));
+            var fanSpin = fan.AddComponent<SpinningPart>();
+            fanSpin.realMeshRoot = Node(fan, "FanBlades", Vector3.zero);
+            fanSpin.spinAxis = Vector3.forward;
+            Box(fanSpin.realMeshRoot, new Vector3(0.3f, 0.3f, 0.02f));
+            var fanController = fan.AddComponent<FanController>();
+            fanController.engineController = Controller;
+            fanController.spinningPart = fanSpin;
+            var drum = Node(Rig, "DynoDrum", new Vector3(0.9f, -0.2f, 0f));
+            var drumSpin = drum.AddComponent<SpinningPart>();
+            drumSpin.realMeshRoot = Node(drum, "DrumMesh", Vector3.zero);
+            Box(drumSpin.realMeshRoot, new Vector3(0.2f, 0.3f, 0.3f));
+            spinners.dynoSpinners.Add(drumSpin);
         }
 
         /// <summary>The scenario runtime, added after the objects it looks up.</summary>
         public void BuildScenario()
         {
+            Scenario = Inactive("Scenario");
+            var runtime = Scenario.AddComponent<ScenarioRuntime>();
+            Wire(runtime, "engineController", Controller);
+            Wire(runtime, "engineManager", Manager);
+            Wire(runtime, "tuneManager", Tunes);
+            Wire(runtime, "uiController", Screen);
+            Wire(runtime, "setupPage", Setup);
         }
 
         /// <summary>Activation in an order in which every Awake and OnEnable finds what it needs.</summary>
@@ -161,7 +296,7 @@ public static class Scenes
 
     /// <summary>
     /// The parts the scene holds: the engine's own default parts (code defaults), and a turbo as
-    /// the one forced-induction choice beside "None".
+    /// the one forced-induction choice beside "None", fitted on the turbo header.
     /// </summary>
     private sealed class Parts
     {
@@ -173,6 +308,7 @@ public static class Scenes
         public readonly Camshaft Camshaft = Part<Camshaft>("Stock Camshaft");
         public readonly IntakeManifold Intake = Part<IntakeManifold>("Stock Intake");
         public readonly ExhaustHeader Exhaust = Part<ExhaustHeader>("Stock Header");
+        public readonly ExhaustHeader TurboHeader = Part<ExhaustHeader>("Turbo Header");
         public readonly FuelInjector Injector = Part<FuelInjector>("Stock Injectors");
         public readonly ForcedInduction Turbo = Part<ForcedInduction>("Turbo Kit");
         public readonly Flywheel Flywheel = Part<Flywheel>("Stock Flywheel");
@@ -184,6 +320,10 @@ public static class Scenes
         public Parts()
         {
             Turbo.forcedInductionType = ForcedInduction.ForcedInductionType.Turbocharger;
+            TurboHeader.isTurboHeader = true;
+            // The stock block's default tune: code-default curves and scalars, factory tables
+            // filled from the physics at start (TuneManager.ApplyDefaultTuneForCurrentBase).
+            Block.defaultTune = ScriptableObject.CreateInstance<TuneData>();
         }
 
         public void Fit(EngineManager manager)
@@ -215,6 +355,7 @@ public static class Scenes
             setup.availableCamshafts.Add(Camshaft);
             setup.availableIntakeManifolds.Add(Intake);
             setup.availableExhaustHeaders.Add(Exhaust);
+            setup.availableExhaustHeaders.Add(TurboHeader);
             setup.availableFuelInjectors.Add(Injector);
             setup.availableForcedInduction.Add(Turbo);
             setup.availableEngineMounts.Add(Mounts);

@@ -92,6 +92,17 @@ public class SetupPageController : MonoBehaviour
     /// </summary>
     private bool _suppressDropdownCallbacks = false;
 
+    private void Awake()
+    {
+        // Parts read from the mods folder join the library list of their own type, once.
+        var loader = FindFirstObjectByType<ComponentLoader>();
+        if (loader == null) return;
+        foreach (var part in loader.LoadAllModComponents())
+            foreach (var field in GetType().GetFields())
+                if (field.FieldType == typeof(List<>).MakeGenericType(part.GetType()))
+                    ((System.Collections.IList)field.GetValue(this)).Add(part);
+    }
+
     private void OnEnable()
     {
         // An early return here leaves every dropdown unassigned, so all later handlers find null

@@ -18,6 +18,9 @@ public sealed class Game : IDisposable
         DataPath = dataPath ?? Path.Combine(Path.GetTempPath(), "enginesim-tests-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("STANDIN_DATA", DataPath);
         Player.ResetAll();
+        // A new process: the game's static state (settings, units, scenario session) starts anew.
+        foreach (Type type in typeof(GameSettings).Assembly.GetTypes())
+            if (!type.ContainsGenericParameters) type.TypeInitializer?.Invoke(null, null);
         Scenes.Register();
         Player.Start();
     }

@@ -24,7 +24,8 @@ namespace UnityEngine
         public static string dataPath => persistentDataPath + "/Game_Data";
         public static string version => "1.0.0";
         public static bool isPlaying => true;
-        public static bool isFocused => true;
+        /// <summary>False: no OS window exists (typed input stands in for it), so nothing warps an OS cursor.</summary>
+        public static bool isFocused => false;
         public static bool isEditor => false;
 
         public static void Quit() => Player.RequestQuit();

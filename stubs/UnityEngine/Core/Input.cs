@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine API (not Unity's code): keyboard and mouse-button state set by
-// the typed `key` and `pointer` commands; down/up flags last one frame. No mouse motion: axes read 0.
+// the typed `key` and `pointer` commands; down/up flags last one frame. The pointer's moves give the
+// mouse axes ("Mouse X", "Mouse Y": pixels x 0.1, y up) for the frame that follows; other axes read 0.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -16,8 +17,12 @@ namespace UnityEngine
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static float GetAxis(string axisName) => 0f;
-        public static float GetAxisRaw(string axisName) => 0f;
+        private static Vector2 s_mouse, s_mouseDelta;
+        private static bool s_hasMouse;
+
+        public static float GetAxis(string axisName) => GetAxisRaw(axisName);
+        public static float GetAxisRaw(string axisName) =>
+            axisName == "Mouse X" ? s_mouseDelta.x * 0.1f : axisName == "Mouse Y" ? s_mouseDelta.y * 0.1f : 0f;
         public static bool anyKey => s_held.Count > 0;
         public static bool anyKeyDown => s_down.Count > 0;
 
@@ -27,8 +32,20 @@ namespace UnityEngine
             else if (!down && s_held.Remove(key)) s_up.Add(key);
         }
 
+        /// <summary>
+        /// The pointer is at this panel point (y down). A move counts on the axes until the frame
+        /// ends; a press or click only puts the pointer there (it got there in earlier frames).
+        /// </summary>
+        internal static void MoveMouse(Vector2 panelPosition, bool counts)
+        {
+            if (s_hasMouse && counts) s_mouseDelta += new Vector2(panelPosition.x - s_mouse.x, s_mouse.y - panelPosition.y);
+            s_mouse = panelPosition;
+            s_hasMouse = true;
+        }
+
         internal static void EndFrame()
         {
+            s_mouseDelta = Vector2.zero;
             s_down.Clear();
             s_up.Clear();
         }
@@ -36,6 +53,7 @@ namespace UnityEngine
         internal static void Reset()
         {
             s_held.Clear();
+            s_hasMouse = false;
             EndFrame();
         }
     }

@@ -143,7 +143,7 @@ namespace UnityEngine
                 {
                     if (t == typeof(MonoBehaviour)) continue;
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        f.SetValue(copy, f.GetValue(c));
+                        f.SetValue(copy, CopyContainer(f.GetValue(c)));
                 }
                 map[c] = copy;
                 go.Attach(copy);
@@ -152,6 +152,18 @@ namespace UnityEngine
                 CloneTree(child.gameObject, go.transform, map);
             if (parent != null) go._activeSelf = source._activeSelf;
             return go;
+        }
+
+        /// <summary>
+        /// A collection held in a field is copied, not shared: the clone's materials, lists and
+        /// maps are its own, as Unity's serialisation copies them.
+        /// </summary>
+        private static object CopyContainer(object value)
+        {
+            if (value is Array array) return array.Clone();
+            if (value is IList list && value.GetType().IsGenericType) return Activator.CreateInstance(value.GetType(), list);
+            if (value is IDictionary map && value.GetType().IsGenericType) return Activator.CreateInstance(value.GetType(), map);
+            return value;
         }
 
         private static void Remap(Component c, Dictionary<Object, Object> map)

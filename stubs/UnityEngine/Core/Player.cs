@@ -214,13 +214,14 @@ namespace UnityEngine
 
         private static string Inspect(string name)
         {
-            GameObject go = GameObjects.Find(g => !g._destroyed && g._name == name);
+            GameObject go = FindForInspect(name);
             if (go == null) return "no object named '" + name + "'\n";
             var sb = new StringBuilder();
-            Vector3 pos = go.transform.position, rot = go.transform.eulerAngles;
+            Vector3 pos = go.transform.position, rot = go.transform.eulerAngles, scale = go.transform.localScale;
             sb.Append(go._name).Append(" active=").Append(go.activeInHierarchy)
               .Append(" position=(").Append(F(pos.x)).Append(", ").Append(F(pos.y)).Append(", ").Append(F(pos.z))
-              .Append(") rotation=(").Append(F(rot.x)).Append(", ").Append(F(rot.y)).Append(", ").Append(F(rot.z)).Append(")\n");
+              .Append(") rotation=(").Append(F(rot.x)).Append(", ").Append(F(rot.y)).Append(", ").Append(F(rot.z))
+              .Append(") scale=(").Append(F(scale.x)).Append(", ").Append(F(scale.y)).Append(", ").Append(F(scale.z)).Append(")\n");
             foreach (Component c in go._components)
             {
                 if (c is Transform || c._destroyed) continue;
@@ -229,9 +230,47 @@ namespace UnityEngine
                 sb.Append('\n');
                 foreach (FieldInfo f in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
                     sb.Append("    ").Append(f.Name).Append(" = ").Append(Describe(f.GetValue(c))).Append('\n');
+                // The stand-in's own components keep their state in properties: the plain ones are
+                // listed too, and a renderer adds its materials' and property blocks' values.
+                if (c.GetType().Assembly != typeof(Player).Assembly) continue;
+                foreach (PropertyInfo p in c.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public))
+                {
+                    if (!p.CanRead || p.GetIndexParameters().Length > 0 || !IsPlain(p.PropertyType)) continue;
+                    if (p.DeclaringType == typeof(Object) || p.DeclaringType == typeof(Component) || p.DeclaringType == typeof(Behaviour)) continue;
+                    object value;
+                    try { value = p.GetValue(c); }
+                    catch (TargetInvocationException) { continue; }
+                    sb.Append("    ").Append(p.Name).Append(" = ").Append(Describe(value)).Append('\n');
+                }
+                if (c is Renderer r) r.DescribeValues(sb, "    ");
+                if (c is AudioSource a)
+                {
+                    sb.Append("    clip = ").Append(Describe(a.clip)).Append('\n');
+                    foreach (AudioSource.Voice v in a.oneShots)
+                        sb.Append("    oneShot = ").Append(Describe(v.clip)).Append('\n');
+                }
             }
             return sb.ToString();
         }
+
+        /// <summary>
+        /// An object by name, or by a path of child names below it ("Root/Child"); an active object
+        /// is preferred over an inactive one of the same name (a prefab's child beside its clone).
+        /// </summary>
+        private static GameObject FindForInspect(string name)
+        {
+            int slash = name.IndexOf('/');
+            string first = slash < 0 ? name : name.Substring(0, slash);
+            GameObject go = GameObjects.Find(g => !g._destroyed && g._name == first && g.activeInHierarchy)
+                ?? GameObjects.Find(g => !g._destroyed && g._name == first);
+            if (go == null || slash < 0) return go;
+            Transform child = go.transform.Find(name.Substring(slash + 1));
+            return child != null ? child.gameObject : null;
+        }
+
+        private static bool IsPlain(Type t)
+            => t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(Vector2) || t == typeof(Vector3)
+               || t == typeof(Vector4) || t == typeof(Quaternion) || t == typeof(Color) || t == typeof(Bounds);
 
         private static string F(float v) => ((float)Math.Round(v, 3) + 0f).ToString("0.###", CultureInfo.InvariantCulture);
 

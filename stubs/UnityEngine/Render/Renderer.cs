@@ -140,6 +140,44 @@ namespace UnityEngine
             properties.Clear();
             if (_blocks.TryGetValue(index, out MaterialPropertyBlock b)) properties.props.CopyFrom(b.props);
         }
+
+        /// <summary>
+        /// Stand-in helper for the `inspect` command: each material's colours and floats, then each
+        /// property block's (per material index, or for the whole renderer).
+        /// </summary>
+        internal void DescribeValues(System.Text.StringBuilder sb, string indent)
+        {
+            for (int i = 0; i < _materials.Length; i++)
+            {
+                Material m = _materials[i];
+                sb.Append(indent).Append("material[").Append(i).Append("] = ");
+                if (m == null)
+                {
+                    sb.Append("null\n");
+                    continue;
+                }
+                sb.Append(m.name).Append(" (").Append(m.shader != null ? m.shader.name : "no shader").Append(')');
+                AppendValues(sb, m.props);
+                sb.Append('\n');
+            }
+            foreach (var kv in _blocks)
+            {
+                sb.Append(indent).Append(kv.Key < 0 ? "propertyBlock" : "propertyBlock[" + kv.Key + "]").Append(" =");
+                AppendValues(sb, kv.Value.props);
+                sb.Append('\n');
+            }
+        }
+
+        static void AppendValues(System.Text.StringBuilder sb, PropertyStore props)
+        {
+            foreach (var kv in props.All)
+            {
+                if (kv.Value is float f)
+                    sb.Append(' ').Append(Shader.NameOf(kv.Key)).Append('=').Append(f.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                else if (kv.Value is Color c)
+                    sb.Append(' ').Append(Shader.NameOf(kv.Key)).Append('=').Append(c.ToString());
+            }
+        }
     }
 
     public class MeshRenderer : Renderer

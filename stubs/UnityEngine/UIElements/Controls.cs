@@ -37,7 +37,6 @@ namespace UnityEngine.UIElements
     {
         private string _text = string.Empty;
         public virtual string text { get => _text; set => _text = value ?? string.Empty; }
-        public bool enableRichText { get; set; } = true;
 
         internal override Vector2 MeasureContent() => MeasureText(text, FontSize);
         internal override string DumpText => Quote(text);
@@ -138,7 +137,6 @@ namespace UnityEngine.UIElements
         private bool _selected;
         protected TextInputField(string label) : base(label) { }
         public bool isDelayed { get; set; }
-        public bool isReadOnly { get; set; }
         public string text => _editText ?? ValueText(rawValue);
         /// <summary>Selects the whole text: the next key typed replaces it.</summary>
         public void SelectAll() => _selected = true;
@@ -163,7 +161,7 @@ namespace UnityEngine.UIElements
         {
             if (evt is FocusEvent) { _selected = true; return; }
             if (evt is FocusOutEvent) { Commit(); return; }
-            if (evt is not KeyDownEvent k || isReadOnly) return;
+            if (evt is not KeyDownEvent k) return;
             string t = _selected ? string.Empty : text;
             if (k.keyCode == KeyCode.Return || k.keyCode == KeyCode.KeypadEnter) { Commit(); return; }
             if (k.keyCode == KeyCode.Backspace) { if (t.Length > 0) t = t.Substring(0, t.Length - 1); }
@@ -179,8 +177,6 @@ namespace UnityEngine.UIElements
     {
         public TextField() : this(null) { }
         public TextField(string label) : base(label) { rawValue = string.Empty; }
-        public bool multiline { get; set; }
-        public int maxLength { get; set; } = -1;
         public override void SetValueWithoutNotify(string newValue) => base.SetValueWithoutNotify(newValue ?? string.Empty);
         internal override bool TryParse(string s, out string v) { v = s; return true; }
         internal override string ValueText(string v) => v ?? string.Empty;
@@ -188,7 +184,6 @@ namespace UnityEngine.UIElements
         {
             if (attr == "text") SetValueWithoutNotify(value);
             else if (attr == "is-delayed") isDelayed = value == "true";
-            else if (attr == "multiline") multiline = value == "true";
             else base.ApplyUxmlAttribute(attr, value);
         }
     }
@@ -226,15 +221,11 @@ namespace UnityEngine.UIElements
             _low = start;
             _high = end;
             this.direction = direction;
-            this.pageSize = pageSize;
         }
 
         public T lowValue { get => _low; set { _low = value; SetValueWithoutNotify(rawValue); } }
         public T highValue { get => _high; set { _high = value; SetValueWithoutNotify(rawValue); } }
         public SliderDirection direction { get; set; }
-        public float pageSize { get; set; }
-        public bool showInputField { get; set; }
-        public bool inverted { get; set; }
 
         public override void SetValueWithoutNotify(T newValue)
         {
@@ -259,7 +250,7 @@ namespace UnityEngine.UIElements
                 ? (r.width > 0f ? local.x / r.width : 0f)
                 : (r.height > 0f ? 1f - local.y / r.height : 0f);
             t = Mathf.Clamp01(t);
-            value = Lerp(inverted ? 1f - t : t);
+            value = Lerp(t);
         }
 
         internal override void ApplyUxmlAttribute(string attr, string value)
@@ -267,9 +258,6 @@ namespace UnityEngine.UIElements
             if (attr == "low-value" && TryParse(value, out var lo)) lowValue = lo;
             else if (attr == "high-value" && TryParse(value, out var hi)) highValue = hi;
             else if (attr == "direction") direction = value.Equals("Vertical", StringComparison.OrdinalIgnoreCase) ? SliderDirection.Vertical : SliderDirection.Horizontal;
-            else if (attr == "page-size") pageSize = float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var p) ? p : 0f;
-            else if (attr == "show-input-field") showInputField = value == "true";
-            else if (attr == "inverted") inverted = value == "true";
             else base.ApplyUxmlAttribute(attr, value);
         }
     }
@@ -283,16 +271,6 @@ namespace UnityEngine.UIElements
         internal override float Lerp(float t) => lowValue + (highValue - lowValue) * t;
         internal override bool TryParse(string s, out float v) => float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);
         internal override string ValueText(float v) => v.ToString(CultureInfo.InvariantCulture);
-    }
-
-    public class SliderInt : BaseSlider<int>
-    {
-        public SliderInt() : this(null) { }
-        public SliderInt(int start, int end, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0f) : this(null, start, end, direction, pageSize) { }
-        public SliderInt(string label, int start = 0, int end = 10, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0f)
-            : base(label, start, end, direction, pageSize) { }
-        internal override int Lerp(float t) => Mathf.RoundToInt(lowValue + (highValue - lowValue) * t);
-        internal override bool TryParse(string s, out int v) => int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out v);
     }
 
     /// <summary>A check box: a click flips the value.</summary>
@@ -342,9 +320,6 @@ namespace UnityEngine.UIElements
             set => this.value = value >= 0 && value < _choices.Count ? _choices[value] : null;
         }
 
-        public Func<string, string> formatSelectedValueCallback { get; set; }
-        public Func<string, string> formatListItemCallback { get; set; }
-        public string text => formatSelectedValueCallback != null ? formatSelectedValueCallback(rawValue) : rawValue;
         internal override bool TryParse(string s, out string v) { v = s; return true; }
         internal override string ValueText(string v) => TextElement.Quote(v);
 
@@ -372,7 +347,6 @@ namespace UnityEngine.UIElements
         }
 
         public ScrollViewMode mode { get; set; }
-        public Vector2 scrollOffset { get; set; }
         public override VisualElement contentContainer => _content;
 
         internal override void ApplyUxmlAttribute(string attr, string value)

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 namespace UnityEngine.UIElements
 {
     public enum TrickleDown { NoTrickleDown = 0, TrickleDown = 1 }
-    public enum PropagationPhase { None, TrickleDown, AtTarget, DefaultActionAtTarget, BubbleUp, DefaultAction }
     public enum MouseButton { LeftMouse = 0, RightMouse = 1, MiddleMouse = 2 }
 
     [Flags]
@@ -27,7 +26,6 @@ namespace UnityEngine.UIElements
         public long eventTypeId { get; }
         public IEventHandler target { get; set; }
         public IEventHandler currentTarget { get; internal set; }
-        public PropagationPhase propagationPhase { get; internal set; }
         public bool bubbles { get; protected set; } = true;
         public bool tricklesDown { get; protected set; } = true;
         public bool isPropagationStopped { get; private set; }
@@ -49,29 +47,31 @@ namespace UnityEngine.UIElements
             for (var p = target.hierarchy.parent; p != null; p = p.hierarchy.parent) path.Add(p);
             if (evt.tricklesDown)
             {
-                evt.propagationPhase = PropagationPhase.TrickleDown;
                 for (int i = path.Count - 1; i >= 0 && !evt.isPropagationStopped; i--)
                     path[i].Invoke(evt, true);
             }
             if (!evt.isPropagationStopped)
             {
-                evt.propagationPhase = PropagationPhase.AtTarget;
                 target.Invoke(evt, true);
                 if (!evt.isImmediatePropagationStopped) target.Invoke(evt, false);
             }
             if (evt.bubbles)
             {
-                evt.propagationPhase = PropagationPhase.BubbleUp;
                 for (int i = 0; i < path.Count && !evt.isPropagationStopped; i++)
                     path[i].Invoke(evt, false);
             }
             if (!evt.isDefaultPrevented && !(evt.SkipsDisabled && !target.enabledInHierarchy))
             {
-                evt.propagationPhase = PropagationPhase.DefaultAction;
                 evt.currentTarget = target;
                 target.DefaultAction(evt);
+                // Unity presses a button through a callback on the button itself, so a press on an
+                // element the button holds (a card's labels) reaches it while bubbling.
+                if (evt.bubbles && !evt.isPropagationStopped && target is not Button)
+                {
+                    var button = path.Find(e => e is Button);
+                    if (button != null) { evt.currentTarget = button; button.DefaultAction(evt); }
+                }
             }
-            evt.propagationPhase = PropagationPhase.None;
         }
     }
 
@@ -80,28 +80,17 @@ namespace UnityEngine.UIElements
         public static T GetPooled() => new T();
     }
 
-    public interface IMouseEvent
-    {
-        int button { get; }
-        Vector2 mousePosition { get; }
-        Vector2 localMousePosition { get; }
-    }
-
-    public abstract class MouseEventBase<T> : EventBase<T>, IMouseEvent where T : MouseEventBase<T>, new()
+    public abstract class MouseEventBase<T> : EventBase<T> where T : MouseEventBase<T>, new()
     {
         internal override bool SkipsDisabled => true;
         public int button { get; set; }
-        public int pressedButtons { get; set; }
         public int clickCount { get; set; }
         public Vector2 mousePosition { get; set; }
-        public Vector2 mouseDelta { get; set; }
         public Vector2 localMousePosition => currentTarget is VisualElement ve ? ve.WorldToLocal(mousePosition) : mousePosition;
         public EventModifiers modifiers { get; set; }
         public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
         public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
-        public bool altKey => (modifiers & EventModifiers.Alt) != 0;
         public bool commandKey => (modifiers & EventModifiers.Command) != 0;
-        public bool actionKey => ctrlKey || commandKey;
     }
 
     public class MouseDownEvent : MouseEventBase<MouseDownEvent> { }
@@ -111,35 +100,19 @@ namespace UnityEngine.UIElements
     public class MouseOutEvent : MouseEventBase<MouseOutEvent> { }
     public class MouseEnterEvent : MouseEventBase<MouseEnterEvent> { public MouseEnterEvent() { bubbles = false; } }
     public class MouseLeaveEvent : MouseEventBase<MouseLeaveEvent> { public MouseLeaveEvent() { bubbles = false; } }
-    public class WheelEvent : MouseEventBase<WheelEvent> { public Vector3 delta { get; set; } }
 
-    public interface IPointerEvent
-    {
-        int pointerId { get; }
-        int button { get; }
-        Vector3 position { get; }
-        Vector3 localPosition { get; }
-    }
-
-    public abstract class PointerEventBase<T> : EventBase<T>, IPointerEvent where T : PointerEventBase<T>, new()
+    public abstract class PointerEventBase<T> : EventBase<T> where T : PointerEventBase<T>, new()
     {
         internal override bool SkipsDisabled => true;
         public int pointerId { get; set; }
-        public string pointerType { get; set; } = "mouse";
-        public bool isPrimary { get; set; } = true;
         public int button { get; set; }
-        public int pressedButtons { get; set; }
         public int clickCount { get; set; }
         public Vector3 position { get; set; }
         public Vector3 localPosition => currentTarget is VisualElement ve ? (Vector3)ve.WorldToLocal(position) : position;
-        public Vector3 deltaPosition { get; set; }
-        public float deltaTime { get; set; }
         public EventModifiers modifiers { get; set; }
         public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
         public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
-        public bool altKey => (modifiers & EventModifiers.Alt) != 0;
         public bool commandKey => (modifiers & EventModifiers.Command) != 0;
-        public bool actionKey => ctrlKey || commandKey;
     }
 
     public class PointerDownEvent : PointerEventBase<PointerDownEvent> { }
@@ -156,13 +129,6 @@ namespace UnityEngine.UIElements
         public IEventHandler relatedTarget { get; set; }
     }
 
-    public class PointerCaptureEvent : EventBase<PointerCaptureEvent>
-    {
-        public PointerCaptureEvent() { bubbles = false; }
-        public int pointerId { get; set; }
-        public IEventHandler relatedTarget { get; set; }
-    }
-
     public abstract class KeyboardEventBase<T> : EventBase<T> where T : KeyboardEventBase<T>, new()
     {
         internal override bool SkipsDisabled => true;
@@ -171,9 +137,7 @@ namespace UnityEngine.UIElements
         public EventModifiers modifiers { get; set; }
         public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
         public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
-        public bool altKey => (modifiers & EventModifiers.Alt) != 0;
         public bool commandKey => (modifiers & EventModifiers.Command) != 0;
-        public bool actionKey => ctrlKey || commandKey;
     }
 
     public class KeyDownEvent : KeyboardEventBase<KeyDownEvent> { }

@@ -6,8 +6,6 @@ namespace UnityEngine.UIElements
 {
     public enum LineCap { Butt, Round }
     public enum LineJoin { Miter, Bevel, Round }
-    public enum ArcDirection { Clockwise, CounterClockwise }
-    public enum FillRule { NonZero, OddEven }
 
     public struct Vertex
     {
@@ -25,16 +23,12 @@ namespace UnityEngine.UIElements
         public float lineWidth { get; set; } = 1f;
         public LineCap lineCap { get; set; }
         public LineJoin lineJoin { get; set; }
-        public float miterLimit { get; set; } = 10f;
         public void BeginPath() { }
         public void ClosePath() { }
         public void MoveTo(Vector2 pos) { }
         public void LineTo(Vector2 pos) { }
-        public void Arc(Vector2 center, float radius, Angle startAngle, Angle endAngle, ArcDirection direction = ArcDirection.Clockwise) { }
-        public void ArcTo(Vector2 p1, Vector2 p2, float radius) { }
-        public void BezierCurveTo(Vector2 p1, Vector2 p2, Vector2 p3) { }
-        public void QuadraticCurveTo(Vector2 p1, Vector2 p2) { }
-        public void Fill(FillRule fillRule = FillRule.NonZero) { }
+        public void Arc(Vector2 center, float radius, Angle startAngle, Angle endAngle) { }
+        public void Fill() { }
         public void Stroke() { }
         public void Dispose() { }
     }
@@ -50,8 +44,6 @@ namespace UnityEngine.UIElements
         public int indexCount => _indices.Length;
         public void SetNextVertex(Vertex vertex) => _vertices[_v++] = vertex;
         public void SetNextIndex(ushort index) => _indices[_i++] = index;
-        public void SetAllVertices(Vertex[] vertices) => Array.Copy(vertices, _vertices, _vertices.Length);
-        public void SetAllIndices(ushort[] indices) => Array.Copy(indices, _indices, _indices.Length);
     }
 
     public class MeshGenerationContext

@@ -32,7 +32,6 @@ namespace UnityEngine.UIElements
         public float lastClickTime = -10f;
         public Vector2 lastClickPos;
         public int clickCount;
-        public Vector2 pointer;
 
         /// <summary>Logical size from the panel settings: 1920x1080 screen divided by the panel scale.</summary>
         public Vector2 Size
@@ -61,8 +60,6 @@ namespace UnityEngine.UIElements
             captured = element;
             if (old != null)
                 EventBase.Dispatch(new PointerCaptureOutEvent { relatedTarget = element }, old);
-            if (element != null)
-                EventBase.Dispatch(new PointerCaptureEvent { relatedTarget = old }, element);
         }
 
         /// <summary>Before a subtree leaves the panel: it loses focus, capture and hover.</summary>
@@ -112,16 +109,8 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public struct TimerState
-    {
-        public long start;
-        public long now;
-        public long deltaTime => now - start;
-    }
-
     public interface IVisualElementScheduler
     {
-        IVisualElementScheduledItem Execute(Action<TimerState> timerUpdateEvent);
         IVisualElementScheduledItem Execute(Action updateEvent);
     }
 
@@ -134,16 +123,13 @@ namespace UnityEngine.UIElements
         void ExecuteLater(long delayMs);
         IVisualElementScheduledItem StartingIn(long delayMs);
         IVisualElementScheduledItem Every(long intervalMs);
-        IVisualElementScheduledItem Until(Func<bool> stopCondition);
-        IVisualElementScheduledItem ForDuration(long durationMs);
     }
 
     internal sealed class Scheduler : IVisualElementScheduler
     {
         private readonly VisualElement _owner;
         public Scheduler(VisualElement owner) { _owner = owner; }
-        public IVisualElementScheduledItem Execute(Action<TimerState> timerUpdateEvent) => ScheduledItem.Start(_owner, timerUpdateEvent);
-        public IVisualElementScheduledItem Execute(Action updateEvent) => ScheduledItem.Start(_owner, _ => updateEvent());
+        public IVisualElementScheduledItem Execute(Action updateEvent) => ScheduledItem.Start(_owner, updateEvent);
     }
 
     /// <summary>A scheduled action; UIRuntime.Tick runs the due ones of elements that are in a panel.</summary>
@@ -152,14 +138,13 @@ namespace UnityEngine.UIElements
         internal static readonly List<ScheduledItem> All = new List<ScheduledItem>();
         internal static long NowMs => (long)(Time.unscaledTime * 1000.0);
 
-        private Action<TimerState> _action;
-        private long _created, _delay, _interval, _lastRun = -1, _duration = -1;
-        private Func<bool> _until;
+        private Action _action;
+        private long _created, _delay, _interval, _lastRun = -1;
 
         public VisualElement element { get; private set; }
         public bool isActive { get; private set; }
 
-        internal static ScheduledItem Start(VisualElement owner, Action<TimerState> action)
+        internal static ScheduledItem Start(VisualElement owner, Action action)
         {
             var item = new ScheduledItem { element = owner, _action = action };
             item.Resume();
@@ -188,20 +173,15 @@ namespace UnityEngine.UIElements
 
         public IVisualElementScheduledItem StartingIn(long delayMs) { _delay = delayMs; return this; }
         public IVisualElementScheduledItem Every(long intervalMs) { _interval = Math.Max(1, intervalMs); return this; }
-        public IVisualElementScheduledItem Until(Func<bool> stopCondition) { _until = stopCondition; return this; }
-        public IVisualElementScheduledItem ForDuration(long durationMs) { _duration = durationMs; return this; }
 
         internal void TickItem(long now)
         {
             if (!isActive || element.panel == null) return;
-            if (_until != null && _until()) { Pause(); return; }
-            if (_duration >= 0 && now - _created > _delay + _duration) { Pause(); return; }
             long due = _lastRun < 0 ? _created + _delay : _lastRun + _interval;
             if (now < due) return;
-            var state = new TimerState { start = _lastRun < 0 ? _created : _lastRun, now = now };
             _lastRun = now;
             if (_interval == 0) Pause();
-            try { _action(state); }
+            try { _action(); }
             catch (Exception e) { Debug.LogException(e); }
         }
     }

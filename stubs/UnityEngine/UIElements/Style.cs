@@ -7,7 +7,6 @@ namespace UnityEngine.UIElements
 {
     public enum StyleKeyword { Undefined, Null, Auto, None, Initial }
     public enum LengthUnit { Pixel, Percent }
-    public enum AngleUnit { Degree, Gradian, Radian, Turn }
     public enum DisplayStyle { Flex, None }
     public enum Visibility { Visible, Hidden }
     public enum Position { Relative, Absolute }
@@ -137,25 +136,13 @@ namespace UnityEngine.UIElements
         public static implicit operator StyleTranslate(StyleKeyword k) => new StyleTranslate(k);
     }
 
-    /// <summary>An angle; a bare float converts as degrees.</summary>
+    /// <summary>An angle in degrees; a bare float converts as degrees.</summary>
     public struct Angle
     {
-        private float _value;
-        private AngleUnit _unit;
-        public Angle(float value, AngleUnit unit = AngleUnit.Degree) { _value = value; _unit = unit; }
-        public float value { get => _value; set => _value = value; }
-        public AngleUnit unit { get => _unit; set => _unit = value; }
+        public float value;
+        public Angle(float value) { this.value = value; }
         public static Angle Degrees(float value) => new Angle(value);
-        public static Angle Radians(float value) => new Angle(value, AngleUnit.Radian);
         public static implicit operator Angle(float value) => new Angle(value);
-        public float ToDegrees() => _unit switch
-        {
-            AngleUnit.Radian => _value * 180f / (float)Math.PI,
-            AngleUnit.Gradian => _value * 0.9f,
-            AngleUnit.Turn => _value * 360f,
-            _ => _value,
-        };
-        public float ToRadians() => ToDegrees() * (float)Math.PI / 180f;
     }
 
     public struct Rotate
@@ -174,24 +161,6 @@ namespace UnityEngine.UIElements
         public StyleKeyword keyword => s.set ? s.k : StyleKeyword.Null;
         public static implicit operator StyleRotate(Rotate v) => new StyleRotate(v);
         public static implicit operator StyleRotate(StyleKeyword k) => new StyleRotate(k);
-    }
-
-    public struct Scale
-    {
-        public Vector3 value;
-        public Scale(Vector2 scale) { value = new Vector3(scale.x, scale.y, 1f); }
-        public Scale(Vector3 scale) { value = scale; }
-    }
-
-    public struct StyleScale
-    {
-        internal StyleValue<Scale> s;
-        public StyleScale(Scale v) { s = new StyleValue<Scale>(v, StyleKeyword.Undefined); }
-        public StyleScale(StyleKeyword k) { s = new StyleValue<Scale>(default, k); }
-        public Scale value { get => s.v; set => s = new StyleValue<Scale>(value, StyleKeyword.Undefined); }
-        public StyleKeyword keyword => s.set ? s.k : StyleKeyword.Null;
-        public static implicit operator StyleScale(Scale v) => new StyleScale(v);
-        public static implicit operator StyleScale(StyleKeyword k) => new StyleScale(k);
     }
 
     public struct Background
@@ -288,7 +257,6 @@ namespace UnityEngine.UIElements
         public StyleColor borderBottomColor { get; set; }
         public StyleTranslate translate { get; set; }
         public StyleRotate rotate { get; set; }
-        public StyleScale scale { get; set; }
         public StyleBackground backgroundImage { get; set; }
         public StyleTextShadow textShadow { get; set; }
     }

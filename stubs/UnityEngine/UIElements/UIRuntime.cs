@@ -87,10 +87,30 @@ namespace UnityEngine.UIElements
             foreach (var c in e._children.ToArray()) Repaint(c);
         }
 
-        /// <summary>The element of that name in any panel; else a displayed button or text showing exactly that text.</summary>
+        /// <summary>
+        /// The element of that name in any panel; else a displayed button or text showing exactly that text.
+        /// "SCOPE/NAME" looks inside the element named SCOPE or of that type (panels built in code have no names).
+        /// </summary>
         private static VisualElement Find(string name, out RuntimePanel panel)
         {
             var sorted = Sorted();
+            int slash = name.LastIndexOf('/');
+            if (slash > 0 && slash < name.Length - 1)
+            {
+                string scope = name.Substring(0, slash), inner = name.Substring(slash + 1);
+                foreach (var p in sorted)
+                {
+                    VisualElement found = null;
+                    p.visualTree.Walk(s =>
+                    {
+                        if (s.name == scope || s.GetType().Name == scope) found = s.Q(inner) ?? TextIn(s, inner);
+                        return found == null;
+                    });
+                    if (found != null) { panel = p; return found; }
+                }
+                panel = null;
+                return null;
+            }
             foreach (var p in sorted)
             {
                 var e = p.visualTree.Q(name);
@@ -98,17 +118,24 @@ namespace UnityEngine.UIElements
             }
             foreach (var p in sorted)
             {
-                VisualElement found = null;
-                p.visualTree.Walk(e =>
-                {
-                    if (e.ResolvedDisplay == DisplayStyle.None) return true;
-                    if (e is TextElement t && t.text == name && (found == null || (e is Button && found is not Button))) found = e;
-                    return true;
-                });
+                var found = TextIn(p.visualTree, name);
                 if (found != null) { panel = p; return found; }
             }
             panel = null;
             return null;
+        }
+
+        /// <summary>The first displayed button showing exactly that text within root, else the first such text.</summary>
+        private static VisualElement TextIn(VisualElement root, string text)
+        {
+            VisualElement found = null;
+            root.Walk(e =>
+            {
+                if (e.ResolvedDisplay == DisplayStyle.None) return true;
+                if (e is TextElement t && t.text == text && (found == null || (e is Button && found is not Button))) found = e;
+                return true;
+            });
+            return found;
         }
 
         private static VisualElement FindOrSay(string name, TextWriter output, out RuntimePanel panel)
@@ -126,6 +153,7 @@ namespace UnityEngine.UIElements
             if (!Usable(e, output)) return;
             UpdateLayout(p);
             var c = e.worldBound.center;
+            Input.MoveMouse(c, false);
             var target = Target(p, e, c, output);
             Send(p, "move", c, 0, target);
             Send(p, "down", c, 0, target);
@@ -142,6 +170,7 @@ namespace UnityEngine.UIElements
             if (phase == "down" && !Usable(e, output)) return;
             UpdateLayout(p);
             var world = e.LocalToWorld(new Vector2(x, y));
+            Input.MoveMouse(world, phase == "move");
             var target = Target(p, e, world, phase == "down" ? output : null);
             if (phase != "move") Send(p, "move", world, button, target);
             Send(p, phase, world, button, target);
@@ -195,9 +224,7 @@ namespace UnityEngine.UIElements
         private static T Pointer<T>(RuntimePanel p, Vector2 pos, int button) where T : PointerEventBase<T>, new() => new T
         {
             position = pos,
-            deltaPosition = pos - p.pointer,
             button = button,
-            pressedButtons = p.pressedButtons,
             clickCount = p.clickCount,
             modifiers = Modifiers(),
         };
@@ -205,9 +232,7 @@ namespace UnityEngine.UIElements
         private static T Mouse<T>(RuntimePanel p, Vector2 pos, int button) where T : MouseEventBase<T>, new() => new T
         {
             mousePosition = pos,
-            mouseDelta = pos - p.pointer,
             button = button,
-            pressedButtons = p.pressedButtons,
             clickCount = p.clickCount,
             modifiers = Modifiers(),
         };
@@ -247,7 +272,6 @@ namespace UnityEngine.UIElements
                 if (p.captured != null && p.pressedButtons == 0) p.Capture(null);
                 UpdateHover(p, picked, pos, button);
             }
-            p.pointer = pos;
         }
 
         private static void MoveFocus(RuntimePanel p, VisualElement picked)
@@ -377,6 +401,9 @@ namespace UnityEngine.UIElements
             return sb.ToString();
         }
 
+        private static string Px(Length l) =>
+            Math.Round(l.value, 1).ToString(CultureInfo.InvariantCulture) + (l.unit == LengthUnit.Percent ? "%" : "");
+
         private static void DumpTree(VisualElement e, int depth, StringBuilder sb)
         {
             if (e.ResolvedDisplay == DisplayStyle.None) return;
@@ -386,6 +413,10 @@ namespace UnityEngine.UIElements
             if (!e.visible) sb.Append(" (invisible)");
             var text = e.DumpText;
             if (!string.IsNullOrEmpty(text)) sb.Append(' ').Append(text);
+            // An inline translate is shown, so what moves (drift, pistons) can be read back.
+            var translate = e.style.translate;
+            if (translate.s.HasValue)
+                sb.Append(" translate=(").Append(Px(translate.value.x)).Append(", ").Append(Px(translate.value.y)).Append(')');
             sb.Append('\n');
             foreach (var c in e._children) DumpTree(c, depth + 1, sb);
         }

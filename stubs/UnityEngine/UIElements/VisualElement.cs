@@ -64,8 +64,6 @@ namespace UnityEngine.UIElements
     public abstract class Focusable : CallbackEventHandler
     {
         public virtual bool focusable { get; set; }
-        public int tabIndex { get; set; }
-        public bool delegatesFocus { get; set; }
         public virtual bool canGrabFocus => focusable;
         public abstract FocusController focusController { get; }
         public abstract void Focus();
@@ -91,8 +89,6 @@ namespace UnityEngine.UIElements
 
         public string name { get; set; }
         public string tooltip { get; set; }
-        public object userData { get; set; }
-        public string viewDataKey { get; set; }
         public PickingMode pickingMode { get; set; }
         public Action<MeshGenerationContext> generateVisualContent { get; set; }
         public InlineStyle style => _style ??= new InlineStyle();
@@ -158,26 +154,12 @@ namespace UnityEngine.UIElements
             _parent._children.Add(this);
         }
 
-        public void SendToBack()
-        {
-            if (_parent == null) return;
-            _parent._children.Remove(this);
-            _parent._children.Insert(0, this);
-        }
-
         /// <summary>True when the element is this one's descendant.</summary>
         public bool Contains(VisualElement child)
         {
             for (var e = child; e != null; e = e._parent)
                 if (e == this) return true;
             return false;
-        }
-
-        public T GetFirstAncestorOfType<T>() where T : class
-        {
-            for (var e = _parent; e != null; e = e._parent)
-                if (e is T t) return t;
-            return null;
         }
 
         internal void InsertChild(int index, VisualElement child)
@@ -240,8 +222,6 @@ namespace UnityEngine.UIElements
             return new UQueryBuilder<T>(list);
         }
 
-        public UQueryBuilder<VisualElement> Query(string name = null, string className = null) => Query<VisualElement>(name, className);
-
         private static bool Matches(VisualElement e, string name, string className) =>
             (name == null || e.name == name) && (className == null || e.ClassListContains(className));
 
@@ -267,9 +247,7 @@ namespace UnityEngine.UIElements
             if (enable) AddToClassList(className); else RemoveFromClassList(className);
         }
 
-        public void ToggleInClassList(string className) => EnableInClassList(className, !ClassListContains(className));
         public bool ClassListContains(string cls) => _classes.Contains(cls);
-        public void ClearClassList() => _classes.Clear();
         public IEnumerable<string> GetClasses() => _classes.ToArray();
 
         // ---- enabled, visible, display ----
@@ -364,8 +342,6 @@ namespace UnityEngine.UIElements
 
         internal static float BorderWidth(StyleFloat f) => f.s.HasValue ? f.value : 0f;
 
-        public Rect localBound => new Rect(_layout.position + TranslateOffset(), _layout.size);
-
         public Rect worldBound
         {
             get
@@ -385,10 +361,6 @@ namespace UnityEngine.UIElements
 
         public Vector2 WorldToLocal(Vector2 p) => p - worldBound.position;
         public Vector2 LocalToWorld(Vector2 p) => p + worldBound.position;
-        public Rect WorldToLocal(Rect r) => new Rect(WorldToLocal(r.position), r.size);
-        public Rect LocalToWorld(Rect r) => new Rect(LocalToWorld(r.position), r.size);
-        public virtual bool ContainsPoint(Vector2 localPoint) => new Rect(0f, 0f, _layout.width, _layout.height).Contains(localPoint);
-        public virtual bool Overlaps(Rect rectangle) => new Rect(0f, 0f, _layout.width, _layout.height).Overlaps(rectangle);
 
         public void MarkDirtyRepaint() => _repaint = true;
 
@@ -412,10 +384,8 @@ namespace UnityEngine.UIElements
                 case "tooltip": tooltip = value; break;
                 case "picking-mode": pickingMode = Enum.TryParse(value, true, out PickingMode pm) ? pm : PickingMode.Position; break;
                 case "focusable": focusable = bool.TryParse(value, out bool f) && f; break;
-                case "tabindex": tabIndex = int.TryParse(value, out int ti) ? ti : 0; break;
                 case "enabled": SetEnabled(!bool.TryParse(value, out bool en) || en); break;
                 case "style": UssParser.ApplyInline(style, value); break;
-                case "view-data-key": viewDataKey = value; break;
             }
         }
 
@@ -447,16 +417,10 @@ namespace UnityEngine.UIElements
     {
         private readonly List<T> _items;
         internal UQueryBuilder(List<T> items) { _items = items; }
-        public UQueryBuilder<T> Build() => this;
         public void ForEach(Action<T> action)
         {
             foreach (var e in _items) action(e);
         }
-
-        public List<T> ToList() => new List<T>(_items);
-        public T First() => _items.Count > 0 ? _items[0] : null;
-        public T Last() => _items.Count > 0 ? _items[_items.Count - 1] : null;
-        public T AtIndex(int index) => index >= 0 && index < _items.Count ? _items[index] : null;
     }
 
     /// <summary>Unity's [UxmlElement]: marks an element the UXML loader may create by class name.</summary>
@@ -465,14 +429,6 @@ namespace UnityEngine.UIElements
     {
         public UxmlElementAttribute() { }
         public UxmlElementAttribute(string name) { this.name = name; }
-        public string name { get; }
-    }
-
-    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
-    public sealed class UxmlAttributeAttribute : Attribute
-    {
-        public UxmlAttributeAttribute() { }
-        public UxmlAttributeAttribute(string name) { this.name = name; }
         public string name { get; }
     }
 
