@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -9,12 +8,8 @@ using Xunit;
 /// Dev mode (Ctrl+Alt+Shift+B): the window, the auto-tune fills on the live tables, REVERT and the
 /// debug capture; and the camera: right-drag orbit and the free camera (Ctrl+Shift+Alt+M).
 /// </summary>
-public class DevModeTests : IDisposable
+public class DevModeTests
 {
-    /// <summary>The next start reads GameSettings afresh, so an option chosen here stays here.</summary>
-    public void Dispose() =>
-        typeof(GameSettings).GetField("_loaded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-
     private static readonly string[] DevChord =
     {
         "key LeftControl down", "key LeftAlt down", "key LeftShift down", "key B tap",
@@ -29,7 +24,7 @@ public class DevModeTests : IDisposable
 
     private static Game FreeTune()
     {
-        var game = MainMenuTests.Fresh();
+        var game = new Game();
         game.Do("click MAIN MENU", "click btn-0", "wait 0.2");
         return game;
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
@@ -10,21 +9,14 @@ using Xunit;
 /// The engine simulation's jobs in play's FreeTune scene, driven by the typed keys and clicks:
 /// start, throttle, rev limiter, gears, dyno, warm-up and fan, wear, and the working tune.
 /// </summary>
-public class EngineTests : IDisposable
+public class EngineTests
 {
-    /// <summary>Game code's statics outlive a Game: leave no changed setting behind.</summary>
-    public void Dispose()
-    {
-        GameSettings.ResetToDefaults();
-    }
-
     /// <summary>
     /// FREE TUNE from the menu. The engine sound is switched off: it only reads the engine, and
     /// synthesising it costs about half a second per simulated second.
     /// </summary>
     private static Game FreeTune(string dataPath = null)
     {
-        typeof(GameSettings).GetField("_loaded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         var game = new Game(dataPath);
         game.Do("click MAIN MENU", "click btn-0");
         UnityEngine.Object.FindFirstObjectByType<EngineSoundSynthV4>().gameObject.SetActive(false);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -20,7 +21,13 @@ public sealed class Game : IDisposable
         Player.ResetAll();
         // A new process: the game's static state (settings, units, scenario session) starts anew.
         foreach (Type type in typeof(GameSettings).Assembly.GetTypes())
-            if (!type.ContainsGenericParameters) type.TypeInitializer?.Invoke(null, null);
+        {
+            if (type.ContainsGenericParameters) continue;
+            foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                if (!field.IsLiteral && !field.IsInitOnly)
+                    field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
+            type.TypeInitializer?.Invoke(null, null);
+        }
         Scenes.Register();
         Player.Start();
     }

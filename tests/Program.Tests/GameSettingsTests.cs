@@ -4,15 +4,12 @@ using UnityEngine.UIElements;
 using Xunit;
 
 /// <summary>GameSettings: defaults, persistence through PlayerPrefs, UI scale clamping, Apply.</summary>
-public class GameSettingsTests : IDisposable
+public class GameSettingsTests
 {
-    /// <summary>GameSettings outlives a Game: leave no changed setting behind.</summary>
-    public void Dispose() => GameSettings.ResetToDefaults();
-
     [Fact]
     public void AFreshStartHasTheCodeDefaults()
     {
-        using var game = MainMenuTests.Fresh();
+        using var game = new Game();
         Assert.Equal(1f, GameSettings.MouseSensitivity);
         Assert.Equal(1f, GameSettings.CursorSpeed);
         Assert.False(GameSettings.InvertY);
@@ -32,7 +29,7 @@ public class GameSettingsTests : IDisposable
     [Fact]
     public void SavedSettingsComeBackOnTheNextStartUnclamped()
     {
-        using var first = MainMenuTests.Fresh();
+        using var first = new Game();
         GameSettings.MouseSensitivity = 2.5f;
         GameSettings.InvertY = true;
         GameSettings.ShowTooltips = false;
@@ -47,7 +44,7 @@ public class GameSettingsTests : IDisposable
         GameSettings.InvertY = false;
         GameSettings.ShowTooltips = GameSettings.Fullscreen = true;
         GameSettings.AALevel = 2;
-        using var second = MainMenuTests.Fresh(first.DataPath);
+        using var second = new Game(first.DataPath);
         Assert.Equal(2.5f, GameSettings.MouseSensitivity);
         Assert.True(GameSettings.InvertY);
         Assert.False(GameSettings.ShowTooltips);
@@ -61,7 +58,7 @@ public class GameSettingsTests : IDisposable
     [Fact]
     public void OnlyTheFirstLoadReadsThePrefs()
     {
-        using var game = MainMenuTests.Fresh();
+        using var game = new Game();
         PlayerPrefs.SetFloat("opt_MasterVolume", 0.1f);
         GameSettings.Load();
         Assert.Equal(0.75f, GameSettings.MasterVolume);
@@ -70,7 +67,7 @@ public class GameSettingsTests : IDisposable
     [Fact]
     public void ResetToDefaultsClearsOnlyTheSettingsKeys()
     {
-        using var game = MainMenuTests.Fresh();
+        using var game = new Game();
         game.Do("click MAIN MENU", "set volume-slider 0.2");
         GameSettings.ResetToDefaults();
         Assert.Equal(0.75f, GameSettings.MasterVolume);
@@ -81,7 +78,7 @@ public class GameSettingsTests : IDisposable
     [Fact]
     public void UIScaleIsClampedAndNeverCompounds()
     {
-        using var game = MainMenuTests.Fresh();
+        using var game = new Game();
         var screenSized = ScriptableObject.CreateInstance<PanelSettings>();
         screenSized.scaleMode = PanelScaleMode.ScaleWithScreenSize;
         screenSized.referenceResolution = new Vector2Int(1920, 1080);
@@ -108,7 +105,7 @@ public class GameSettingsTests : IDisposable
     [Fact]
     public void ApplySetsTheSynthVolumesAndSkipsOutOfRangeLevels()
     {
-        using var game = MainMenuTests.Fresh();
+        using var game = new Game();
         game.Do("click MAIN MENU", "click btn-0");
         var engine = UnityEngine.Object.FindFirstObjectByType<EngineSoundSynthV4>();
         var dyno = UnityEngine.Object.FindFirstObjectByType<DynoSoundSynth>();

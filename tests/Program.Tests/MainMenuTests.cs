@@ -1,27 +1,13 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
 /// <summary>The main menu (scene 0): its buttons, the demo welcome, the volume and the animation.</summary>
-public class MainMenuTests : IDisposable
+public class MainMenuTests
 {
-    /// <summary>Game code's statics outlive a Game: leave no scenario and no changed setting behind.</summary>
-    public void Dispose()
-    {
-        ScenarioSession.End();
-        GameSettings.ResetToDefaults();
-    }
-
-    /// <summary>A new game, with GameSettings read afresh as a new process would.</summary>
-    internal static Game Fresh(string dataPath = null)
-    {
-        typeof(GameSettings).GetField("_loaded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-        return new Game(dataPath);
-    }
 
     private static float PistonY(string dump, int i)
     {
@@ -33,7 +19,7 @@ public class MainMenuTests : IDisposable
     [Fact]
     public void TheMenuOpensWithItsFourButtons()
     {
-        using var game = Fresh();
+        using var game = new Game();
         string dump = game.Do("click MAIN MENU", "dump");
         Assert.Contains("Button #btn-0 \"FREE TUNE\"", dump);
         Assert.Contains("Button #btn-1 \"SCENARIOS\"", dump);
@@ -44,7 +30,7 @@ public class MainMenuTests : IDisposable
     [Fact]
     public void HoverMarksOneButtonAndRaisesItsPiston()
     {
-        using var game = Fresh();
+        using var game = new Game();
         game.Do("click MAIN MENU", "wait 1", "pointer btn-1 move 10 10");
         string dump = game.Do("pointer btn-2 move 10 10", "wait 0.5", "dump");
         Assert.Contains("#btn-2 .menu-button--hovered", dump);
@@ -59,7 +45,7 @@ public class MainMenuTests : IDisposable
     [Fact]
     public void FreeTuneEndsTheScenarioAndLoadsFreeTune()
     {
-        using var game = Fresh();
+        using var game = new Game();
         ScenarioSession.Begin("some-scenario");
         string dump = game.Do("click MAIN MENU", "click btn-0", "dump");
         Assert.False(ScenarioSession.Active);
@@ -71,7 +57,7 @@ public class MainMenuTests : IDisposable
     [Fact]
     public void ScenariosListsTheCatalogAndCloseClosesIt()
     {
-        using var game = Fresh();
+        using var game = new Game();
         string dump = game.Do("click MAIN MENU", "click btn-1", "dump");
         Assert.Contains("Label \"SCENARIOS\"", dump);
         var catalog = ScenarioSession.Catalog;
@@ -87,7 +73,7 @@ public class MainMenuTests : IDisposable
     [Fact]
     public void APickedCardStartsItsScenarioInFreeTune()
     {
-        using var game = Fresh();
+        using var game = new Game();
         var last = ScenarioSession.Catalog.Get(ScenarioSession.Catalog.Count - 1);
         game.Do("click MAIN MENU", "click btn-1", "click " + last.displayName, "frames 1");
         Assert.Equal(last.scenarioId, ScenarioSession.PendingScenarioId);
@@ -97,7 +83,7 @@ public class MainMenuTests : IDisposable
     [Fact]
     public void ACompletedScenarioShowsItsBadge()
     {
-        using var game = Fresh();
+        using var game = new Game();
         var first = ScenarioSession.Catalog.Get(0);
         ScenarioSession.MarkComplete(first.scenarioId);
         string dump = game.Do("click MAIN MENU", "click btn-1", "dump");
@@ -108,7 +94,7 @@ public class MainMenuTests : IDisposable
     [Fact]
     public void OptionsDoesNothing()
     {
-        using var game = Fresh();
+        using var game = new Game();
         string dump = game.Do("click MAIN MENU", "click btn-2", "wait 0.2", "dump");
         Assert.False(Player.QuitRequested);
         Assert.Equal("MainMenu", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
@@ -118,7 +104,7 @@ public class MainMenuTests : IDisposable
     [Fact]
     public void ExitQuits()
     {
-        using var game = Fresh();
+        using var game = new Game();
         game.Do("click MAIN MENU");
         Assert.False(Player.Execute("click btn-3", TextWriter.Null));
         Assert.True(Player.QuitRequested);
@@ -127,7 +113,7 @@ public class MainMenuTests : IDisposable
     [Fact]
     public void TheDemoWelcomeShowsOnceAndMainMenuMarksIt()
     {
-        using var first = Fresh();
+        using var first = new Game();
         Assert.Contains("WELCOME TO THE ENGONE DEMO", first.Do("dump"));
         Assert.True(ScenarioSession.FirstRunPromptPending);
 
@@ -142,7 +128,7 @@ public class MainMenuTests : IDisposable
     [Fact]
     public void StartIntroductionMarksTheWelcomeAndStartsTheFirstScenario()
     {
-        using var game = Fresh();
+        using var game = new Game();
         game.Do("click START INTRODUCTION", "frames 1");
         Assert.False(ScenarioSession.FirstRunPromptPending);
         Assert.Equal(ScenarioSession.Catalog.Get(0).scenarioId, ScenarioSession.PendingScenarioId);
@@ -152,13 +138,13 @@ public class MainMenuTests : IDisposable
     [Fact]
     public void TheVolumeSliderDrivesTheListenerAndIsKeptForTheNextStart()
     {
-        using var first = Fresh();
+        using var first = new Game();
         Assert.Equal(0.75f, AudioListener.volume);
         first.Do("click MAIN MENU", "set volume-slider 0.3");
         Assert.Equal(0.3f, AudioListener.volume, 3);
 
         GameSettings.MasterVolume = 1f;   // a new process does not hold this run's value
-        using var second = Fresh(first.DataPath);
+        using var second = new Game(first.DataPath);
         Assert.Contains("Slider #volume-slider 0.3", second.Do("dump"));
         Assert.Equal(0.3f, AudioListener.volume, 3);
     }
@@ -166,7 +152,7 @@ public class MainMenuTests : IDisposable
     [Fact]
     public void TheBackgroundGridDrifts()
     {
-        using var game = Fresh();
+        using var game = new Game();
         string before = Regex.Match(game.Do("frames 1", "dump"), "#menu-bg-grid translate=\\(.*\\)").Value;
         string after = Regex.Match(game.Do("wait 1", "dump"), "#menu-bg-grid translate=\\(.*\\)").Value;
         Assert.NotEqual("", before);
@@ -176,7 +162,7 @@ public class MainMenuTests : IDisposable
     [Fact]
     public void PistonsRestInSilenceAndRiseWithTheSpectrum()
     {
-        using var game = Fresh();
+        using var game = new Game();
         string dump = game.Do("click MAIN MENU", "wait 1", "dump");
         for (int i = 0; i < 4; i++) Assert.Equal(255f, PistonY(dump, i), 1);   // travel 300 at rest 0.85
 
@@ -198,7 +184,7 @@ public class MainMenuTests : IDisposable
     [Fact]
     public void PistonsStayStillWhenOneHasNoWidthAtLayout()
     {
-        using var game = Fresh();
+        using var game = new Game();
         var piston = UnityEngine.Object.FindFirstObjectByType<UnityEngine.UIElements.UIDocument>().rootVisualElement.Q("piston-3");
         piston.style.width = 0f;
         string dump = game.Do("wait 0.5", "dump");

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
@@ -9,16 +8,12 @@ using Xunit;
 /// The FreeTune screen's Options, Reset and Exit pages, and the setup page's parts library taking
 /// the parts ComponentLoader reads from the mods folder.
 /// </summary>
-public class OptionsTests : IDisposable
+public class OptionsTests
 {
-    /// <summary>The next start reads GameSettings afresh, so what these tests chose stays here.</summary>
-    public void Dispose() =>
-        typeof(GameSettings).GetField("_loaded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-
     /// <summary>FREE TUNE from the menu, on a fresh data folder (or the given one).</summary>
     private static Game FreeTune(string dataPath = null)
     {
-        var game = MainMenuTests.Fresh(dataPath);
+        var game = new Game(dataPath);
         game.Do("click MAIN MENU", "click btn-0", "wait 0.2");
         return game;
     }

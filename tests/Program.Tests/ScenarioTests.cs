@@ -9,18 +9,8 @@ using Xunit;
 /// Guided scenarios: the catalog in the picker, the runtime stepping through goals, failures and
 /// RESET, setup ops, completion and the demo's end panel; then the goal evaluator's rules.
 /// </summary>
-public class ScenarioTests : IDisposable
+public class ScenarioTests
 {
-    private readonly float _warmup = GameSettings.WarmupTimeScale, _damage = GameSettings.DamageTimeScale;
-
-    /// <summary>The session and the settings scenarios touch are statics: leave them as found.</summary>
-    public void Dispose()
-    {
-        ScenarioSession.End();
-        GameSettings.WarmupTimeScale = _warmup;
-        GameSettings.DamageTimeScale = _damage;
-    }
-
     private static Game Picked(string name, Game game = null)
     {
         game ??= new Game();
@@ -314,23 +304,15 @@ public class ScenarioTests : IDisposable
             goals = new List<ScenarioGoal> { new ScenarioGoal { kind = GoalKind.IgnitionOn } },
             failure = new ScenarioFailure { kind = FailureKind.TimeExceeded, seconds = 1f },
         });
-        var catalog = ScenarioSession.Catalog;
-        catalog.scenarios.Add(def);
-        try
-        {
-            using var game = new Game();
-            ScenarioSession.Begin(def);
-            game.Do("click MAIN MENU", "scene FreeTune", "wait 0.5", "click ignition-button", "wait 6");
-            Assert.Contains("\"DONE — hit NEXT.\"", Overlay(game));
-            Assert.DoesNotContain("Stuck?", Overlay(game));
+        using var game = new Game();
+        ScenarioSession.Catalog.scenarios.Add(def);
+        ScenarioSession.Begin(def);
+        game.Do("click MAIN MENU", "scene FreeTune", "wait 0.5", "click ignition-button", "wait 6");
+        Assert.Contains("\"DONE — hit NEXT.\"", Overlay(game));
+        Assert.DoesNotContain("Stuck?", Overlay(game));
 
-            game.Do("click ignition-button", "wait 0.1");
-            Assert.Contains("\"Stuck? Try the hint, or hit RESET.\"", Overlay(game));
-        }
-        finally
-        {
-            catalog.scenarios.Remove(def);
-        }
+        game.Do("click ignition-button", "wait 0.1");
+        Assert.Contains("\"Stuck? Try the hint, or hit RESET.\"", Overlay(game));
     }
 
     [Fact]
