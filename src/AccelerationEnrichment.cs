@@ -88,7 +88,7 @@ public class AccelerationEnrichment : IEnrichmentModule
 
         if (_pulseDuration_s > 0f)
         {
-            _pulseElapsed_s += Mathf.Max(0f, deltaTime);
+            _pulseElapsed_s += deltaTime;
         }
 
         if (state.engineCaught && !state.cranking && LastEffectiveROC > 0f)

@@ -63,7 +63,7 @@ public class AfterStartEnrichment : IEnrichmentModule
     {
         if (_armed && state.engineCaught)
         {
-            TimeSinceStart += Mathf.Max(0f, deltaTime);
+            TimeSinceStart += deltaTime;
         }
     }
 

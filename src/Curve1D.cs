@@ -54,10 +54,7 @@ public class Curve1D
         {
             if (x <= inputs[i + 1])
             {
-                float span = inputs[i + 1] - inputs[i];
-                // Equal neighbouring breakpoints make a step: the later value wins.
-                if (span <= 0f) return outputs[i + 1];
-                float t = (x - inputs[i]) / span;
+                float t = (x - inputs[i]) / (inputs[i + 1] - inputs[i]);
                 return outputs[i] + (outputs[i + 1] - outputs[i]) * t;
             }
         }

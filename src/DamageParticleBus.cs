@@ -62,7 +62,6 @@ public sealed class DamageParticleBus : MonoBehaviour
     static Material RuntimeMaterial()
     {
         Shader shader = Shader.Find("Universal Render Pipeline/Particles/Unlit");
-        if (shader == null) shader = Shader.Find("Sprites/Default");
         return shader != null ? new Material(shader) : null;
     }
 
@@ -81,8 +80,7 @@ public sealed class DamageParticleBus : MonoBehaviour
         var emission = ps.emission;
         emission.enabled = false;
 
-        var renderer = go.GetComponent<ParticleSystemRenderer>();
-        if (renderer != null && material != null) renderer.sharedMaterial = material;
+        if (material != null) go.GetComponent<ParticleSystemRenderer>().sharedMaterial = material;
 
         ps.Play();
         return ps;
@@ -147,7 +145,7 @@ public sealed class DamageParticleBus : MonoBehaviour
     public void Clear()
     {
         for (int i = 0; i < _systems.Length; i++)
-            if (_systems[i] != null) _systems[i].Clear();
+            _systems[i].Clear();
     }
 
     void EmitStream(Bus bus, Vector3 pos, Vector3 vel, Color c, float size, float life)
@@ -159,8 +157,6 @@ public sealed class DamageParticleBus : MonoBehaviour
 
     void Emit(Bus bus, Vector3 pos, Vector3 vel, Color c, float size, float life)
     {
-        var ps = _systems[(int)bus];
-        if (ps == null) return;
         var p = new ParticleSystem.EmitParams
         {
             position = pos,
@@ -169,6 +165,6 @@ public sealed class DamageParticleBus : MonoBehaviour
             startSize = Mathf.Max(0f, size),
             startLifetime = Mathf.Max(0.01f, life),
         };
-        ps.Emit(p, 1);
+        _systems[(int)bus].Emit(p, 1);
     }
 }

@@ -88,7 +88,7 @@ public class DieselECU : IECU, IEngineControl
         }
         _lastMapKPa = mapKPa;
 
-        float baro = Mathf.Max(config.baroKPa, 1f);
+        float baro = config.baroKPa;
         float pedal = Mathf.Clamp01(newThrottleCmd);
 
         // 1) Lambda target: a TPS-axis table when the tune has one, otherwise the diesel curve

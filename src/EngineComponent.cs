@@ -51,7 +51,7 @@ public abstract class EngineComponent : ScriptableObject
     {
         if (string.IsNullOrEmpty(componentId))
         {
-            componentId = fallbackId ?? "";
+            componentId = fallbackId;
         }
     }
 

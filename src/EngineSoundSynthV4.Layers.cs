@@ -17,7 +17,7 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
             float w = 2f * Mathf.PI * Mathf.Clamp(freqHz, 10f, sr * 0.45f) / sr;
             _c = Mathf.Cos(w);
             _s = Mathf.Sin(w);
-            _r = Mathf.Exp(-1f / (sr * Mathf.Max(decaySec, 1e-4f)));
+            _r = Mathf.Exp(-1f / (sr * decaySec));
         }
 
         /// <summary>Adds a strike; a strike during a ring adds to it, so peaks stay near the summed amplitudes.</summary>
@@ -101,15 +101,11 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
             MechEventTable table = mech.events;
             if (table != null && rpm > 30f)
             {
-                float[] angles = table.angles;
-                float[] gains = table.gains;
-                byte[] kinds = table.kinds;
-                int n = Mathf.Min(angles.Length, Mathf.Min(gains.Length, kinds.Length));
-                for (int i = 0; i < n; i++)
+                for (int i = 0; i < table.angles.Length; i++)
                 {
-                    if (CrossedAngle(lastAngle, crankAngle, angles[i]))
+                    if (CrossedAngle(lastAngle, crankAngle, table.angles[i]))
                     {
-                        Trigger(kinds[i], gains[i], in mech);
+                        Trigger(table.kinds[i], table.gains[i], in mech);
                     }
                 }
             }
@@ -126,7 +122,7 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
 
             // Friction bed: band-passed noise that tracks mean piston speed; the filter is redesigned
             // only when the centre moves by more than 20 Hz.
-            float centre = Mathf.Clamp(mech.frictionCenterHz, 200f, 6000f);
+            float centre = mech.frictionCenterHz;
             if (Mathf.Abs(centre - _lastFrictionHz) > 20f)
             {
                 _frictionBPF.SetBandpass(centre, 1.2f, _sr);
@@ -160,19 +156,18 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
         {
             // Each event gets an independent ±20% strength so repeated ticks never sound looped.
             float jitter = 0.8f + 0.4f * NextRand01();
-            float load = Mathf.Clamp01(mech.load);
+            float load = mech.load;
             switch (kind)
             {
                 case 0:
                     // Valve seat impact; head wear (lash) adds a brighter, louder clack.
-                    float lash = Mathf.Clamp01(mech.valveLash);
+                    float lash = mech.valveLash;
                     _valveSeat.Strike(gain * mech.valveLevel * (1f + 1.5f * lash) * jitter);
                     _valveLash.Strike(gain * mech.valveLevel * lash * 1.5f * jitter);
                     break;
                 case 1:
                     // Just after firing TDC: piston slap, louder with load and bottom-end wear.
-                    float slap = gain * mech.slapLevel * Mathf.Clamp(mech.slapNorm, 0f, 2f)
-                               * (1f + Mathf.Clamp01(mech.wear)) * jitter;
+                    float slap = gain * mech.slapLevel * mech.slapNorm * (1f + mech.wear) * jitter;
                     _slapBody.Strike(slap * 0.6f);
                     _slapThump.Strike(slap * 0.5f);
                     if (mech.rodKnock > 0.001f)
@@ -188,7 +183,7 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
                 case 2:
                     // Injector tick, heavier for diesel pump-line injectors.
                     _injectorEnv = Mathf.Max(_injectorEnv, gain * mech.injectorLevel
-                        * (0.25f + 0.75f * Mathf.Clamp01(mech.injNorm))
+                        * (0.25f + 0.75f * mech.injNorm)
                         * (1f + Mathf.Clamp01(mech.dieselCharacter)) * jitter);
                     break;
             }
@@ -222,9 +217,8 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
         public DetonationLayer(int sr, float[] firingAngles)
         {
             _sr = sr;
-            int n = firingAngles != null ? firingAngles.Length : 0;
-            _knockAngles = new float[n];
-            for (int i = 0; i < n; i++)
+            _knockAngles = new float[firingAngles.Length];
+            for (int i = 0; i < firingAngles.Length; i++)
             {
                 _knockAngles[i] = Mathf.Repeat(firingAngles[i] + KNOCK_DELAY_DEG, 720f);
             }
@@ -251,7 +245,7 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
         {
             // First circumferential cavity mode f1 = 1.841·c/(π·B): about 6.5 kHz at 86 mm. Each
             // event is detuned by up to ±3% as the charge temperature varies.
-            float bore_m = Mathf.Max(bore_mm, 40f) * 0.001f;
+            float bore_m = bore_mm * 0.001f;
             float f1 = 1.841f * GAS_SOUND_SPEED / (Mathf.PI * bore_m) * (0.97f + 0.06f * NextRand01());
             _mode1.Tune(f1, 0.0015f, _sr);
             _mode2.Tune(f1 * 1.66f, 0.001f, _sr);
@@ -289,7 +283,7 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
 
         public MotoringLayer(int sr, float[] firingAngles)
         {
-            _nCyl = firingAngles != null ? firingAngles.Length : 0;
+            _nCyl = firingAngles.Length;
             _tdcAngles = new float[_nCyl];
             _evoAngles = new float[_nCyl];
             _puffDeg = new float[_nCyl];
@@ -582,13 +576,12 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
         public IntakeLayer(int sr, float[] firingAngles)
         {
             _sr = sr;
-            float[] fire = firingAngles != null && firingAngles.Length > 0 ? firingAngles : new[] { 0f };
-            _nCyl = fire.Length;
+            _nCyl = firingAngles.Length;
             _chuffEnv = new float[_nCyl];
             _envDecay = Mathf.Exp(-1f / (sr * 0.005f));
             _voiceFormants = new FormantBank(sr, 3);
             // Default valve events (IVO 10° BTDC, IVC 50° ABDC) until ConfigureEvents runs.
-            ConfigureEvents(fire, 10f, 50f);
+            ConfigureEvents(firingAngles, 10f, 50f);
 
             // These four are never redesigned per block.
             _revBPF.SetBandpass(550f, 2f, sr);

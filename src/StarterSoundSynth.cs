@@ -26,7 +26,6 @@ public class StarterSoundSynth : MonoBehaviour
     private int _sr;
     private AudioClip _keepAlive;
     private EngineController _engine;
-    private float _nextFindTime;
 
     // Written by Update (main thread), read by OnAudioFilterRead.
     private volatile bool _cranking;
@@ -51,7 +50,7 @@ public class StarterSoundSynth : MonoBehaviour
         _src.playOnAwake = true;
         _src.loop = true;
         _src.spatialBlend = 0f;
-        _sr = Mathf.Max(1, AudioSettings.outputSampleRate);
+        _sr = AudioSettings.outputSampleRate;
         if (_src.clip == null)
         {
             int n = Mathf.Max(_sr / 4, 1024);
@@ -73,12 +72,10 @@ public class StarterSoundSynth : MonoBehaviour
 
     private void Update()
     {
-        // The engine may be built after this object, so a missing one is looked for again once a
-        // second rather than every frame.
-        if (_engine == null && Time.unscaledTime >= _nextFindTime)
+        // The engine may be built after this object, so a missing one is looked for again.
+        if (_engine == null)
         {
             _engine = FindFirstObjectByType<EngineController>();
-            _nextFindTime = Time.unscaledTime + 1f;
         }
         if (_engine == null)
         {
@@ -101,7 +98,7 @@ public class StarterSoundSynth : MonoBehaviour
 
     private void OnAudioFilterRead(float[] data, int channels)
     {
-        if (data == null || data.Length == 0 || channels <= 0) return;
+        if (data == null || data.Length == 0) return;
         bool cranking = _cranking;
         if (!cranking && _envelope < 0.0005f && _clunkEnv < 0.0005f)
         {

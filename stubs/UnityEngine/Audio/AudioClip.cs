@@ -3,9 +3,7 @@ using System;
 
 namespace UnityEngine
 {
-    public enum AudioClipLoadType { DecompressOnLoad, CompressedInMemory, Streaming }
-
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
+    public enum AudioClipLoadType { DecompressOnLoad }
 
     public sealed class AudioClip : Object
     {
@@ -14,10 +12,7 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
         public AudioClipLoadType loadType { get; set; } = AudioClipLoadType.DecompressOnLoad;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool preloadAudioData => true;
 
         /// <summary>Interleaved sample data (stand-in access for the mixer).</summary>
         internal float[] Data => _data;
@@ -57,8 +52,5 @@ namespace UnityEngine
             for (int i = 0; i < n; i++) data[i] = _data[(start + i) % _data.Length];
             return true;
         }
-
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
     }
 }

@@ -4,8 +4,5 @@ namespace UnityEngine
     public sealed class AudioReverbFilter : Behaviour
     {
         public AudioReverbPreset reverbPreset { get; set; } = AudioReverbPreset.User;
-        public float dryLevel { get; set; }
-        public float room { get; set; }
-        public float decayTime { get; set; } = 1f;
     }
 }

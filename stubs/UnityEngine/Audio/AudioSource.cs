@@ -42,31 +42,14 @@ namespace UnityEngine
         float _volume = 1f;
         public float pitch { get => _pitch; set => _pitch = Mathf.Clamp(value, -3f, 3f); }
         float _pitch = 1f;
-        public float panStereo { get; set; }
         public float spatialBlend { get; set; }
-        public float spread { get; set; }
         public float dopplerLevel { get; set; } = 1f;
-        public float reverbZoneMix { get; set; } = 1f;
-        public int priority { get; set; } = 128;
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
-        public UnityEngine.Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         /// <summary>True while the source plays (a source without a clip still plays its filters).</summary>
         public bool isPlaying => _playing && !_paused;
-
-        public float time
-        {
-            get => _clip != null && _clip.frequency > 0 ? (float)(main.position / _clip.frequency) : 0f;
-            set { if (_clip != null) main.position = Mathf.Max(0f, value) * _clip.frequency; }
-        }
-
-        public int timeSamples
-        {
-            get => (int)main.position;
-            set => main.position = value < 0 ? 0 : value;
-        }
 
         public void Play()
         {
@@ -85,16 +68,6 @@ namespace UnityEngine
             main.position = 0;
             oneShots.Clear();
         }
-
-        public void Pause()
-        {
-            started = true;
-            _paused = true;
-        }
-
-        public void UnPause() => _paused = false;
-
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
 
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {

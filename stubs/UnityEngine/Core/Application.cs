@@ -26,10 +26,8 @@ namespace UnityEngine
         public static bool isPlaying => true;
         /// <summary>False: no OS window exists (typed input stands in for it), so nothing warps an OS cursor.</summary>
         public static bool isFocused => false;
-        public static bool isEditor => false;
 
         public static void Quit() => Player.RequestQuit();
-        public static void Quit(int exitCode) => Player.RequestQuit();
         public static void OpenURL(string url) => Debug.Log("Application.OpenURL: " + url);
 
         internal static void RaiseQuitting() => quitting?.Invoke();
@@ -38,12 +36,10 @@ namespace UnityEngine
     public static class Screen
     {
         public static bool fullScreen { get; set; } = true;
-        public static int width => 1920;
-        public static int height => 1080;
         internal static void Reset() => fullScreen = true;
     }
 
-    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
+    public enum CursorLockMode { None = 0, Locked = 1 }
 
     public static class Cursor
     {

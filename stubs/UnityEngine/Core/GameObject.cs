@@ -25,17 +25,10 @@ namespace UnityEngine
             Player.GameObjects.Add(this);
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components) AddComponent(t);
-        }
-
         public Transform transform => _transform;
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy
             => _activeSelf && !_destroyed && (_transform._parent is null || _transform._parent.gameObject.activeInHierarchy);
-        public Scene scene => SceneManager.SceneFor(_transform.root.gameObject._sceneHandle);
 
         public void SetActive(bool value)
         {
@@ -91,12 +84,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -111,29 +98,12 @@ namespace UnityEngine
                 if (c is T t && !c._destroyed) results.Add(t);
         }
 
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            foreach (Component c in _components)
-                if (type.IsInstanceOfType(c) && !c._destroyed) list.Add(c);
-            return list.ToArray();
-        }
-
-        public T GetComponentInChildren<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            GetComponentsInChildren(includeInactive, list);
-            return list.Count > 0 ? list[0] : default;
-        }
-
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>();
             GetComponentsInChildren(includeInactive, list);
             return list.ToArray();
         }
-
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
 
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
@@ -148,17 +118,6 @@ namespace UnityEngine
                 if (c is T t && !c._destroyed) results.Add(t);
             foreach (Transform child in _transform._children.ToArray())
                 child.gameObject.Collect(includeInactive, results);
-        }
-
-        public T GetComponentInParent<T>(bool includeInactive = false)
-        {
-            for (Transform t = _transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy)
-                {
-                    T c = t.gameObject.GetComponent<T>();
-                    if (c != null) return c;
-                }
-            return default;
         }
     }
 }

@@ -41,7 +41,6 @@ namespace UnityEngine
         public static void SetFloat(string key, float value) { Remove(key); Prefs.floats[key] = value; Save(); }
         public static void SetString(string key, string value) { Remove(key); Prefs.strings[key] = value ?? ""; Save(); }
         public static void DeleteKey(string key) { Remove(key); Save(); }
-        public static void DeleteAll() { Prefs.ints.Clear(); Prefs.floats.Clear(); Prefs.strings.Clear(); Save(); }
 
         public static void Save()
         {

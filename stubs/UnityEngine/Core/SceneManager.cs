@@ -15,27 +15,7 @@ namespace UnityEngine.SceneManagement
 
         public string name => _name;
         public int buildIndex => _buildIndex;
-        public int handle => _handle;
-        public bool isLoaded
-        {
-            get
-            {
-                foreach (Scene s in SceneManager.s_loaded) if (s._handle == _handle && _handle != 0) return true;
-                return false;
-            }
-        }
-        public bool IsValid() => _handle != 0;
 
-        public GameObject[] GetRootGameObjects()
-        {
-            var roots = new List<GameObject>();
-            foreach (GameObject go in Player.GameObjects)
-                if (!go._destroyed && go.transform.parent == null && go._sceneHandle == _handle) roots.Add(go);
-            return roots.ToArray();
-        }
-
-        public static bool operator ==(Scene a, Scene b) => a._handle == b._handle;
-        public static bool operator !=(Scene a, Scene b) => a._handle != b._handle;
         public override bool Equals(object other) => other is Scene s && s._handle == _handle;
         public override int GetHashCode() => _handle;
     }
@@ -50,8 +30,6 @@ namespace UnityEngine.SceneManagement
         private static int s_nextHandle;
         private static readonly List<(int index, LoadSceneMode mode)> s_pending = new List<(int, LoadSceneMode)>();
 
-        public static int sceneCount => s_loaded.Count;
-        public static int sceneCountInBuildSettings => s_registered.Count;
         public static Scene GetActiveScene() => s_active;
 
         public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);
@@ -69,13 +47,6 @@ namespace UnityEngine.SceneManagement
             if (sceneBuildIndex < 0 || sceneBuildIndex >= s_registered.Count)
                 Debug.LogError("Scene with build index " + sceneBuildIndex + " couldn't be loaded because it has not been added to the build settings.");
             else s_pending.Add((sceneBuildIndex, mode));
-        }
-
-        internal static Scene SceneFor(int handle)
-        {
-            if (handle == DontDestroyHandle) return new Scene { _handle = DontDestroyHandle, _name = "DontDestroyOnLoad", _buildIndex = -1 };
-            foreach (Scene s in s_loaded) if (s._handle == handle) return s;
-            return default;
         }
 
         /// <summary>Loads the scenes asked for since the last frame (the frame loop calls this).</summary>

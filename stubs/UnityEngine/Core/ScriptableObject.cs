@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine API (not Unity's code): ScriptableObject (CreateInstance runs the
 // field initialisers, then Awake and OnEnable) and TextAsset (text read from a Resources file).
 using System;
-using System.Text;
 
 namespace UnityEngine
 {
@@ -31,7 +30,6 @@ namespace UnityEngine
         public TextAsset(string text) { _text = text ?? ""; }
 
         public string text => _text;
-        public byte[] bytes => Encoding.UTF8.GetBytes(_text);
         public override string ToString() => _text;
     }
 }

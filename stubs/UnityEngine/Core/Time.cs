@@ -13,18 +13,9 @@ namespace UnityEngine
         public static float unscaledTime => s_unscaledTime;
         public static float unscaledDeltaTime => s_unscaledDeltaTime;
         public static float realtimeSinceStartup => s_unscaledTime;
-        public static double realtimeSinceStartupAsDouble => s_unscaledTime;
-        public static float fixedTime => s_fixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeSinceLevelLoad => s_time - s_levelLoadTime;
         public static int frameCount { get; internal set; }
         internal static float s_levelLoadTime;
-
-        public static float timeScale
-        {
-            get { return s_timeScale; }
-            set { s_timeScale = value < 0f ? 0f : value; }
-        }
 
         internal static void Reset()
         {

@@ -34,7 +34,6 @@ namespace UnityEngine
         }
 
         public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
-        public Vector3 localEulerAngles { get { return _localRotation.eulerAngles; } set { _localRotation = Quaternion.Euler(value); } }
         public Vector3 lossyScale => _parent is null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
 
         public Vector3 forward
@@ -44,7 +43,6 @@ namespace UnityEngine
         }
 
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -84,8 +82,6 @@ namespace UnityEngine
             return current;
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
-
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p is null && _parent is null || ReferenceEquals(p, _parent)) return;
@@ -113,14 +109,6 @@ namespace UnityEngine
             return _parent is null ? v : _parent.TransformPoint(v);
         }
 
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
-
-        public Vector3 TransformVector(Vector3 v)
-        {
-            Vector3 r = _localRotation * Vector3.Scale(_localScale, v);
-            return _parent is null ? r : _parent.TransformVector(r);
-        }
-
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
         public Vector3 InverseTransformPoint(Vector3 p)
@@ -129,17 +117,7 @@ namespace UnityEngine
             return Divide(Quaternion.Inverse(_localRotation) * (local - _localPosition), _localScale);
         }
 
-        public Vector3 InverseTransformVector(Vector3 v)
-        {
-            Vector3 local = _parent is null ? v : _parent.InverseTransformVector(v);
-            return Divide(Quaternion.Inverse(_localRotation) * local, _localScale);
-        }
-
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
 
         public void LookAt(Vector3 worldPosition, Vector3 worldUp)
         {
@@ -152,15 +130,6 @@ namespace UnityEngine
             if (relativeTo == Space.Self) _localRotation = _localRotation * Quaternion.AngleAxis(angle, axis);
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
         }
-
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-        {
-            if (relativeTo == Space.Self) _localRotation = _localRotation * Quaternion.Euler(eulers);
-            else rotation = Quaternion.Euler(eulers) * rotation;
-        }
-
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self)
-            => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
 
         public void GetPositionAndRotation(out Vector3 pos, out Quaternion rot)
         {

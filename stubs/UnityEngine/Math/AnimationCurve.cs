@@ -30,8 +30,6 @@ namespace UnityEngine
 
         public int length => _keys.Count;
 
-        public Keyframe this[int index] => _keys[index];
-
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
             if (timeStart == timeEnd) return new AnimationCurve(new Keyframe(timeStart, valueStart));
@@ -68,15 +66,6 @@ namespace UnityEngine
             _keys.Insert(i, key);
             return i;
         }
-
-        public int MoveKey(int index, Keyframe key)
-        {
-            _keys.RemoveAt(index);
-            int i = AddKey(key);
-            return i >= 0 ? i : index;
-        }
-
-        public void RemoveKey(int index) => _keys.RemoveAt(index);
 
         /// <summary>Unity's smooth slope: end keys take their segment's slope, inner keys the mean of both sides.</summary>
         private void RecalculateSlope(int index)

@@ -3,9 +3,6 @@ namespace UnityEngine
 {
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
-
         /// <summary>World bounds: an empty box at the transform's position.</summary>
         public Bounds bounds => new Bounds(transform.position, Vector3.zero);
 

@@ -84,7 +84,5 @@ namespace UnityEngine
                 }
             }
         }
-
-        public static Quaternion rotation => Quaternion.Normalize(new Quaternion(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)));
     }
 }

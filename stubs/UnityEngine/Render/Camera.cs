@@ -4,26 +4,14 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Rectangle = 3, Area = 3, Disc = 4 }
-
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Spot = 0, Point = 2 }
 
     public sealed class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
         public float aspect { get; set; } = 1920f / 1080f;
-        public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public int pixelWidth => 1920;
-        public int pixelHeight => 1080;
 
         /// <summary>The first enabled camera tagged "MainCamera"; without tags, the first enabled camera.</summary>
         public static Camera main
@@ -62,7 +50,5 @@ namespace UnityEngine
         public Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public LightShadows shadows { get; set; } = LightShadows.None;
     }
 }

@@ -2,14 +2,9 @@
 // draw nothing; styles hold what is set on them.
 namespace UnityEngine
 {
-    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
+    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2 }
 
-    public enum TextAnchor
-    {
-        UpperLeft = 0, UpperCenter = 1, UpperRight = 2,
-        MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5,
-        LowerLeft = 6, LowerCenter = 7, LowerRight = 8
-    }
+    public enum TextAnchor { UpperLeft = 0, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5 }
 
     public class GUIStyleState
     {
@@ -45,20 +40,6 @@ namespace UnityEngine
     public sealed class GUISkin : Object
     {
         public GUIStyle label { get; set; } = new GUIStyle { name = "label", wordWrap = true };
-        public GUIStyle button { get; set; } = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
-        public GUIStyle box { get; set; } = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter };
-        public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield" };
-    }
-
-    public class GUIContent
-    {
-        public GUIContent() { }
-        public GUIContent(string text) { this.text = text; }
-        public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
-
-        public string text { get; set; } = string.Empty;
-        public string tooltip { get; set; } = string.Empty;
-        public static GUIContent none => new GUIContent();
     }
 
     public sealed class GUILayoutOption
@@ -70,37 +51,20 @@ namespace UnityEngine
         static GUISkin _skin;
 
         public static Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
-        public static Color backgroundColor { get; set; } = new Color(1f, 1f, 1f, 1f);
-        public static Color contentColor { get; set; } = new Color(1f, 1f, 1f, 1f);
-        public static bool enabled { get; set; } = true;
-        public static int depth { get; set; }
 
         public static GUISkin skin
         {
             get => _skin ??= new GUISkin();
             set => _skin = value;
         }
-
-        public static void Label(Rect position, string text) { }
-        public static void Label(Rect position, string text, GUIStyle style) { }
-        public static void Box(Rect position, string text) { }
-        public static bool Button(Rect position, string text) => false;
     }
 
     public class GUILayout
     {
         public static void BeginArea(Rect screenRect) { }
         public static void EndArea() { }
-        public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void EndHorizontal() { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
         public static void Space(float pixels) { }
-        public static void FlexibleSpace() { }
         public static void Label(string text, params GUILayoutOption[] options) { }
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static bool Button(string text, params GUILayoutOption[] options) => false;
-        public static GUILayoutOption Width(float width) => new GUILayoutOption();
-        public static GUILayoutOption Height(float height) => new GUILayoutOption();
     }
 }

@@ -56,34 +56,12 @@ namespace UnityEngine
             }
         }
 
-        public Color color
-        {
-            get => GetColor(MainColorId());
-            set => SetColor(MainColorId(), value);
-        }
-
-        public Texture mainTexture
-        {
-            get => GetTexture(HasProperty("_BaseMap") ? "_BaseMap" : "_MainTex");
-            set => SetTexture(HasProperty("_BaseMap") ? "_BaseMap" : "_MainTex", value);
-        }
-
-        int MainColorId()
-        {
-            int baseId = Shader.PropertyToID("_BaseColor");
-            return props.Has(baseId) ? baseId : Shader.PropertyToID("_Color");
-        }
-
         public void EnableKeyword(string keyword)
         {
             if (!string.IsNullOrEmpty(keyword) && !_keywords.Contains(keyword)) _keywords.Add(keyword);
         }
 
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
-
         public bool HasProperty(int nameID) => props.Has(nameID);
-        public bool HasProperty(string name) => props.Has(Shader.PropertyToID(name));
 
         /// <summary>Copies property values (not keywords) from another material.</summary>
         public void CopyPropertiesFromMaterial(Material mat)
@@ -92,39 +70,13 @@ namespace UnityEngine
         }
 
         public void SetFloat(int nameID, float value) => props.Set(nameID, value);
-        public void SetFloat(string name, float value) => props.Set(Shader.PropertyToID(name), value);
-        public void SetInt(int nameID, int value) => props.Set(nameID, (float)value);
-        public void SetInt(string name, int value) => props.Set(Shader.PropertyToID(name), (float)value);
-        public void SetInteger(int nameID, int value) => props.Set(nameID, (float)value);
         public void SetColor(int nameID, Color value) => props.Set(nameID, value);
-        public void SetColor(string name, Color value) => props.Set(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => props.Set(nameID, value);
-        public void SetVector(string name, Vector4 value) => props.Set(Shader.PropertyToID(name), value);
-        public void SetMatrix(int nameID, Matrix4x4 value) => props.Set(nameID, value);
-        public void SetMatrix(string name, Matrix4x4 value) => props.Set(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => props.Set(nameID, value);
-        public void SetTexture(string name, Texture value) => props.Set(Shader.PropertyToID(name), value);
-        public void SetFloatArray(int nameID, float[] values) => props.Set(nameID, values != null ? (float[])values.Clone() : null);
-        public void SetFloatArray(string name, float[] values) => SetFloatArray(Shader.PropertyToID(name), values);
         public void SetVectorArray(int nameID, Vector4[] values) => props.Set(nameID, values != null ? (Vector4[])values.Clone() : null);
-        public void SetVectorArray(string name, Vector4[] values) => SetVectorArray(Shader.PropertyToID(name), values);
-        public void SetVectorArray(int nameID, List<Vector4> values) => props.Set(nameID, values?.ToArray());
-        public void SetVectorArray(string name, List<Vector4> values) => SetVectorArray(Shader.PropertyToID(name), values);
 
         public float GetFloat(int nameID) => props.GetFloat(nameID);
-        public float GetFloat(string name) => props.GetFloat(Shader.PropertyToID(name));
-        public int GetInt(int nameID) => (int)props.GetFloat(nameID);
-        public int GetInt(string name) => (int)props.GetFloat(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => props.GetColor(nameID);
-        public Color GetColor(string name) => props.GetColor(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => props.GetVector(nameID);
-        public Vector4 GetVector(string name) => props.GetVector(Shader.PropertyToID(name));
-        public Matrix4x4 GetMatrix(int nameID) => props.GetMatrix(nameID);
         public Texture GetTexture(int nameID) => props.GetTexture(nameID);
-        public Texture GetTexture(string name) => props.GetTexture(Shader.PropertyToID(name));
-        public float[] GetFloatArray(int nameID) => props.Get<float[]>(nameID);
-        public Vector4[] GetVectorArray(int nameID) => props.Get<Vector4[]>(nameID);
-        public Vector4[] GetVectorArray(string name) => props.Get<Vector4[]>(Shader.PropertyToID(name));
     }
 
     /// <summary>Per-renderer property overrides (held so they can be read back).</summary>
@@ -134,27 +86,8 @@ namespace UnityEngine
 
         public bool isEmpty => props.Count == 0;
         public void Clear() => props.Clear();
-        public bool HasProperty(int nameID) => props.Has(nameID);
-        public bool HasProperty(string name) => props.Has(Shader.PropertyToID(name));
 
         public void SetFloat(int nameID, float value) => props.Set(nameID, value);
-        public void SetFloat(string name, float value) => props.Set(Shader.PropertyToID(name), value);
-        public void SetInt(int nameID, int value) => props.Set(nameID, (float)value);
         public void SetColor(int nameID, Color value) => props.Set(nameID, value);
-        public void SetColor(string name, Color value) => props.Set(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => props.Set(nameID, value);
-        public void SetVector(string name, Vector4 value) => props.Set(Shader.PropertyToID(name), value);
-        public void SetMatrix(int nameID, Matrix4x4 value) => props.Set(nameID, value);
-        public void SetTexture(int nameID, Texture value) => props.Set(nameID, value);
-        public void SetTexture(string name, Texture value) => props.Set(Shader.PropertyToID(name), value);
-        public void SetVectorArray(int nameID, Vector4[] values) => props.Set(nameID, values != null ? (Vector4[])values.Clone() : null);
-
-        public float GetFloat(int nameID) => props.GetFloat(nameID);
-        public float GetFloat(string name) => props.GetFloat(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => props.GetColor(nameID);
-        public Color GetColor(string name) => props.GetColor(Shader.PropertyToID(name));
-        public Vector4 GetVector(int nameID) => props.GetVector(nameID);
-        public Matrix4x4 GetMatrix(int nameID) => props.GetMatrix(nameID);
-        public Texture GetTexture(int nameID) => props.GetTexture(nameID);
     }
 }

@@ -4,26 +4,19 @@ namespace UnityEngine
 {
     public enum ShadowQuality { Disable = 0, HardOnly = 1, All = 2 }
 
-    public enum ShadowResolution { Low = 0, Medium = 1, High = 2, VeryHigh = 3 }
-
-    public enum AnisotropicFiltering { Disable, Enable, ForceEnable }
+    public enum ShadowResolution { Low = 0, Medium = 1, High = 2 }
 
     public sealed class QualitySettings
     {
         static int _level = 2;
 
-        public static string[] names => new[] { "Low", "Medium", "High", "Ultra" };
         public static int vSyncCount { get; set; } = 1;
         public static int antiAliasing { get; set; } = 4;
         public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
         public static ShadowResolution shadowResolution { get; set; } = ShadowResolution.High;
         public static float shadowDistance { get; set; } = 50f;
-        public static float lodBias { get; set; } = 1f;
-        public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.Enable;
 
         public static int GetQualityLevel() => _level;
-
-        public static void SetQualityLevel(int index) => SetQualityLevel(index, true);
 
         /// <summary>Applies the preset: shadows, shadow resolution and antialiasing.</summary>
         public static void SetQualityLevel(int index, bool applyExpensiveChanges)

@@ -2,7 +2,6 @@
 // property blocks and bounds; nothing is drawn.
 using System;
 using System.Collections.Generic;
-using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
@@ -14,13 +13,8 @@ namespace UnityEngine
         Bounds? _localBounds;
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => false;
-        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
 
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
         /// <summary>Bounds in the renderer's own space: set explicitly, else from its mesh.</summary>
         public Bounds localBounds
@@ -31,8 +25,6 @@ namespace UnityEngine
 
         /// <summary>World-space AABB of localBounds.</summary>
         public Bounds bounds => TransformBounds(localToWorldMatrix, localBounds);
-
-        public void ResetLocalBounds() => _localBounds = null;
 
         internal virtual Bounds MeshBounds()
         {
@@ -92,21 +84,6 @@ namespace UnityEngine
             }
         }
 
-        public Material material
-        {
-            get
-            {
-                if (_materials.Length == 0) return null;
-                Own(0);
-                return _materials[0];
-            }
-            set
-            {
-                sharedMaterial = value;
-                _owned[0] = true;
-            }
-        }
-
         void Own(int i)
         {
             if (_owned[i] || _materials[i] == null) return;
@@ -114,8 +91,6 @@ namespace UnityEngine
             _materials[i] = new Material(src) { name = src.name + " (Instance)" };
             _owned[i] = true;
         }
-
-        public bool HasPropertyBlock() => _blocks.Count > 0;
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) => SetBlock(-1, properties);
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetBlock(materialIndex, properties);
@@ -187,9 +162,6 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
-        public Transform rootBone { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
-        public bool updateWhenOffscreen { get; set; }
 
         internal override Bounds MeshBounds()
             => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
@@ -197,36 +169,6 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        Mesh _mesh;
-        bool _ownsMesh;
-
-        public Mesh sharedMesh
-        {
-            get => _mesh;
-            set
-            {
-                _mesh = value;
-                _ownsMesh = false;
-            }
-        }
-
-        /// <summary>The per-filter copy: the first read instances the shared mesh.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (_mesh != null && !_ownsMesh)
-                {
-                    _mesh = _mesh.Copy();
-                    _ownsMesh = true;
-                }
-                return _mesh;
-            }
-            set
-            {
-                _mesh = value;
-                _ownsMesh = true;
-            }
-        }
+        public Mesh sharedMesh { get; set; }
     }
 }

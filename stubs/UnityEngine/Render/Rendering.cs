@@ -5,8 +5,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-
     public struct ScriptableRenderContext
     {
     }
@@ -14,8 +12,5 @@ namespace UnityEngine.Rendering
     public static class RenderPipelineManager
     {
         public static event Action<ScriptableRenderContext, List<Camera>> beginContextRendering;
-        public static event Action<ScriptableRenderContext, List<Camera>> endContextRendering;
-        public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
-        public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
     }
 }

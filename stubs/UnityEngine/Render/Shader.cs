@@ -69,26 +69,8 @@ namespace UnityEngine
         /// <summary>The property name behind an id (stand-in helper).</summary>
         internal static string NameOf(int id) => id >= 1 && id <= _names.Count ? _names[id - 1] : null;
 
-        public static void SetGlobalFloat(int id, float value) => _globals.Set(id, value);
-        public static void SetGlobalFloat(string name, float value) => _globals.Set(PropertyToID(name), value);
-        public static void SetGlobalInt(int id, int value) => _globals.Set(id, (float)value);
-        public static void SetGlobalInt(string name, int value) => _globals.Set(PropertyToID(name), (float)value);
-        public static void SetGlobalColor(int id, Color value) => _globals.Set(id, value);
-        public static void SetGlobalColor(string name, Color value) => _globals.Set(PropertyToID(name), value);
         public static void SetGlobalVector(int id, Vector4 value) => _globals.Set(id, value);
-        public static void SetGlobalVector(string name, Vector4 value) => _globals.Set(PropertyToID(name), value);
         public static void SetGlobalMatrix(int id, Matrix4x4 value) => _globals.Set(id, value);
-        public static void SetGlobalMatrix(string name, Matrix4x4 value) => _globals.Set(PropertyToID(name), value);
-        public static void SetGlobalTexture(int id, Texture value) => _globals.Set(id, value);
-        public static void SetGlobalTexture(string name, Texture value) => _globals.Set(PropertyToID(name), value);
-        public static float GetGlobalFloat(int id) => _globals.GetFloat(id);
-        public static float GetGlobalFloat(string name) => _globals.GetFloat(PropertyToID(name));
-        public static Color GetGlobalColor(int id) => _globals.GetColor(id);
-        public static Vector4 GetGlobalVector(int id) => _globals.GetVector(id);
-        public static Vector4 GetGlobalVector(string name) => _globals.GetVector(PropertyToID(name));
-        public static Matrix4x4 GetGlobalMatrix(int id) => _globals.GetMatrix(id);
-        public static Matrix4x4 GetGlobalMatrix(string name) => _globals.GetMatrix(PropertyToID(name));
-        public static Texture GetGlobalTexture(int id) => _globals.GetTexture(id);
     }
 
     /// <summary>Stand-in helper: shader property values keyed by property id.</summary>
@@ -128,22 +110,7 @@ namespace UnityEngine
             return new Color(0f, 0f, 0f, 0f);
         }
 
-        public Vector4 GetVector(int id)
-        {
-            if (!_values.TryGetValue(id, out object v)) return new Vector4(0f, 0f, 0f, 0f);
-            if (v is Vector4 w) return w;
-            if (v is Color c) return new Vector4(c.r, c.g, c.b, c.a);
-            if (v is float f) return new Vector4(f, f, f, f);
-            return new Vector4(0f, 0f, 0f, 0f);
-        }
-
-        public Matrix4x4 GetMatrix(int id)
-            => _values.TryGetValue(id, out object v) && v is Matrix4x4 m ? m : Matrix4x4.identity;
-
         public Texture GetTexture(int id)
             => _values.TryGetValue(id, out object v) ? v as Texture : null;
-
-        public T Get<T>(int id) where T : class
-            => _values.TryGetValue(id, out object v) ? v as T : null;
     }
 }

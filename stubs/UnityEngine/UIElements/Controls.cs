@@ -7,13 +7,9 @@ using System.Globalization;
 namespace UnityEngine.UIElements
 {
     public enum SliderDirection { Horizontal, Vertical }
-    public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
+    public enum ScrollViewMode { Vertical, Horizontal }
 
-    public interface INotifyValueChanged<T>
-    {
-        T value { get; set; }
-        void SetValueWithoutNotify(T newValue);
-    }
+    public interface INotifyValueChanged<T> { }
 
     public static class INotifyValueChangedExtensions
     {
@@ -21,13 +17,6 @@ namespace UnityEngine.UIElements
         {
             if (control is not CallbackEventHandler h) return false;
             h.RegisterCallback(callback);
-            return true;
-        }
-
-        public static bool UnregisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
-        {
-            if (control is not CallbackEventHandler h) return false;
-            h.UnregisterCallback(callback);
             return true;
         }
     }
@@ -305,12 +294,6 @@ namespace UnityEngine.UIElements
         private List<string> _choices = new List<string>();
         public DropdownField() : this(null) { }
         public DropdownField(string label) : base(label) { }
-        public DropdownField(List<string> choices, int defaultIndex) : this(null, choices, defaultIndex) { }
-        public DropdownField(string label, List<string> choices, int defaultIndex) : base(label)
-        {
-            this.choices = choices;
-            index = defaultIndex;
-        }
 
         public List<string> choices { get => _choices; set => _choices = value ?? new List<string>(); }
 

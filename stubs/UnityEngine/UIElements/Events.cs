@@ -6,10 +6,10 @@ using System.Collections.Generic;
 namespace UnityEngine.UIElements
 {
     public enum TrickleDown { NoTrickleDown = 0, TrickleDown = 1 }
-    public enum MouseButton { LeftMouse = 0, RightMouse = 1, MiddleMouse = 2 }
+    public enum MouseButton { LeftMouse = 0 }
 
     [Flags]
-    public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, Numeric = 16, CapsLock = 32, FunctionKey = 64 }
+    public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8 }
 
     public delegate void EventCallback<in TEventType>(TEventType evt);
 
@@ -33,7 +33,6 @@ namespace UnityEngine.UIElements
         public bool isDefaultPrevented { get; private set; }
         public void StopPropagation() { isPropagationStopped = true; }
         public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
-        public void PreventDefault() { isDefaultPrevented = true; }
         /// <summary>Input events are not delivered to disabled elements.</summary>
         internal virtual bool SkipsDisabled => false;
         public void Dispose() { }
@@ -75,10 +74,7 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
-    {
-        public static T GetPooled() => new T();
-    }
+    public abstract class EventBase<T> : EventBase where T : EventBase<T>, new() { }
 
     public abstract class MouseEventBase<T> : EventBase<T> where T : MouseEventBase<T>, new()
     {
@@ -89,8 +85,6 @@ namespace UnityEngine.UIElements
         public Vector2 localMousePosition => currentTarget is VisualElement ve ? ve.WorldToLocal(mousePosition) : mousePosition;
         public EventModifiers modifiers { get; set; }
         public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
-        public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
-        public bool commandKey => (modifiers & EventModifiers.Command) != 0;
     }
 
     public class MouseDownEvent : MouseEventBase<MouseDownEvent> { }
@@ -110,9 +104,6 @@ namespace UnityEngine.UIElements
         public Vector3 position { get; set; }
         public Vector3 localPosition => currentTarget is VisualElement ve ? (Vector3)ve.WorldToLocal(position) : position;
         public EventModifiers modifiers { get; set; }
-        public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
-        public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
-        public bool commandKey => (modifiers & EventModifiers.Command) != 0;
     }
 
     public class PointerDownEvent : PointerEventBase<PointerDownEvent> { }
@@ -125,7 +116,6 @@ namespace UnityEngine.UIElements
     public class PointerCaptureOutEvent : EventBase<PointerCaptureOutEvent>
     {
         public PointerCaptureOutEvent() { bubbles = false; }
-        public int pointerId { get; set; }
         public IEventHandler relatedTarget { get; set; }
     }
 
@@ -172,9 +162,7 @@ namespace UnityEngine.UIElements
         public enum Direction { None, Left, Up, Right, Down, Next, Previous }
         internal override bool SkipsDisabled => true;
         public Direction direction { get; set; }
-        public Vector2 move { get; set; }
         public EventModifiers modifiers { get; set; }
-        public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
     }
 
     public class TooltipEvent : EventBase<TooltipEvent>

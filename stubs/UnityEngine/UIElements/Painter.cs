@@ -5,14 +5,13 @@ using System;
 namespace UnityEngine.UIElements
 {
     public enum LineCap { Butt, Round }
-    public enum LineJoin { Miter, Bevel, Round }
+    public enum LineJoin { Miter, Round = 2 }
 
     public struct Vertex
     {
         public const float nearZ = -1f;
         public Vector3 position;
         public Color32 tint;
-        public Vector2 uv;
     }
 
     /// <summary>Vector drawing; the stand-in keeps the state and draws nowhere.</summary>
@@ -40,8 +39,6 @@ namespace UnityEngine.UIElements
         private readonly ushort[] _indices;
         private int _v, _i;
         internal MeshWriteData(int vertexCount, int indexCount) { _vertices = new Vertex[vertexCount]; _indices = new ushort[indexCount]; }
-        public int vertexCount => _vertices.Length;
-        public int indexCount => _indices.Length;
         public void SetNextVertex(Vertex vertex) => _vertices[_v++] = vertex;
         public void SetNextIndex(ushort index) => _indices[_i++] = index;
     }

@@ -7,7 +7,6 @@ namespace UnityEngine.UIElements
 {
     public interface IPanel
     {
-        VisualElement visualTree { get; }
         FocusController focusController { get; }
     }
 
@@ -96,7 +95,6 @@ namespace UnityEngine.UIElements
 
     public static class MouseCaptureController
     {
-        public static bool IsMouseCaptured() => UIRuntime.Panels.Exists(p => p.captured != null);
         public static bool HasMouseCapture(this IEventHandler handler) => handler is VisualElement ve && ve.HasPointerCapture(0);
         public static void CaptureMouse(this IEventHandler handler)
         {
@@ -116,8 +114,6 @@ namespace UnityEngine.UIElements
 
     public interface IVisualElementScheduledItem
     {
-        VisualElement element { get; }
-        bool isActive { get; }
         void Resume();
         void Pause();
         void ExecuteLater(long delayMs);

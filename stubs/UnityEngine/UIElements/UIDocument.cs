@@ -10,7 +10,7 @@ using System.Xml.Linq;
 
 namespace UnityEngine.UIElements
 {
-    public enum PanelScaleMode { ConstantPixelSize, ConstantPhysicalSize, ScaleWithScreenSize }
+    public enum PanelScaleMode { ConstantPixelSize, ScaleWithScreenSize = 2 }
     public enum PanelScreenMatchMode { MatchWidthOrHeight, Shrink, Expand }
 
     public class PanelSettings : ScriptableObject
@@ -20,7 +20,6 @@ namespace UnityEngine.UIElements
         public Vector2Int referenceResolution { get; set; } = new Vector2Int(1200, 800);
         public PanelScreenMatchMode screenMatchMode { get; set; } = PanelScreenMatchMode.MatchWidthOrHeight;
         public float match { get; set; }
-        public float sortingOrder { get; set; }
     }
 
     /// <summary>A view read from a .uxml file, cloned into elements on demand.</summary>
@@ -36,15 +35,6 @@ namespace UnityEngine.UIElements
             asset._xml = XDocument.Load(Path.Combine(AppContext.BaseDirectory, path)).Root;
             asset.name = Path.GetFileNameWithoutExtension(path);
             return asset;
-        }
-
-        public TemplateContainer Instantiate() => CloneTree();
-
-        public TemplateContainer CloneTree()
-        {
-            var container = new TemplateContainer(name);
-            CloneTree(container);
-            return container;
         }
 
         public void CloneTree(VisualElement target)
@@ -124,8 +114,6 @@ namespace UnityEngine.UIElements
                 return _root;
             }
         }
-
-        internal RuntimePanel Panel => _panel;
 
         private void Rebuild()
         {

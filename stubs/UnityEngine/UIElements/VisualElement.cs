@@ -29,13 +29,6 @@ namespace UnityEngine.UIElements
             _regs.Add(new Reg { type = typeof(TEventType), callback = callback, trickle = trickle, call = e => callback((TEventType)e) });
         }
 
-        public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
-            where TEventType : EventBase<TEventType>, new()
-        {
-            bool trickle = useTrickleDown == TrickleDown.TrickleDown;
-            _regs?.RemoveAll(r => r.type == typeof(TEventType) && r.trickle == trickle && r.callback.Equals(callback));
-        }
-
         internal void Invoke(EventBase evt, bool trickle)
         {
             if (_regs == null) return;
@@ -114,11 +107,9 @@ namespace UnityEngine.UIElements
         public Hierarchy hierarchy => new Hierarchy(this);
         public VisualElement parent => _parent;
         public virtual VisualElement contentContainer => this;
-        public int childCount => contentContainer == this ? _children.Count : contentContainer.childCount;
         public VisualElement this[int index] => ElementAt(index);
         public VisualElement ElementAt(int index) => contentContainer == this ? _children[index] : contentContainer.ElementAt(index);
         public int IndexOf(VisualElement element) => contentContainer == this ? _children.IndexOf(element) : contentContainer.IndexOf(element);
-        public IEnumerable<VisualElement> Children() => contentContainer == this ? _children.ToArray() : contentContainer.Children();
 
         public void Add(VisualElement child)
         {
@@ -128,16 +119,6 @@ namespace UnityEngine.UIElements
         public void Insert(int index, VisualElement element)
         {
             if (contentContainer == this) hierarchy.Insert(index, element); else contentContainer.Insert(index, element);
-        }
-
-        public void Remove(VisualElement element)
-        {
-            if (contentContainer == this) hierarchy.Remove(element); else contentContainer.Remove(element);
-        }
-
-        public void RemoveAt(int index)
-        {
-            if (contentContainer == this) hierarchy.RemoveAt(index); else contentContainer.RemoveAt(index);
         }
 
         public void Clear()
@@ -252,7 +233,6 @@ namespace UnityEngine.UIElements
 
         // ---- enabled, visible, display ----
 
-        public bool enabledSelf => _enabledSelf;
         public bool enabledInHierarchy => _enabledSelf && (_parent == null || _parent.enabledInHierarchy);
         public void SetEnabled(bool value)
         {
@@ -284,16 +264,6 @@ namespace UnityEngine.UIElements
                 for (var e = this; e != null; e = e._parent)
                     if (e._style != null && e._style.fontSize.s.HasValue) return e._style.fontSize.value.Resolve(12f);
                 return 12f;
-            }
-        }
-
-        internal Color InheritedColor
-        {
-            get
-            {
-                for (var e = this; e != null; e = e._parent)
-                    if (e._style != null && e._style.color.s.HasValue) return e._style.color.value;
-                return Color.white;
             }
         }
 
@@ -395,20 +365,13 @@ namespace UnityEngine.UIElements
             private readonly VisualElement _owner;
             internal Hierarchy(VisualElement owner) { _owner = owner; }
             public VisualElement parent => _owner._parent;
-            public int childCount => _owner._children.Count;
-            public VisualElement this[int index] => _owner._children[index];
-            public VisualElement ElementAt(int index) => _owner._children[index];
-            public int IndexOf(VisualElement element) => _owner._children.IndexOf(element);
             public void Add(VisualElement child) => _owner.InsertChild(_owner._children.Count, child);
             public void Insert(int index, VisualElement child) => _owner.InsertChild(index, child);
             public void Remove(VisualElement child) => _owner.RemoveChild(child);
-            public void RemoveAt(int index) => _owner.RemoveChild(_owner._children[index]);
             public void Clear()
             {
                 foreach (var c in _owner._children.ToArray()) _owner.RemoveChild(c);
             }
-
-            public IEnumerable<VisualElement> Children() => _owner._children.ToArray();
         }
     }
 
@@ -428,8 +391,6 @@ namespace UnityEngine.UIElements
     public sealed class UxmlElementAttribute : Attribute
     {
         public UxmlElementAttribute() { }
-        public UxmlElementAttribute(string name) { this.name = name; }
-        public string name { get; }
     }
 
     /// <summary>The template root that a VisualTreeAsset is cloned into.</summary>
