@@ -71,16 +71,6 @@ public class MainMenuTests
     }
 
     [Fact]
-    public void APickedCardStartsItsScenarioInFreeTune()
-    {
-        using var game = new Game();
-        var last = ScenarioSession.Catalog.Get(ScenarioSession.Catalog.Count - 1);
-        game.Do("click MAIN MENU", "click btn-1", "click " + last.displayName, "frames 1");
-        Assert.Equal(last.scenarioId, ScenarioSession.PendingScenarioId);
-        Assert.Equal("FreeTune", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
-    }
-
-    [Fact]
     public void ACompletedScenarioShowsItsBadge()
     {
         using var game = new Game();

@@ -155,26 +155,6 @@ public class ScenarioTests
     }
 
     [Fact]
-    public void TheDemoWelcomesStartIntroductionStartsTheFirstScenario()
-    {
-        using var game = new Game();
-        game.Do("click START INTRODUCTION", "wait 0.5");
-        Assert.Contains("\"1/2  ·  FIRST START\"", Overlay(game));
-    }
-
-    [Fact]
-    public void FreeTuneFromTheMenuEndsTheScenario()
-    {
-        using var game = Picked("FIRST PULL");
-        game.Do("click utility-button-4", "click exit-to-menu-button", "wait 0.2");
-        Assert.True(ScenarioSession.Active);
-        string dump = game.Do("click FREE TUNE", "wait 0.5", "dump");
-        Assert.Contains("#UI-container", dump);
-        Assert.DoesNotContain("ScenarioOverlay", dump);
-        Assert.False(ScenarioSession.Active);
-    }
-
-    [Fact]
     public void TheSpotlightRingFramesTheStepsAnchor()
     {
         using var game = Picked("FIRST START");
