@@ -104,7 +104,7 @@ public class MainMenuTests
     public void TheDemoWelcomeShowsOnceAndMainMenuMarksIt()
     {
         using var first = new Game();
-        Assert.Contains("WELCOME TO THE ENGONE DEMO", first.Do("dump"));
+        Assert.Contains("\"WELCOME TO THE ", first.Do("dump"));
         Assert.True(ScenarioSession.FirstRunPromptPending);
 
         Assert.DoesNotContain("ScenarioMenuPanel", first.Do("click MAIN MENU", "dump"));

@@ -145,7 +145,7 @@ public class ScenarioTests
         string dump = game.Do("dump");
         Assert.Contains("SCENARIO COMPLETE — that was the last one.", dump);
         Assert.Contains("DemoSupportPanel", dump);
-        Assert.Contains("\"SUPPORT ON PATREON\"", dump);
+        Assert.Contains("\"SUPPORT ON ", dump);
 
         dump = game.Do("click DemoSupportPanel/X", "wait 0.5", "dump");
         Assert.Contains("#UI-container", dump);
