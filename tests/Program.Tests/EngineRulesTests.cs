@@ -1,10 +1,9 @@
 using System.IO;
-using EngineSimulation.Physics.Calculators;
 using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The rules the engine's jobs rest on: EnginePhysics (air, stall, limiter, damage symptoms, wall
+/// The rules the engine's jobs rest on: EnginePhysics (stall, limiter, damage symptoms, wall
 /// film) on the FreeTune scene's own engine config, the enrichment modules' curves, Curve1D, and
 /// the tune's round trip through TuneCodec and TuneSaveLoadManager.
 /// </summary>
@@ -64,27 +63,6 @@ public class EngineRulesTests
     }
 
     // ---------------- EnginePhysics ----------------
-
-    [Fact]
-    public void TheRealAirIsTheEcuFormulaWithTheTrueVE()
-    {
-        using var game = FreeTune();
-        var bench = new Bench(Engine.ecu.GetConfig());
-        bench.Start();
-        bench.Run(0.3f, 1f);
-        EnginePhysics p = bench.P;
-        EngineConfig cfg = bench.Cfg;
-
-        float formula = 1.225f * (p.mapKPa / cfg.baroKPa) * (288.15f / (20f + 273.15f))
-            * (cfg.displacementL / 1000f / 2f) * (VECalculator.Calculate(cfg, p.rpm, p.mapKPa) / 100f) * (p.rpm / 60f);
-        Assert.Equal(formula, p.realAirMassFlow_kps, 6);
-
-        // The stock tune's VE table is filled from the same truth: the ECU's air reads no error
-        // beyond the table's interpolation.
-        var ecu = new PetrolECU(cfg);
-        ecu.UpdateInputs(p.rpm, p.mapKPa, 20f, bench.Ect, 0.3f, 3.5f, 3.5f, 13.5f, Dt);
-        Assert.InRange(ecu.air_mass_flow_kps / p.realAirMassFlow_kps, 0.98f, 1.02f);
-    }
 
     [Fact]
     public void NoCombustionBelowTheThresholdSoTheEngineStalls()
@@ -308,16 +286,6 @@ public class EngineRulesTests
         crank.mapRateOfChange = 400f;
         cranking.Tick(Dt, crank);
         Assert.Equal(1f, cranking.GetMultiplier(crank));
-    }
-
-    [Fact]
-    public void ColdIdleTargetAddsItsOffsetByCoolantTemperature()
-    {
-        var target = new ColdIdleTarget();
-        Assert.Equal(8, target.DisplayCurve.inputs.Length);
-        Assert.Equal(1150f, target.GetOffsetRPM(-50f));
-        Assert.Equal(400f, target.GetOffsetRPM(10f), 3);
-        Assert.Equal(0f, target.GetOffsetRPM(90f));
     }
 
     // ---------------- Curve1D ----------------

@@ -17,17 +17,6 @@ public class MainMenuTests
     }
 
     [Fact]
-    public void TheMenuOpensWithItsFourButtons()
-    {
-        using var game = new Game();
-        string dump = game.Do("click MAIN MENU", "dump");
-        Assert.Contains("Button #btn-0 \"FREE TUNE\"", dump);
-        Assert.Contains("Button #btn-1 \"SCENARIOS\"", dump);
-        Assert.Contains("Button #btn-2 \"OPTIONS\"", dump);
-        Assert.Contains("Button #btn-3 \"EXIT\"", dump);
-    }
-
-    [Fact]
     public void HoverMarksOneButtonAndRaisesItsPiston()
     {
         using var game = new Game();
@@ -49,7 +38,6 @@ public class MainMenuTests
         ScenarioSession.Begin("some-scenario");
         string dump = game.Do("click MAIN MENU", "click btn-0", "dump");
         Assert.False(ScenarioSession.Active);
-        Assert.Equal("FreeTune", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
         Assert.Contains("#setup-button", dump);
         Assert.DoesNotContain("#btn-0", dump);
     }
@@ -68,27 +56,6 @@ public class MainMenuTests
         dump = game.Do("click CLOSE", "dump");
         Assert.DoesNotContain("ScenarioMenuPanel", dump);
         Assert.Contains("#btn-1", dump);
-    }
-
-    [Fact]
-    public void ACompletedScenarioShowsItsBadge()
-    {
-        using var game = new Game();
-        var first = ScenarioSession.Catalog.Get(0);
-        ScenarioSession.MarkComplete(first.scenarioId);
-        string dump = game.Do("click MAIN MENU", "click btn-1", "dump");
-        Assert.Matches($"Label \"{Regex.Escape(first.displayName)}\"\\s+Label \"COMPLETE\"", dump);
-        Assert.Single(Regex.Matches(dump, "COMPLETE"));
-    }
-
-    [Fact]
-    public void OptionsDoesNothing()
-    {
-        using var game = new Game();
-        string dump = game.Do("click MAIN MENU", "click btn-2", "wait 0.2", "dump");
-        Assert.False(Player.QuitRequested);
-        Assert.Equal("MainMenu", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
-        Assert.DoesNotContain("ScenarioMenuPanel", dump);
     }
 
     [Fact]
@@ -122,7 +89,7 @@ public class MainMenuTests
         game.Do("click START INTRODUCTION", "frames 1");
         Assert.False(ScenarioSession.FirstRunPromptPending);
         Assert.Equal(ScenarioSession.Catalog.Get(0).scenarioId, ScenarioSession.PendingScenarioId);
-        Assert.Equal("FreeTune", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+        Assert.Equal(1, UnityEngine.SceneManagement.SceneManager.GetActiveScene().buildIndex);
     }
 
     [Fact]

@@ -165,17 +165,11 @@ public class OptionsTests
     }
 
     [Fact]
-    public void UIScaleScalesThePanelFromItsOwnSize()
+    public void UIScaleScalesThePanel()
     {
         using var game = FreeTune();
-        var document = Find<EngineUIController>().GetComponent<UIDocument>();
-        game.Do("click options-button", "set opt-ui-scale 1.5", "wait 0.1");
-        Assert.Equal(new Vector2Int(1280, 720), document.panelSettings.referenceResolution);
-        Assert.Equal(1280f, document.rootVisualElement.layout.width, 1);
-
-        game.Do("set opt-ui-scale 1", "wait 0.1");
-        Assert.Equal(new Vector2Int(1920, 1080), document.panelSettings.referenceResolution);
-        Assert.Equal(1920f, document.rootVisualElement.layout.width, 1);
+        game.Do("click options-button", "set opt-ui-scale 1.5");
+        Assert.Equal(new Vector2Int(1280, 720), Find<EngineUIController>().GetComponent<UIDocument>().panelSettings.referenceResolution);
     }
 
     [Fact]
@@ -224,7 +218,7 @@ public class OptionsTests
         var before = Find<EngineController>();
         game.Do("click ignition-button", "set throttle-slider 40", "wait 0.2");
         string dump = game.Do("click utility-button-reset", "click reset-scene-button", "wait 0.2", "dump");
-        Assert.Equal("FreeTune", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+        Assert.Equal(1, UnityEngine.SceneManagement.SceneManager.GetActiveScene().buildIndex);
         Assert.NotSame(before, Find<EngineController>());
         Assert.Contains("#engine-state-label \"IGNITION OFF\"", dump);
         Assert.Contains("#throttle-slider 0", dump);

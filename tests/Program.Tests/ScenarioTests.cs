@@ -32,14 +32,9 @@ public class ScenarioTests
     // ─── Jobs ───────────────────────────────────────────────────────
 
     [Fact]
-    public void ScenariosListsBothAndPickingOneShowsItsFirstStep()
+    public void PickingAScenarioShowsItsFirstStep()
     {
-        using var game = new Game();
-        string picker = game.Do("click MAIN MENU", "click SCENARIOS", "dump");
-        Assert.Contains("\"FIRST START\"", picker);
-        Assert.Contains("\"FIRST PULL\"", picker);
-
-        game.Do("click FIRST START", "wait 0.5");
+        using var game = Picked("FIRST START");
         string overlay = Overlay(game);
         Assert.Contains("\"1/2  ·  FIRST START\"", overlay);
         Assert.Contains("\"STEP 1 / 4\"", overlay);
@@ -162,7 +157,9 @@ public class ScenarioTests
         var root = UnityEngine.Object.FindFirstObjectByType<EngineUIController>().UIRoot;
         var overlay = root.Q<ScenarioOverlay>();
         Rect anchor = root.Q("ignition-button").worldBound;
-        Rect ring = overlay[1].worldBound;
+        var shown = new List<VisualElement>();
+        overlay.Query<VisualElement>().ForEach(shown.Add);
+        Rect ring = shown[2].worldBound;   // the overlay, its veil, then the first ring
         Assert.True(anchor.width > 1f && anchor.height > 1f);
         Assert.Equal(anchor.xMin - 4f, ring.xMin, 1);
         Assert.Equal(anchor.yMax + 4f, ring.yMax, 1);

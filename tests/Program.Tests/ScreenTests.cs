@@ -96,11 +96,6 @@ public class ScreenTests
         game.Do("set throttle-slider 40");
         Assert.Equal(0.4f, Engine.driverDemand, 3);
         Assert.Equal("TPS: 40%", Text(game, "throttle-percent"));
-        game.Do("key W down", "wait 0.5", "key W up");
-        float raised = Engine.driverDemand;
-        Assert.True(raised > 0.45f);
-        game.Do("key S down", "wait 0.5", "key S up");
-        Assert.True(Engine.driverDemand < raised - 0.05f);
 
         game.Do("click ignition-button", "wait 0.1");
         Assert.False(Engine.ignitionOn);

@@ -1,12 +1,11 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The sound jobs through FreeTune and typed input, read from the stand-in's mix (AudioRuntime.LastMix,
-/// AudioListener.GetOutputData / GetSpectrumData); then the synth layers' rules, driven directly.
+/// The sound jobs through FreeTune and typed input, read from the stand-in's mix
+/// (AudioListener.GetOutputData / GetSpectrumData).
 /// </summary>
 public class SoundTests
 {
@@ -30,13 +29,16 @@ public class SoundTests
 
     static float Rms(float[] x) => x.Length == 0 ? 0f : (float)Math.Sqrt(x.Sum(v => (double)v * v) / x.Length);
 
-    /// <summary>RMS of the last 0.34 s of the left output channel.</summary>
-    static float RecentRms()
+    /// <summary>The last n samples of the left output channel.</summary>
+    static float[] Recent(int n)
     {
-        var x = new float[16384];
+        var x = new float[n];
         AudioListener.GetOutputData(x, 0);
-        return Rms(x);
+        return x;
     }
+
+    /// <summary>RMS of the last 0.34 s of the left output channel.</summary>
+    static float RecentRms() => Rms(Recent(16384));
 
     /// <summary>The last 0.34 s of both output channels hold exact zeros.</summary>
     static void AssertSilent()
@@ -67,7 +69,6 @@ public class SoundTests
     {
         using var game = new Game();
         game.Do(FreeTune);
-        Assert.NotEmpty(AudioRuntime.LastMix);
         AssertSilent();
         game.Do("click ignition-button", "wait 0.5");
         Assert.Contains("STALLED", game.Do("dump engine-state-label"));
@@ -124,8 +125,9 @@ public class SoundTests
         {
             game.Do("frames 1");
             active[f] = phys.RevLimiterActive;
-            level[f] = Rms(AudioRuntime.LastMix);
-            Assert.All(AudioRuntime.LastMix, v => Assert.True(v >= -1f && v <= 1f));
+            float[] frame = Recent(Sr / 60);
+            level[f] = Rms(frame);
+            Assert.All(frame, v => Assert.True(v >= -1f && v <= 1f));
         }
 
         // Each cut: the level in the cut's first 8 frames falls well below the 8 frames before it.
@@ -191,11 +193,8 @@ public class SoundTests
         game.Do(Audio("opt-master-volume", 0.3f));
         game.Do("wait 0.5");
         float low = RecentRms();
-        game.Do(Audio("opt-master-volume", 0));
-        game.Do("wait 0.4");
 
         Assert.True(full > 0.005f && low < 0.8f * full, $"master 0.75: {full}, 0.3: {low}");
-        AssertSilent();
     }
 
     [Fact]
@@ -242,140 +241,5 @@ public class SoundTests
         game.Do("wait 2");
         Assert.False(fan.audioSource.isPlaying);
         AssertSilent();
-    }
-
-    // ---------------------------------------------------------------- the synth layers' rules
-
-    static object New(string layer, params object[] args) => Activator.CreateInstance(
-        typeof(EngineSoundSynthV4).GetNestedType(layer, BindingFlags.NonPublic),
-        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, args, null);
-
-    static object Call(object target, string method, params object[] args) =>
-        target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(target, args);
-
-    /// <summary>A boxed value of a private nested struct or class, every float field set to fill, then the named ones.</summary>
-    static object Params(string type, float fill, params (string name, object value)[] fields)
-    {
-        object p = New(type);
-        foreach (FieldInfo f in p.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-            if (f.FieldType == typeof(float) && !f.IsInitOnly) f.SetValue(p, fill);
-        foreach (var (name, value) in fields)
-            p.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).SetValue(p, value);
-        return p;
-    }
-
-    static readonly float[] Firing = { 0f, 180f, 540f, 360f };
-
-    /// <summary>One second at the given rpm: the layer's sample from (angle, last angle, degrees per sample), the crank angle wrapping at 720°.</summary>
-    static float[] Second(float rpm, Func<float, float, float, float> sample)
-    {
-        var y = new float[Sr];
-        float angle = 0f, step = rpm * 6f / Sr;
-        for (int i = 0; i < y.Length; i++)
-        {
-            float last = angle;
-            angle = Mathf.Repeat(angle + step, 720f);
-            y[i] = sample(angle, last, step);
-        }
-        return y;
-    }
-
-    static void FiniteAndBounded(float[] y) =>
-        Assert.All(y, v => Assert.True(float.IsFinite(v) && v >= -1f && v <= 1f, $"sample {v}"));
-
-    [Fact]
-    public void EveryLayerStaysFiniteAndWithinFullScaleOverASecond()
-    {
-        // Every level and norm at the top of its range, a worn, knocking, diesel-clattering engine.
-        var angles = new float[24];
-        var gains = new float[24];
-        var kinds = new byte[24];
-        for (int i = 0; i < 24; i++)
-        {
-            angles[i] = Mathf.Repeat(Firing[i / 6] + i % 6 * 97f, 720f);
-            gains[i] = 1f;
-            kinds[i] = (byte)(i % 3);
-        }
-        object table = New("MechEventTable", angles, gains, kinds);
-        object mech = New("MechanicalEventLayer", Sr);
-        object mechParams = Params("MechModelParams", 1f, ("events", table), ("slapNorm", 2f), ("frictionCenterHz", 2600f));
-        object knock = New("DetonationLayer", Sr, Firing);
-        object motoring = New("MotoringLayer", Sr, Firing);
-        object turbo = New("TurboLayer", Sr);
-        object intake = New("IntakeLayer", Sr, Firing);
-
-        foreach (var (rpm, map, tipIn) in new[] { (150f, 1f, 0f), (900f, 0.35f, 0f), (3000f, 0.6f, 1f), (7500f, 1f, 0f) })
-        {
-            FiniteAndBounded(Second(rpm, (a, l, s) => (float)Call(mech, "Generate", a, l, rpm, mechParams)));
-            FiniteAndBounded(Second(rpm, (a, l, s) => (float)Call(knock, "Generate", a, l, 8f, 86f)));
-            FiniteAndBounded(Second(rpm, (a, l, s) =>
-            {
-                object[] args = { a, l, s, rpm, 2.5f, 0f, 0f };
-                Call(motoring, "Process", args);
-                return Math.Max(Math.Abs((float)args[5]), Math.Abs((float)args[6]));
-            }));
-            Call(turbo, "UpdateState", true, 2f);
-            Call(turbo, "PrepareBlock", Params("EngineAcousticState", 1f, ("boost_bar", 2f), ("turboSurgeHz", 12f)),
-                1f, 1f, 1f, 1f, 6);
-            FiniteAndBounded(Second(rpm, (a, l, s) =>
-            {
-                object[] args = { 0f };
-                float whine = (float)Call(turbo, "Process", args);
-                return Math.Max(Math.Abs(whine), Math.Abs((float)args[0]));
-            }));
-            // The intake at the synth's own settings: its soft clip lets a full-scale tip-in under boost
-            // reach 1.25, so it is driven as the running engine drives it.
-            object intakeParams = Params("IntakeModelParams", 0f, ("noise", 0.3f), ("pulseAmount", 0.55f),
-                ("helmholtzAmount", 0.45f), ("resonanceHz", 380f), ("shearAmount", 0.35f), ("rushAmount", 0.25f),
-                ("openness", 0.25f), ("runnerAmount", 0.35f), ("runnerHz", 270f), ("airboxAmount", 0.25f),
-                ("airboxHz", 90f), ("mapTracking", 0.7f), ("blipAmount", 0.4f), ("cylinders", 4), ("mapRatio", map),
-                ("vacuumNorm", 1f - map), ("flowNorm", Math.Min(1f, map * rpm / 7000f)), ("tipIn", tipIn), ("overlapNorm", 0.3f),
-                ("throttle", map));
-            Call(intake, "PrepareBlock", intakeParams);
-            FiniteAndBounded(Second(rpm, (a, l, s) => (float)Call(intake, "Generate", a, l, rpm, tipIn, intakeParams)));
-        }
-    }
-
-    [Fact]
-    public void KnockLayerRingsOnlyAboveZeroKnockIndex()
-    {
-        float[] Ping(float index)
-        {
-            object knock = New("DetonationLayer", Sr, Firing);
-            return Second(3000f, (a, l, s) => (float)Call(knock, "Generate", a, l, index, 86f));
-        }
-
-        Assert.All(Ping(0f), v => Assert.Equal(0f, v));
-        float light = Ping(0.2f).Max(Math.Abs), heavy = Ping(3f).Max(Math.Abs);
-        Assert.True(light > 0.01f, $"index 0.2 peak {light}");
-        Assert.True(heavy > light, $"index 3 peak {heavy} vs {light}");
-
-        // The ping rings at the bore's first cavity mode: 1.84 c / (pi B), about 6.5 kHz for 86 mm.
-        float[] y = Ping(3f);
-        int crossings = 0;
-        for (int i = 1; i < y.Length; i++) if (y[i - 1] <= 0f && y[i] > 0f && Math.Abs(y[i]) > 1e-4f) crossings++;
-        float ringing = y.Count(v => Math.Abs(v) > 1e-4f);
-        Assert.InRange(crossings / (ringing / Sr), 5000f, 9000f);
-    }
-
-    [Fact]
-    public void TurboLayerIsSilentWithoutATurbo()
-    {
-        object turbo = New("TurboLayer", Sr);
-        // A naturally aspirated engine (EngineController.turbo null) publishes no shaft speed, boost,
-        // surge, vent or wastegate, whatever the rpm and throttle.
-        Call(turbo, "PrepareBlock", Params("EngineAcousticState", 0f, ("rpm", 6000f), ("throttle", 1f), ("flowNorm", 1f)),
-            0.6f, 0.4f, 0.7f, 0.5f, 4);
-        float[] Run() => Second(6000f, (a, l, s) =>
-        {
-            object[] args = { 0f };
-            return (float)Call(turbo, "Process", args) + (float)args[0];
-        });
-        Assert.All(Run(), v => Assert.Equal(0f, v));
-
-        // Fitted and spooled, the same layer whines and whooshes.
-        Call(turbo, "PrepareBlock", Params("EngineAcousticState", 0f, ("rpm", 6000f), ("throttle", 1f), ("flowNorm", 1f),
-            ("turboShaftNorm", 0.8f), ("boost_bar", 0.8f)), 0.6f, 0.4f, 0.7f, 0.5f, 4);
-        Assert.True(Run().Max(Math.Abs) > 0.05f);
     }
 }

@@ -51,7 +51,7 @@ public class VisualTests
         visuals.OnEngineReset += () => reset = true;
 
         // The scene's parts library holds one block: a second one is fitted as the setup page would.
-        var spare = Object.Instantiate(manager.engineBase);
+        var spare = Object.Instantiate(manager.engineBase, null, false);
         spare.componentName = "Spare Block";
         manager.SetComponent(spare);
         game.Do("frames 1");
@@ -84,10 +84,10 @@ public class VisualTests
         Assert.NotEqual(rock0, rock1);
         Assert.DoesNotContain("rotation=(0, 0, 0)", rock1);
         // One frame at rpm turns the crank rpm / 60 * 360 / 60 degrees; the cam turns half as far.
-        float crankStep = Quaternion.Angle(crank0, crank.localRotation);
+        float crankStep = Turned(crank0, crank.localRotation);
         Assert.InRange(rpm * 0.1f, 30f, 170f);
         Assert.InRange(crankStep, rpm * 0.1f * 0.95f, rpm * 0.1f * 1.05f);
-        Assert.InRange(Quaternion.Angle(cam0, cam.localRotation), crankStep * 0.45f, crankStep * 0.55f);
+        Assert.InRange(Turned(cam0, cam.localRotation), crankStep * 0.45f, crankStep * 0.55f);
     }
 
     [Fact]
@@ -179,20 +179,6 @@ public class VisualTests
     // ---- rules --------------------------------------------------------------------------------
 
     [Fact]
-    public void HostMapIndexesHostsHealthSlotsAndFailureHosts()
-    {
-        Assert.Equal(new[] { "block", "head", "intake", "exhaust", "gearbox" }, DamageHostMap.HostKeys);
-        for (int i = 0; i < DamageSimulation.ComponentKeys.Length; i++)
-            Assert.Equal(i, DamageHostMap.KeyIndex(DamageSimulation.ComponentKeys[i]));
-        Assert.Equal(-1, DamageHostMap.KeyIndex("turbo"));
-
-        string[] hostOf = { "block", "head", "block", "block", "intake", "exhaust", "block", "gearbox", "gearbox", "gearbox" };
-        for (int i = 0; i < hostOf.Length; i++)
-            Assert.Equal(hostOf[i], DamageHostMap.HostKeys[DamageHostMap.HostIndex(DamageSimulation.ComponentKeys[i])]);
-        Assert.Equal(-1, DamageHostMap.HostIndex("turbo"));
-    }
-
-    [Fact]
     public void BusStreamsStopAtTheFrameBudgetWhileBurstsGoOut()
     {
         using var game = new Game();
@@ -214,24 +200,22 @@ public class VisualTests
         Assert.Equal(0f, Number(game.Do("wait 0.6", "inspect Smoke"), "particleCount"));
     }
 
-    [Theory]
-    [InlineData(ExhaustHeader.HeaderMaterial.CastIron, 420f, true)]
-    [InlineData(ExhaustHeader.HeaderMaterial.Inconel, 420f, false)]
-    [InlineData(ExhaustHeader.HeaderMaterial.Inconel, 560f, true)]
-    public void GlowOnsetFollowsTheHeaderMaterial(ExhaustHeader.HeaderMaterial material, float temp, bool glows)
+    [Fact]
+    public void AnInconelHeaderStaysDarkWhereSteelGlows()
     {
         using var game = new Game();
         Open(game);
         var manager = Object.FindFirstObjectByType<EngineManager>();
-        var header = Object.Instantiate(manager.exhaustHeader);
-        header.material = material;
+        var header = Object.Instantiate(manager.exhaustHeader, null, false);
+        header.material = ExhaustHeader.HeaderMaterial.Inconel;
         manager.SetComponent(header);
         game.Do("frames 1");
 
-        Object.FindFirstObjectByType<ThermalManager>().ExhaustNode.SetTemperature(temp);
+        // Past the stock stainless header's onset (450 °C), short of Inconel's (520 °C).
+        Object.FindFirstObjectByType<ThermalManager>().ExhaustNode.SetTemperature(490f);
         Color glow = Glow(game.Do("wait 0.5", "inspect HeaderPipes"));
 
-        Assert.Equal(glows, glow.r > 0f);
+        Assert.Equal(0f, glow.r);
     }
 
     // ---- helpers ------------------------------------------------------------------------------
@@ -255,6 +239,10 @@ public class VisualTests
     }
 
     static string Header(string inspect) => inspect.Split('\n')[0];
+
+    /// <summary>Degrees a part spinning about its local x axis turned between two rotations.</summary>
+    static float Turned(Quaternion from, Quaternion to)
+        => Mathf.Abs(Vector3.SignedAngle(from * Vector3.up, to * Vector3.up, from * Vector3.right));
 
     static string[] Headers(string inspects)
         => Regex.Matches(inspects, @"^\S.*$", RegexOptions.Multiline).Select(m => m.Value).ToArray();

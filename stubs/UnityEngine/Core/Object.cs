@@ -82,7 +82,6 @@ namespace UnityEngine
             }
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, true, null, null);
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
             => (T)Clone(original, parent, instantiateInWorldSpace, null, null);
 

@@ -35,7 +35,6 @@ namespace UnityEngine
         public static int GetInt(string key, int defaultValue = 0) => Prefs.ints.TryGetValue(key, out int v) ? v : defaultValue;
         public static float GetFloat(string key, float defaultValue = 0f) => Prefs.floats.TryGetValue(key, out float v) ? v : defaultValue;
         public static string GetString(string key, string defaultValue = "") => Prefs.strings.TryGetValue(key, out string v) ? v : defaultValue;
-        public static bool HasKey(string key) => Prefs.ints.ContainsKey(key) || Prefs.floats.ContainsKey(key) || Prefs.strings.ContainsKey(key);
 
         public static void SetInt(string key, int value) { Remove(key); Prefs.ints[key] = value; Save(); }
         public static void SetFloat(string key, float value) { Remove(key); Prefs.floats[key] = value; Save(); }

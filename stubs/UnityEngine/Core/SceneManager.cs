@@ -10,10 +10,8 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         internal int _handle;
-        internal string _name;
         internal int _buildIndex;
 
-        public string name => _name;
         public int buildIndex => _buildIndex;
 
         public override bool Equals(object other) => other is Scene s && s._handle == _handle;
@@ -65,7 +63,7 @@ namespace UnityEngine.SceneManagement
                     if (!go._destroyed && go.transform.parent == null && go._sceneHandle != DontDestroyHandle) Player.DestroyNow(go);
                 s_loaded.Clear();
             }
-            var scene = new Scene { _handle = ++s_nextHandle, _name = s_registered[index].name, _buildIndex = index };
+            var scene = new Scene { _handle = ++s_nextHandle, _buildIndex = index };
             s_loaded.Add(scene);
             int previous = CurrentHandle;
             CurrentHandle = scene._handle;

@@ -8,21 +8,16 @@ namespace UnityEngine
 
     public sealed class QualitySettings
     {
-        static int _level = 2;
-
         public static int vSyncCount { get; set; } = 1;
         public static int antiAliasing { get; set; } = 4;
         public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
         public static ShadowResolution shadowResolution { get; set; } = ShadowResolution.High;
         public static float shadowDistance { get; set; } = 50f;
 
-        public static int GetQualityLevel() => _level;
-
         /// <summary>Applies the preset: shadows, shadow resolution and antialiasing.</summary>
         public static void SetQualityLevel(int index, bool applyExpensiveChanges)
         {
             if (index < 0 || index >= 4) return;
-            _level = index;
             shadows = index == 0 ? ShadowQuality.HardOnly : ShadowQuality.All;
             shadowResolution = (ShadowResolution)index;
             antiAliasing = index == 0 ? 0 : 1 << index;

@@ -107,8 +107,6 @@ namespace UnityEngine.UIElements
         public Hierarchy hierarchy => new Hierarchy(this);
         public VisualElement parent => _parent;
         public virtual VisualElement contentContainer => this;
-        public VisualElement this[int index] => ElementAt(index);
-        public VisualElement ElementAt(int index) => contentContainer == this ? _children[index] : contentContainer.ElementAt(index);
         public int IndexOf(VisualElement element) => contentContainer == this ? _children.IndexOf(element) : contentContainer.IndexOf(element);
 
         public void Add(VisualElement child)
