@@ -1,10 +1,9 @@
 using System;
-using System.Globalization;
 using Xunit;
 
 /// <summary>
 /// The FreeTune screen driven through play's scenes and typed input: the readouts, the bottom
-/// bar, the dyno controls, the fan, the tabs, the setup page and the idle, rev limiter and knock
+/// bar, the dyno controls, the fan, the tabs, the setup page and the rev limiter and DFCO
 /// fields of the ignition page.
 /// </summary>
 public class ScreenTests
@@ -287,31 +286,11 @@ public class ScreenTests
     }
 
     [Fact]
-    public void IdleRevLimiterAndKnockFieldsChangeTheConfigAndEcu()
+    public void RevLimiterAndDfcoFieldsChangeTheConfig()
     {
         using var game = FreeTune();
-        var engine = Engine;
-        var cfg = engine.ecu.GetConfig();
-        var ecu = (PetrolECU)engine.ecu;
+        var cfg = Engine.ecu.GetConfig();
         game.Do("click ignition-table-button", "wait 0.1");
-
-        game.Do("set octane-selector 98", "set knock-sensitivity-slider 1.5", "set knock-cutoff-field 6000");
-        Assert.Equal(98f, cfg.fuelOctaneRating);
-        Assert.Equal(1.5f, ecu.KnockSensitivity, 3);
-        Assert.Equal("1.5", Text(game, "knock-sensitivity-value"));
-        Assert.Equal(6000f, ecu.KnockCutoffRPM);
-
-        game.Do("set idle-target-field 900", "set idle-kp-field 0.002", "click idle-antistall-btn");
-        Assert.Equal(900f, cfg.idleTargetRPM);
-        Assert.Equal(0.002f, cfg.idleKp, 5);
-        Assert.False(cfg.idleAntiStallEnabled);
-        IdleController.ComputeAutoGains(cfg, out float kp, out _, out _);
-        game.Do("click idle-auto-gains-btn");
-        Assert.Equal(kp, cfg.idleKp);
-        Assert.Equal(kp.ToString(CultureInfo.InvariantCulture), Text(game, "idle-kp-field"));
-        game.Do("click idle-mode-toggle-btn", "set idle-openair-slider 8");
-        Assert.Equal("OPEN LOOP", Text(game, "idle-mode-status"));
-        Assert.Equal(0.08f, cfg.idleOpenLoopAirflow, 4);
 
         game.Do("set rev-limiter-field 6500", "set rev-limiter-soft-band-field 200", "set dfco-delay-field 1000");
         Assert.Equal(6500f, cfg.revLimiterRPM);

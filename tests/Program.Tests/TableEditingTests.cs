@@ -47,14 +47,12 @@ public class TableEditingTests
     public void EachTablePageOpensItsTableAndTheKeysChangeIt()
     {
         using var game = ScreenTests.FreeTune();
-        game.Do("click setup-button", "set exhaust-dropdown Turbo Header", "set forcedinduction-dropdown Turbo Kit");
         var cfg = Config;
         var pages = new (string tab, string grid, LookupTable2D table, float height, float step)[]
         {
             ("fuel-button", "ve-grid-element", cfg.veTable, FuelGridHeight, 1f),
             ("lambda-table-button", "lambda-grid-element", cfg.lambdaTable, GridHeight, 0.01f),
             ("ignition-table-button", "ignition-grid-element", cfg.sparkTable, GridHeight, 0.5f),
-            ("boost-page-button", "boost-grid-element", cfg.boostTargetTable, GridHeight, 1f),
         };
         foreach (var (tab, grid, table, height, step) in pages)
         {
@@ -282,9 +280,24 @@ public class TableEditingTests
         Assert.Contains("is disabled", game.Do("click closed-loop-toggle-btn"));
         Assert.Equal(closedLoop, ecu.closedLoopEnabled);
 
-        // A rebuild with a turbo and a fresh page open lock everything again.
+        // Typed values into the knock and idle panels are refused like clicks.
+        var cfg = Config;
+        float sensitivity = ecu.KnockSensitivity, idleTarget = cfg.idleTargetRPM;
+        game.Do("click ignition-table-button", "wait 0.1");
+        Assert.Contains("'knock-sensitivity-slider' is disabled", game.Do("set knock-sensitivity-slider 1.7"));
+        Assert.Contains("'idle-target-field' is disabled", game.Do("set idle-target-field 1200"));
+        Assert.Equal(sensitivity, ecu.KnockSensitivity);
+        Assert.Equal(idleTarget, cfg.idleTargetRPM);
+
+        // A rebuild with a turbo and a fresh page open lock everything again, the boost table included.
         game.Do("click setup-button", "set exhaust-dropdown Turbo Header", "set forcedinduction-dropdown Turbo Kit",
             "click boost-page-button", "wait 0.1");
+        var boost = Config.boostTargetTable;
+        float cell = boost.GetCell(2, 5);
+        Assert.Contains("'boost-grid-element' is disabled", game.Do(Cell("boost-grid-element", "down", 2, 5)));
+        Assert.Contains("'boost-op-set-field' is disabled", game.Do("set boost-op-set-field 200"));
+        game.Do("key KeypadPlus tap");
+        Assert.Equal(cell, boost.GetCell(2, 5));
         Assert.Contains("is disabled", game.Do("click overboost-margin-plus"));
         Assert.Contains("is disabled", game.Do("click boost-page-trim-plus"));
         Assert.Contains("is disabled", game.Do("click boost-trim-plus"));

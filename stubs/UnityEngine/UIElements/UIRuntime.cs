@@ -317,6 +317,7 @@ namespace UnityEngine.UIElements
         {
             var e = FindOrSay(name, output, out _);
             if (e == null) return;
+            if (!e.enabledInHierarchy) { output.WriteLine("'" + e.name + "' is disabled"); return; }
             value ??= string.Empty;
             bool ok = true;
             switch (e)
