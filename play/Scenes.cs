@@ -169,6 +169,7 @@ public static class Scenes
             // sit under an inactive root, as prefab assets sit outside the scene.
             var lit = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Placeholder" };
             var library = Inactive("Placeholder Prefabs");
+            var flex = ScriptableObject.CreateInstance<PipeFlexProfile>();
 
             GameObject Node(GameObject parent, string name, Vector3 position)
             {
@@ -190,14 +191,18 @@ public static class Scenes
                 Box(Node(root, "Body", centre), size);
                 return root;
             }
-            void Spinner(GameObject part, string name, Vector3 position, float ratio)
+            // A spinning part: its mesh, and the blur disc it crossfades to at speed.
+            SpinningPart Spin(GameObject hub, string mesh, Vector3 size)
             {
-                var hub = Node(part, name, position);
                 var spin = hub.AddComponent<SpinningPart>();
-                spin.realMeshRoot = Node(hub, name + "Mesh", Vector3.zero);
-                Box(spin.realMeshRoot, new Vector3(0.03f, 0.14f, 0.14f));
-                spin.spinRatio = ratio;
+                spin.realMeshRoot = Node(hub, mesh, Vector3.zero);
+                Box(spin.realMeshRoot, size);
+                spin.blurMeshRoot = Node(hub, hub.name + "Blur", Vector3.zero);
+                Box(spin.blurMeshRoot, size);
+                return spin;
             }
+            void Spinner(GameObject part, string name, Vector3 position, float ratio) =>
+                Spin(Node(part, name, position), name + "Mesh", new Vector3(0.03f, 0.14f, 0.14f)).spinRatio = ratio;
             void Socket(GameObject part, string id, Vector3 position, bool engineSide)
             {
                 var socket = Node(part, id, position).AddComponent<PipeSocket>();
@@ -208,6 +213,7 @@ public static class Scenes
             {
                 var root = Node(library, name, Vector3.zero);
                 var pipe = root.AddComponent<FlexiblePipe>();
+                pipe.profile = flex;
                 pipe.socketA_Id = socketA;
                 pipe.socketB_Id = socketB;
                 pipe.bones = new Transform[4];
@@ -254,18 +260,16 @@ public static class Scenes
 
             // The radiator fan, spun by the thermal manager's fan switch, and the dyno's drum.
             var fan = Node(Rig, "RadiatorFan", new Vector3(0f, 0.1f, 0.7f));
-            var fanSpin = fan.AddComponent<SpinningPart>();
-            fanSpin.realMeshRoot = Node(fan, "FanBlades", Vector3.zero);
+            var fanSpin = Spin(fan, "FanBlades", new Vector3(0.3f, 0.3f, 0.02f));
             fanSpin.spinAxis = Vector3.forward;
-            Box(fanSpin.realMeshRoot, new Vector3(0.3f, 0.3f, 0.02f));
             var fanController = fan.AddComponent<FanController>();
             fanController.engineController = Controller;
             fanController.spinningPart = fanSpin;
+            // Its sound, which the controller loops; the clip asset is missing, so a blank clip stands in.
+            fanController.audioSource = fan.AddComponent<AudioSource>();
+            fanController.audioSource.clip = AudioClip.Create("FanLoop", 48000, 1, 48000, false);
             var drum = Node(Rig, "DynoDrum", new Vector3(0.9f, -0.2f, 0f));
-            var drumSpin = drum.AddComponent<SpinningPart>();
-            drumSpin.realMeshRoot = Node(drum, "DrumMesh", Vector3.zero);
-            Box(drumSpin.realMeshRoot, new Vector3(0.2f, 0.3f, 0.3f));
-            spinners.dynoSpinners.Add(drumSpin);
+            spinners.dynoSpinners.Add(Spin(drum, "DrumMesh", new Vector3(0.2f, 0.3f, 0.3f)));
         }
 
         /// <summary>The scenario runtime, added after the objects it looks up.</summary>
@@ -295,8 +299,9 @@ public static class Scenes
     }
 
     /// <summary>
-    /// The parts the scene holds: the engine's own default parts (code defaults), and a turbo as
-    /// the one forced-induction choice beside "None", fitted on the turbo header.
+    /// The parts the scene holds: the engine's own default parts (code defaults but the clutch's
+    /// clamp force), and a turbo as the one forced-induction choice beside "None", fitted on the
+    /// turbo header.
     /// </summary>
     private sealed class Parts
     {
@@ -320,6 +325,11 @@ public static class Scenes
         public Parts()
         {
             Turbo.forcedInductionType = ForcedInduction.ForcedInductionType.Turbocharger;
+            // A ceiling above the spring, so the boost table has a range to work in.
+            Turbo.maxBoost_bar = 2.0f;
+            Turbo.wastegateSpring_bar = 1.3f;
+            // Clamp force to hold the stock engine's full torque: 0.35 x 6000 N x 0.08 m = 168 Nm.
+            Clutch.clampForce_N = 6000f;
             TurboHeader.isTurboHeader = true;
             // The stock block's default tune: code-default curves and scalars, factory tables
             // filled from the physics at start (TuneManager.ApplyDefaultTuneForCurrentBase).

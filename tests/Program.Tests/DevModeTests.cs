@@ -169,6 +169,17 @@ public class DevModeTests
     }
 
     [Fact]
+    public void TheWheelZoomsTheOrbitCamera()
+    {
+        using var game = FreeTune();
+        var camera = Find<OrbitCamera>().transform;
+        float start = camera.position.magnitude;
+        // Two notches: 0.2 on the wheel axis, 0.5 x 10 m a unit, a metre nearer; the next frame reads 0.
+        game.Do("wheel 2", "frames 1");
+        Assert.Equal(start - 1f, camera.position.magnitude, 2);
+    }
+
+    [Fact]
     public void OnlyTheRightButtonOrbitsAndNotOverAnOpenPage()
     {
         using var game = FreeTune();

@@ -155,10 +155,12 @@ public class EngineTests
         game.Do("key W down", "wait 2", "key W up");
         DynoSimulation dyno = Engine.drivetrain.dyno;
 
-        // RPM hold at the 3000 rpm target: the brake holds full throttle there.
-        game.Do("click dyno-mode-rpm", "wait 4");
-        Assert.Equal("HOLD 3000 RPM", Text(game, "dyno-mode-status"));
-        Assert.InRange(Engine.physics.rpm, 2800f, 3200f);
+        // RPM hold at 4500 rpm: the brake holds full throttle there, and the clutch its full torque.
+        game.Do("click dyno-mode-rpm");
+        for (int i = 0; i < 15; i++) game.Do("click dyno-rpm-up");
+        game.Do("wait 4");
+        Assert.Equal("HOLD 4500 RPM", Text(game, "dyno-mode-status"));
+        Assert.InRange(Engine.physics.rpm, 4300f, 4700f);
         Assert.True(Engine.physics.T_dyno_brake > 50f);
         Assert.InRange(dyno.measuredTorque_Nm, 80f, 250f);
         Assert.True(dyno.measuredPower_kW > 20f);
@@ -176,6 +178,16 @@ public class EngineTests
         Assert.StartsWith("RAMP ", Text(game, "dyno-mode-status"));
         Assert.InRange(dyno.rampTargetRPM - from, 450f, 550f);
         Assert.True(dyno.measuredPower_kW > 20f);
+    }
+
+    [Fact]
+    public void TheTurboKitBoostsPastItsSpringAtFullThrottle()
+    {
+        using var game = FreeTune();
+        game.Do("click setup-button", "set exhaust-dropdown Turbo Header", "set forcedinduction-dropdown Turbo Kit");
+        Start(game);
+        game.Do("key W down", "wait 4");
+        Assert.True(Engine.physics.mapKPa > 155f, $"MAP {Engine.physics.mapKPa} kPa");
     }
 
     [Fact]

@@ -79,7 +79,7 @@ public class ScenarioTests
     }
 
     [Fact]
-    public void StallingOnTheIdleStepFailsAndResetGoesBackToTheCheckpoint()
+    public void StallingOnTheIdleStepFailsAndResetGoesBackToTurnTheKey()
     {
         using var game = Picked("FIRST START");
         game.Do("click ScenarioOverlay/NEXT", "click ScenarioOverlay/NEXT", "click ScenarioOverlay/NEXT");
@@ -90,10 +90,10 @@ public class ScenarioTests
         Assert.Contains("\"It stalled. Hit RESET and try again.\"", overlay);
 
         game.Do("click ScenarioOverlay/RESET", "wait 0.2");
-        overlay = Overlay(game);
-        Assert.Contains("\"STEP 4 / 4\"", overlay);
-        Assert.DoesNotContain("It stalled", overlay);
+        Assert.Contains("\"STEP 2 / 4\"", Overlay(game));
         Assert.False(UnityEngine.Object.FindFirstObjectByType<EngineController>().ignitionOn);
+        game.Do("click ignition-button", "wait 0.2");
+        Assert.Contains("\"DONE\"", Overlay(game));
     }
 
     [Fact]
@@ -134,6 +134,19 @@ public class ScenarioTests
         string picker = second.Do("click SCENARIOS", "dump");
         Assert.Matches("\"FIRST START\"\\s*\\n\\s*Label \"COMPLETE\"", picker);
         Assert.DoesNotMatch("\"FIRST PULL\"\\s*\\n\\s*Label \"COMPLETE\"", picker);
+    }
+
+    [Fact]
+    public void CheckMixtureHoldsAsTheThermostatSwingsAtIdle()
+    {
+        using var game = Picked("FIRST PULL");
+        game.Do("wait 4");
+        for (int i = 0; i < 5; i++) game.Do("click ScenarioOverlay/NEXT");
+        // The low end of the thermostat's swing at idle.
+        UnityEngine.Object.FindFirstObjectByType<ThermalManager>().CoolantNode.SetTemperature(77f);
+        game.Do("wait 3");
+        Assert.Contains("\"CHECK MIXTURE\"", Overlay(game));
+        Assert.Contains("\"DONE — hit NEXT.\"", Overlay(game));
     }
 
     [Fact]

@@ -222,14 +222,9 @@ public class SoundTests
     {
         using var game = new Game();
         game.Do(FreeTune);
-        // The fan's loop is assigned by hand in the inspector; the clip asset is missing, so a tone stands in.
+        // The scene's fan loop holds a blank placeholder clip: a tone is written into it to be heard.
         var fan = Find<FanController>();
-        var loop = AudioClip.Create("FanLoop", Sr, 1, Sr, false);
-        loop.SetData(Enumerable.Range(0, Sr).Select(i => 0.5f * Mathf.Sin(2f * Mathf.PI * 200f * i / Sr)).ToArray(), 0);
-        fan.audioSource = fan.gameObject.AddComponent<AudioSource>();
-        fan.audioSource.clip = loop;
-        fan.audioSource.playOnAwake = false;
-        fan.audioSource.loop = true;
+        fan.audioSource.clip.SetData(Enumerable.Range(0, Sr).Select(i => 0.5f * Mathf.Sin(2f * Mathf.PI * 200f * i / Sr)).ToArray(), 0);
 
         game.Do("click fan-manual-btn", "click fan-manual-btn", "wait 2");
         Assert.True(fan.audioSource.isPlaying);

@@ -72,22 +72,28 @@ public class VisualTests
     {
         using var game = new Game();
         Open(game);
-        StartEngine(game);
         var pivot = Object.FindFirstObjectByType<EngineVisualManager>().EngineBlockRoot;
         Transform crank = pivot.Find("CrankPulley/CrankPulleyMesh"), cam = pivot.Find("CamPulley/CamPulleyMesh");
+        // Cranking, below the blur's fade-in: the pulleys' meshes turn.
+        game.Do("click ignition-button", "pointer crank-button down 5 5", "wait 0.3");
         Quaternion crank0 = crank.localRotation, cam0 = cam.localRotation;
-
-        string rock0 = Header(game.Do("inspect BlockPivot"));
-        string rock1 = Header(game.Do("frames 1", "inspect BlockPivot"));
+        game.Do("frames 1");
         float rpm = Object.FindFirstObjectByType<EngineController>().physics.rpm;
 
-        Assert.NotEqual(rock0, rock1);
-        Assert.DoesNotContain("rotation=(0, 0, 0)", rock1);
         // One frame at rpm turns the crank rpm / 60 * 360 / 60 degrees; the cam turns half as far.
         float crankStep = Quaternion.Angle(crank0, crank.localRotation);
-        Assert.InRange(rpm * 0.1f, 30f, 170f);
+        Assert.InRange(rpm * 0.1f, 15f, 40f);
         Assert.InRange(crankStep, rpm * 0.1f * 0.95f, rpm * 0.1f * 1.05f);
         Assert.InRange(Quaternion.Angle(cam0, cam.localRotation), crankStep * 0.45f, crankStep * 0.55f);
+
+        // Running past the fade range: the block rocks, and the blur discs stand in for the pulleys.
+        game.Do("wait 0.7", "pointer crank-button up 5 5", "wait 0.5");
+        string rock0 = Header(game.Do("inspect BlockPivot"));
+        string rock1 = Header(game.Do("frames 1", "inspect BlockPivot"));
+        Assert.NotEqual(rock0, rock1);
+        Assert.DoesNotContain("rotation=(0, 0, 0)", rock1);
+        Assert.False(crank.gameObject.activeSelf);
+        Assert.True(pivot.Find("CrankPulley/CrankPulleyBlur").gameObject.activeSelf);
     }
 
     [Fact]
@@ -169,11 +175,30 @@ public class VisualTests
     {
         using var game = new Game();
         Open(game);
-        string on = game.Do("click fan-manual-btn", "click fan-manual-btn", "wait 2", "inspect FanBlades", "frames 1", "inspect FanBlades");
+        // Spinning up, below the blur's fade-in, so its blades are seen to turn.
+        string on = game.Do("click fan-manual-btn", "click fan-manual-btn", "frames 10", "inspect FanBlades", "frames 1", "inspect FanBlades");
         string off = game.Do("click fan-manual-btn", "wait 3.5", "inspect FanBlades", "frames 1", "inspect FanBlades");
 
         Assert.NotEqual(Headers(on)[0], Headers(on)[1]);
         Assert.Equal(Headers(off)[0], Headers(off)[1]);
+    }
+
+    [Fact]
+    public void HosesTrailTheirSocketsAsTheBlockRocks()
+    {
+        using var game = new Game();
+        Open(game);
+        StartEngine(game);
+        PipeSocketRegistry.TryGet("Coolant_Upper_Engine", out PipeSocket socket);
+        Transform end = Object.FindFirstObjectByType<EngineVisualManager>().Pipes[0].bones[0];
+        float trail = 0f;
+        game.Do("set throttle-slider 100");
+        for (int i = 0; i < 30; i++)
+        {
+            game.Do("frames 1");
+            trail = Mathf.Max(trail, Quaternion.Angle(socket.transform.rotation, end.rotation));
+        }
+        Assert.True(trail > 0.1f, $"trail {trail}");
     }
 
     // ---- rules --------------------------------------------------------------------------------

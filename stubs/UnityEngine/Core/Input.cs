@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine API (not Unity's code): keyboard and mouse-button state set by
 // the typed `key` and `pointer` commands; down/up flags last one frame. The pointer's moves give the
-// mouse axes ("Mouse X", "Mouse Y": pixels x 0.1, y up) for the frame that follows; other axes read 0.
+// mouse axes ("Mouse X", "Mouse Y": pixels x 0.1, y up) and the `wheel` command the "Mouse ScrollWheel"
+// axis (notches x 0.1, up/away positive) for the frame that follows; other axes read 0.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -16,11 +17,13 @@ namespace UnityEngine
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         private static Vector2 s_mouse, s_mouseDelta;
+        private static float s_wheel;
         private static bool s_hasMouse;
 
         public static float GetAxis(string axisName) => GetAxisRaw(axisName);
         public static float GetAxisRaw(string axisName) =>
-            axisName == "Mouse X" ? s_mouseDelta.x * 0.1f : axisName == "Mouse Y" ? s_mouseDelta.y * 0.1f : 0f;
+            axisName == "Mouse X" ? s_mouseDelta.x * 0.1f : axisName == "Mouse Y" ? s_mouseDelta.y * 0.1f
+            : axisName == "Mouse ScrollWheel" ? s_wheel * 0.1f : 0f;
 
         internal static void SetKey(KeyCode key, bool down)
         {
@@ -39,9 +42,12 @@ namespace UnityEngine
             s_hasMouse = true;
         }
 
+        internal static void Scroll(float notches) => s_wheel += notches;
+
         internal static void EndFrame()
         {
             s_mouseDelta = Vector2.zero;
+            s_wheel = 0f;
             s_down.Clear();
             s_up.Clear();
         }

@@ -141,6 +141,10 @@ namespace UnityEngine
                     UIRuntime.Pointer(p[1], phase, ParseFloat(p[3]), ParseFloat(p[4]), button, output);
                     Frame();
                     break;
+                case "wheel":
+                    Input.Scroll(ParseFloat(p[1]));
+                    Frame();
+                    break;
                 case "set":
                     UIRuntime.Set(p[1], Rest(line, 2), output);
                     Frame();
