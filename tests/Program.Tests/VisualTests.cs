@@ -196,7 +196,7 @@ public class VisualTests
         for (int i = 0; i < 30; i++)
         {
             game.Do("frames 1");
-            trail = Mathf.Max(trail, Quaternion.Angle(socket.transform.rotation, end.rotation));
+            trail = Mathf.Max(trail, Vector3.Angle(socket.transform.rotation * Vector3.up, end.rotation * Vector3.up));
         }
         Assert.True(trail > 0.1f, $"trail {trail}");
     }
