@@ -606,7 +606,7 @@ public partial class EngineUIController : MonoBehaviour
 
         if (dynoNetTorque != null)
         {
-            float net = dyn.measuredTorque_Nm - dyn.brakeTorque_Nm;
+            float net = dyn.measuredTorque_Nm - dyn.brakeLoadAtEngine_Nm;
             dynoNetTorque.text = DisplayUnits.Format(UnitQuantity.Torque, net);
         }
 

@@ -61,12 +61,12 @@ public partial class EngineUIController : MonoBehaviour
         {
             // When there is no config, 90 °C is used, which is the same fallback as the enrichment
             // and idle sections.
-            float tempC = cfg != null ? cfg.ectCelsius : 90f;
+            float tempC = engineController.thermalManager != null ? engineController.thermalManager.GetECT_C() : (cfg != null ? cfg.ectCelsius : 90f);
             warmupCurveElement.UpdateIndicatorFromX(tempC);
         }
         if (warmupCurrentTemp != null)
         {
-            float tempC = cfg != null ? cfg.ectCelsius : 90f;
+            float tempC = engineController.thermalManager != null ? engineController.thermalManager.GetECT_C() : (cfg != null ? cfg.ectCelsius : 90f);
             warmupCurrentTemp.text = "ECT: " + DisplayUnits.Format(UnitQuantity.Temperature, tempC);
         }
         if (warmupCurrentMult != null)

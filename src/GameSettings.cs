@@ -207,7 +207,7 @@ public static class GameSettings
         StarterSoundSynth starterSound = null)
     {
         if (engineSound != null)
-            engineSound.masterVolume = MasterVolume * EngineVolume;
+            engineSound.GetComponent<AudioSource>().volume = MasterVolume * EngineVolume;
         if (dynoSound != null)
             dynoSound.outputVolume = 0.24f * MasterVolume * DynoVolume;
         if (starterSound != null)

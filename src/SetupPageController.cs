@@ -716,7 +716,7 @@ public class SetupPageController : MonoBehaviour
         string inductionInfo = "Naturally Aspirated";
         if (engineManager.forcedInduction != null && engineManager.forcedInduction.IsBoosted())
         {
-            float boostPSI = engineManager.forcedInduction.maxBoost_bar * 100f;
+            float boostPSI = (engineManager.forcedInduction.maxBoost_bar - 1f) * 100f;
             inductionInfo = $"{engineManager.forcedInduction.forcedInductionType} " +
                             $"({DisplayUnits.Format(UnitQuantity.PressureGauge, boostPSI, UnitFormat.Coarse)} max)";
         }

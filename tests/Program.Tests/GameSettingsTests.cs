@@ -118,7 +118,7 @@ public class GameSettingsTests
         GameSettings.AALevel = 3;
         GameSettings.Apply(engine, dyno, starter);
 
-        Assert.Equal(0.25f, engine.masterVolume, 4);
+        Assert.Equal(0.25f, engine.GetComponent<AudioSource>().volume, 4);
         Assert.Equal(0.24f * 0.5f, dyno.outputVolume, 4);
         Assert.Equal(0.55f * 0.5f, starter.outputVolume, 4);
         Assert.Equal(1, QualitySettings.GetQualityLevel());

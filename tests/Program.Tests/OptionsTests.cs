@@ -152,7 +152,7 @@ public class OptionsTests
         game.Do("click options-button", "click options-tab-audio",
             "set opt-master-volume 0.5", "set opt-engine-volume 0.5", "set opt-dyno-volume 0.5", "set opt-starter-volume 0.2",
             "click options-tab-graphics", "set opt-vsync false", "set opt-shadow-quality Off", "set opt-anti-aliasing 2x");
-        Assert.Equal(0.25f, Find<EngineSoundSynthV4>().masterVolume, 4);
+        Assert.Equal(0.25f, Find<EngineSoundSynthV4>().GetComponent<AudioSource>().volume, 4);
         Assert.Equal(0.24f * 0.25f, Find<DynoSoundSynth>().outputVolume, 4);
         Assert.Equal(0.55f * 0.1f, Find<StarterSoundSynth>().outputVolume, 4);
         Assert.Equal(0, QualitySettings.vSyncCount);

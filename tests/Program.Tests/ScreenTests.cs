@@ -66,6 +66,14 @@ public class ScreenTests
     }
 
     [Fact]
+    public void WarmupCardReadsTheCoolantTemperatureOfTheGrids()
+    {
+        using var game = FreeTune();
+        game.Do("click fuel-button", "wait 0.1");
+        Assert.Equal(Text(game, "cold-enrich-ect"), Text(game, "warmup-current-temp"));
+    }
+
+    [Fact]
     public void BottomBarDrivesTheEngineAndTheLampsFollow()
     {
         using var game = FreeTune();
@@ -161,6 +169,20 @@ public class ScreenTests
         game.Do("click dyno-data-toggle");
         Assert.Equal("", game.Do("dump dyno-data-popover"));
     }
+
+    [Fact]
+    public void DynoNetTorqueIsTheEngineLessTheBrakeAtTheCrank()
+    {
+        using var game = FreeTune();
+        StartEngine(game);
+        game.Do("click dyno-mode-rpm", "click clutch-button", "click gear-up-button", "click clutch-button",
+            "set throttle-slider 30", "click dyno-data-toggle", "wait 6");
+        float engine = Nm(Text(game, "dyno-engine-torque")), net = Nm(Text(game, "dyno-net-torque"));
+        Assert.True(Nm(Text(game, "dyno-brake-torque")) > 5f * engine);   // at the drum, before the gear ratio
+        Assert.InRange(net, -0.25f * engine, 0.25f * engine);             // near steady rpm
+    }
+
+    static float Nm(string text) => float.Parse(text.Split(' ')[0], CultureInfo.InvariantCulture);
 
     [Fact]
     public void DynoTargetAndRampRateStayInTheirBounds()
@@ -272,7 +294,8 @@ public class ScreenTests
 
         game.Do("set exhaust-dropdown Turbo Header", "set forcedinduction-dropdown Turbo Kit");
         Assert.Equal("Turbo Kit", manager.forcedInduction.componentName);
-        Assert.Contains("Induction: Turbocharger", Text(game, "engine-stats-label"));
+        // maxBoost_bar is absolute: the stats show it as gauge, 1 bar less.
+        Assert.Contains($"Induction: Turbocharger ({manager.forcedInduction.maxBoost_bar - 1f:F1} bar max)", Text(game, "engine-stats-label"));
 
         game.Do("click boost-page-button");
         string boostPage = game.Do("dump boost-page");

@@ -23,7 +23,7 @@ public class SoundTests
     static void MuteEngine(Game game)
     {
         game.Do(Audio("opt-engine-volume", 0));
-        Assert.Equal(0f, Find<EngineSoundSynthV4>().masterVolume);
+        Assert.Equal(0f, Find<EngineSoundSynthV4>().GetComponent<AudioSource>().volume);
     }
 
     static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindFirstObjectByType<T>();
@@ -179,6 +179,27 @@ public class SoundTests
         Assert.True(fastDrum > slowDrum + 100f, $"drum {slowDrum} -> {fastDrum} rpm");
         Assert.InRange(slowHz, slowWhine - 5f, slowWhine + 5f);
         Assert.InRange(fastHz, fastWhine - 5f, fastWhine + 5f);
+    }
+
+    [Fact]
+    public void SavedEngineVolumeHoldsOnTheNextStartAndAfterAPartSwap()
+    {
+        string data;
+        using (var first = new Game())
+        {
+            data = first.DataPath;
+            first.Do(FreeTune);
+            MuteEngine(first);
+            first.Do("click setup-button", "set exhaust-dropdown Turbo Header", "click close-setup-button", "wait 0.5");
+            first.Do(Start);
+            Assert.Contains("RUNNING", first.Do("dump engine-state-label"));
+            AssertSilent();
+        }
+        using var game = new Game(data);
+        game.Do("click btn-0", "wait 0.5");
+        game.Do(Start);
+        Assert.Contains("RUNNING", game.Do("dump engine-state-label"));
+        AssertSilent();
     }
 
     [Fact]
