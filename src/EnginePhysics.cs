@@ -91,7 +91,7 @@ public class EnginePhysics
     public float mapKPa { get; private set; }
     /// <summary>True air into the cylinders (kg/s): PetrolECU's speed-density formula with the true VE.</summary>
     public float realAirMassFlow_kps { get; private set; }
-    /// <summary>Real air over the fuel entering the cylinders, in lambda (1 = stoichiometric), capped at 10.</summary>
+    /// <summary>Real air over the fuel entering the cylinders, in lambda (1 = stoichiometric), capped at 10; held through a limiter fuel cut.</summary>
     public float actualLambda { get; private set; } = 1f;
     /// <summary>What the O2 sensor reports: actualLambda after transport delay and first-order lag.</summary>
     public float sensorLambda { get; private set; } = 1f;
@@ -417,7 +417,7 @@ public class EnginePhysics
 
             // ---- Starter: torque falls to zero at the disengage speed ----
             float starter = 0f;
-            if (cranking && !seized && rpm < crankingRPM)
+            if (cranking && ignitionOn && !seized && rpm < crankingRPM)
             {
                 float fall = 1f - rpm / crankingRPM;
                 starter = starterScale * fall * fall;
@@ -505,7 +505,7 @@ public class EnginePhysics
             * (dispL / 1000f / 2f) * (VECalculator.Calculate(cfg, rpm, mapKPa) / 100f) * (rpm / 60f);
         ResidualFraction = VECalculator.ResidualGasFraction(cfg.camshaft, cfg.exhaustHeader, rpm, mapKPa, cfg.compressionRatio, cfg.baroKPa);
 
-        UpdateLambda(airAvg, stoich, dt);
+        UpdateLambda(airAvg, stoich, fuelWasCut, dt);
         UpdateQuality(presenceAvg, dt);
         ExhaustGasTemp_C += (sumEgtTarget * inv - ExhaustGasTemp_C) * (1f - Mathf.Exp(-dt / (rpm > 1f ? EGT_TAU_S : 20f)));
         UpdateCaught(ignitionOn, seized, firedAvg, crankingRPM, dt);
@@ -587,10 +587,15 @@ public class EnginePhysics
         return cylFuel;
     }
 
-    /// <summary>actualLambda from the frame's air and cylinder fuel; the sensor sees it late and smoothed.</summary>
-    private void UpdateLambda(float air_gps, float stoich, float dt)
+    /// <summary>
+    /// actualLambda from the frame's air and cylinder fuel; the sensor sees it late and smoothed.
+    /// A step whose fuel the limiter cut keeps the last fuelled value: between steps RevLimiterActive
+    /// already gives the next step's cut (the controller cuts the fuel a step late), and what is read
+    /// with it must be the burning mixture, not the cut step's air.
+    /// </summary>
+    private void UpdateLambda(float air_gps, float stoich, bool limiterFuelCut, float dt)
     {
-        if (air_gps > 1e-3f)
+        if (air_gps > 1e-3f && !limiterFuelCut)
         {
             actualLambda = CylinderFuelRate_gps > 1e-6f
                 ? Mathf.Clamp(air_gps / (CylinderFuelRate_gps * stoich), 0.1f, MAX_REPORTED_LAMBDA)

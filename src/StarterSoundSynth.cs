@@ -5,7 +5,8 @@ using UnityEngine;
 /// whine and pinion/ring-gear mesh whose pitch follows the motor speed (engine rpm × pinion
 /// ratio), brush hiss, and the labouring "rurr-rurr" of each compression stroke. When the engine
 /// catches and outruns the pinion the motor free-spins higher; when the key is released it spins
-/// down. Silent (exact zeros) otherwise. Reads EngineController.cranking, found by type.
+/// down. Silent (exact zeros) otherwise, and with the key off. Reads EngineController.cranking
+/// and ignitionOn, found by type.
 /// </summary>
 [RequireComponent(typeof(AudioSource))]
 public class StarterSoundSynth : MonoBehaviour
@@ -93,7 +94,7 @@ public class StarterSoundSynth : MonoBehaviour
             _cylinders = Mathf.Max(1, cfg.cylinders);
             _disengageRpm = cfg.crankingRPM > 0f ? cfg.crankingRPM : DEFAULT_DISENGAGE_RPM;
         }
-        _cranking = _engine.cranking;
+        _cranking = _engine.cranking && _engine.ignitionOn;
     }
 
     private void OnAudioFilterRead(float[] data, int channels)

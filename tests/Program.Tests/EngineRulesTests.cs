@@ -208,8 +208,8 @@ public class EngineRulesTests
         EnginePhysics p = bench.P;
         const float fuel = 2f;
 
-        // Key off, starter turning: injected fuel wets the port.
-        for (int i = 0; i < 120; i++) bench.Step(0.05f, false, true, fuel);
+        // Starter turning a charge far too rich to fire: injected fuel wets the port.
+        for (int i = 0; i < 120; i++) bench.Step(0.05f, true, true, fuel);
         float x = EnginePhysics.EffectiveFilmFraction(EnginePhysics.FilmFractionAt(bench.Ect),
             EnginePhysics.CrankPuddleAt(bench.Ect), p.rpm);
         float tau = EnginePhysics.FilmTauAt(bench.Ect);
@@ -219,9 +219,9 @@ public class EngineRulesTests
 
         // Injection stops: the film evaporates with its time constant.
         int frames = Mathf.RoundToInt(tau / Dt);
-        for (int i = 0; i < frames; i++) bench.Step(0.05f, false, true, 0f);
+        for (int i = 0; i < frames; i++) bench.Step(0.05f, true, true, 0f);
         Assert.InRange(p.FuelFilmMass_g / full, 0.33f, 0.41f);
-        for (int i = 0; i < 6 * frames; i++) bench.Step(0.05f, false, true, 0f);
+        for (int i = 0; i < 6 * frames; i++) bench.Step(0.05f, true, true, 0f);
         Assert.True(p.FuelFilmMass_g < 0.01f * full);
     }
 

@@ -64,16 +64,12 @@ public class EngineTests
     }
 
     [Fact]
-    public void CrankingWithoutIgnitionTurnsButDoesNotStart()
+    public void CrankingWithoutIgnitionDoesNotTurnTheEngine()
     {
         using var game = FreeTune();
         game.Do("key R down", "wait 1");
-        Assert.InRange(Number(game, "rpm-digital-text"), 100f, 500f);
-        game.Do("key R up", "wait 1");
-
-        Assert.Equal("IGNITION OFF", Text(game, "engine-state-label"));
         Assert.Equal("0", Text(game, "rpm-digital-text"));
-        Assert.False(Engine.physics.EngineCaught);
+        Assert.Equal("IGNITION OFF", Text(game, "engine-state-label"));
     }
 
     [Fact]
@@ -126,6 +122,16 @@ public class EngineTests
             Assert.True(Engine.DeliveredFuelRate_gps > 0f);
         }
         Assert.True(Engine.physics.LimiterEpisodeCount > episodes);
+    }
+
+    [Fact]
+    public void TheFuelCutLimiterDoesNotWearTheExhaustAsLeanRunning()
+    {
+        using var game = FreeTune();
+        game.Do("click options-button", "set opt-damage-rate 100", "click close-options-button");
+        Start(game);
+        game.Do("key W down", "wait 6");
+        Assert.True(Engine.damage.GetHealth("exhaust") > 0.999f, $"exhaust {Engine.damage.GetHealth("exhaust")}");
     }
 
     [Fact]

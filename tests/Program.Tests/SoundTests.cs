@@ -147,12 +147,16 @@ public class SoundTests
         using var game = new Game();
         game.Do(FreeTune);
         MuteEngine(game);
-        game.Do("wait 0.3", "pointer crank-button down 10 10", "wait 1");
-        // The ignition is off, so the engine only turns on the starter.
+        game.Do("wait 0.3", "pointer crank-button down 10 10", "wait 0.5");
+        // The key is off: the starter neither turns the engine nor sounds.
+        Assert.Equal(0f, Find<EngineController>().physics.rpm);
+        AssertSilent();
+        // Key on, measured before the engine catches; the key goes off as the starter is released.
+        game.Do("pointer crank-button up 10 10", "click ignition-button", "pointer crank-button down 10 10", "wait 0.45");
         float crankRpm = Find<EngineController>().physics.rpm;
         float whine = RecentRms();
         float meshHz = PeakHz(200f, 2000f);
-        game.Do("pointer crank-button up 10 10", "wait 1.5");
+        game.Do("pointer crank-button up 10 10", "click ignition-button", "wait 1.5");
 
         Assert.True(whine > 0.02f, $"cranking rms {whine}");
         // Pinion mesh: 10 teeth on a motor turning 12x the engine, a little slower under compression.
