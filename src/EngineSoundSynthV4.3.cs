@@ -202,7 +202,7 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
         // A seized engine cannot spin the turbo audibly, so shaft speed is forced to 0 even when
         // the turbo reports otherwise.
         if (seized) a.turboShaftNorm = 0f;
-        a.engineSpinning = !seized && (rpm > 50f || engine.cranking);
+        a.engineSpinning = !seized && (rpm > 50f || engine.cranking && engine.ignitionOn);
         a.combustionActive = !seized && engine.ignitionOn && (rpm > 50f || engine.cranking);
         a.cranking = engine.cranking && !seized;
         a.dfcoActive = engine.isDFCOActive;

@@ -148,13 +148,14 @@ public class SoundTests
     {
         using var game = new Game();
         game.Do(FreeTune);
-        MuteEngine(game);
         game.Do("wait 0.3", "pointer crank-button down 10 10", "wait 0.5");
-        // The key is off: the starter neither turns the engine nor sounds.
+        // The key is off: the starter neither turns the engine nor sounds, and the engine is not heard.
         Assert.Equal(0f, Find<EngineController>().physics.rpm);
         AssertSilent();
+        game.Do("pointer crank-button up 10 10");
+        MuteEngine(game);
         // Key on, measured before the engine catches; the key goes off as the starter is released.
-        game.Do("pointer crank-button up 10 10", "click ignition-button", "pointer crank-button down 10 10", "wait 0.45");
+        game.Do("click ignition-button", "pointer crank-button down 10 10", "wait 0.45");
         float crankRpm = Find<EngineController>().physics.rpm;
         float whine = RecentRms();
         float meshHz = PeakHz(200f, 2000f);
