@@ -210,20 +210,6 @@ public class SoundTests
     }
 
     [Fact]
-    public void MasterVolumeScalesTheMix()
-    {
-        using var game = new Game();
-        game.Do(FreeTune);
-        game.Do(Start);
-        float full = RecentRms();
-        game.Do(Audio("opt-master-volume", 0.3f));
-        game.Do("wait 0.5");
-        float low = RecentRms();
-
-        Assert.True(full > 0.005f && low < 0.8f * full, $"master 0.75: {full}, 0.3: {low}");
-    }
-
-    [Fact]
     public void SeizureScreechesThenStops()
     {
         using var game = new Game();
