@@ -189,6 +189,28 @@ public class SoundTests
     }
 
     [Fact]
+    public void TurboWhinePitchFollowsTheShaftSpeedUnderBoost()
+    {
+        using var game = new Game();
+        game.Do(FreeTune);
+        game.Do("click setup-button", "set exhaust-dropdown Turbo Header", "set forcedinduction-dropdown Turbo Kit",
+            "click close-setup-button");
+        game.Do(Start);
+        game.Do("set throttle-slider 100", "wait 4");
+        var engine = Find<EngineController>();
+        var fi = engine.engineManager.forcedInduction;
+        // The synth's pitch: linear in shaft speed, 500..13000 Hz for the lightest rotor down to
+        // 300..7000 Hz for the heaviest, times the pitch scale and the root of blades over 10.
+        float heavy = Mathf.InverseLerp(1e-5f, 1e-3f, fi.turboInertia_kgm2);
+        float whineHz = Mathf.Lerp(Mathf.Lerp(500f, 300f, heavy), Mathf.Lerp(13000f, 7000f, heavy),
+            engine.turbo.GetShaftSpeedNorm()) * fi.whinePitchScale * Mathf.Sqrt(fi.turboBladeCount / 10f);
+        float peakHz = PeakHz(4000f, 16000f);
+
+        Assert.True(engine.turbo.GetCurrentBoost_bar() > 0.4f, $"boost {engine.turbo.GetCurrentBoost_bar()} bar");
+        Assert.InRange(peakHz, whineHz * 0.98f, whineHz * 1.02f);
+    }
+
+    [Fact]
     public void SavedEngineVolumeHoldsOnTheNextStartAndAfterAPartSwap()
     {
         string data;
