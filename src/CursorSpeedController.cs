@@ -73,6 +73,7 @@ public class CursorSpeedController : MonoBehaviour
                 cur.x += dx;
                 cur.y += dy;
                 SetCursorPos(cur.x, cur.y);
+                if (GetCursorPos(out POINT actual)) cur = actual;
             }
         }
 
