@@ -141,6 +141,8 @@ public partial class Curve1DGridElement : VisualElement
         // An invalid or null curve leaves any previous binding and layout untouched.
         if (curve == null || !curve.IsValid()) return;
         boundCurve = curve;
+        selectedIndex = -1;
+        editingIndex = -1;
         step = stepSize; minVal = min; maxVal = max; fmt = format;
         cellCount = curve.inputs.Length;
         breakpoints = new float[cellCount];
