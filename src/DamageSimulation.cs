@@ -133,8 +133,11 @@ public class DamageSimulation : MonoBehaviour
         // The controller is found first because the manager and the thermal manager are read from
         // it before falling back to a scene search.
         if (engineController == null)
-            engineController = GetComponent<EngineController>() ??
-                               Object.FindFirstObjectByType<EngineController>();
+        {
+            engineController = GetComponent<EngineController>();
+            if (engineController == null)
+                engineController = Object.FindFirstObjectByType<EngineController>();
+        }
 
         if (engineManager == null)
             engineManager = engineController?.engineManager ??

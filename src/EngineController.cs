@@ -143,7 +143,9 @@ public class EngineController : MonoBehaviour
         // Auto-discover DamageSimulation if not assigned
         if (damage == null)
         {
-            damage = GetComponent<DamageSimulation>() ?? FindFirstObjectByType<DamageSimulation>();
+            damage = GetComponent<DamageSimulation>();
+            if (damage == null)
+                damage = FindFirstObjectByType<DamageSimulation>();
         }
 
         // Subscribe to component changes
