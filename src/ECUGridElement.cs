@@ -60,6 +60,8 @@ public partial class ECUGridElement : VisualElement
     private bool isDragSelecting;
     private bool isEditing;
     private bool isApplyingValue;
+    // Set while the editor commits because focus left it, so the grid does not take focus back.
+    private bool isEditorLosingFocus;
     private float lastTweakTime;
 
     private float[] tableData;
@@ -1250,13 +1252,16 @@ public partial class ECUGridElement : VisualElement
             }
         }, TrickleDown.TrickleDown);
 
-        // isApplyingValue stops this handler from hiding the editor while ApplyFloatingInput moves
+        // isApplyingValue stops this handler from committing again while ApplyFloatingInput moves
         // focus during a commit.
-        floatingInput.RegisterCallback<FocusOutEvent>(_ =>
+        floatingInput.RegisterCallback<FocusOutEvent>(evt =>
         {
-            if (!isApplyingValue && isEditing)
+            VisualElement next = evt.relatedTarget as VisualElement;
+            if (!isApplyingValue && isEditing && !inputOverlay.Contains(next))
             {
-                HideFloatingInput();
+                isEditorLosingFocus = true;
+                ApplyFloatingInput();
+                isEditorLosingFocus = false;
             }
         });
 
@@ -1320,7 +1325,7 @@ public partial class ECUGridElement : VisualElement
         }
         isEditing = false;
         MarkDirtyRepaint();
-        Focus();
+        if (!isEditorLosingFocus) Focus();
     }
 
     private void ApplyFloatingInput()

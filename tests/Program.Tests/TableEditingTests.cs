@@ -166,6 +166,13 @@ public class TableEditingTests
         game.Do("set ve-grid-element/cell-input 50", "key Escape tap");
         Assert.Equal("", game.Do("dump ve-grid-element/input-overlay"));
         Assert.Equal(before, ve.GetCell(6, 6), 3);
+
+        // Clicking away from the editor commits what was typed.
+        game.Do(Click("ve-grid-element", 6, 6, FuelGridHeight));
+        game.Do(Click("ve-grid-element", 6, 6, FuelGridHeight));
+        game.Do("set ve-grid-element/cell-input 50", "click ve-op-scale-field");
+        Assert.Equal("", game.Do("dump ve-grid-element/input-overlay"));
+        Assert.Equal(50f, ve.GetCell(6, 6), 3);
     }
 
     [Fact]
