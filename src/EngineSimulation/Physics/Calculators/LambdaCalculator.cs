@@ -56,7 +56,7 @@ namespace EngineSimulation.Physics.Calculators
             // reaches up to 10% richer at -10 C.
             if (timeSinceStart_s < 30f && ect_C < WARM_ENGINE_TEMP_C)
             {
-                float decay = Mathf.Lerp(1.0f, 0.90f, timeSinceStart_s / 30f);
+                float decay = Mathf.Lerp(0.90f, 1.0f, timeSinceStart_s / 30f);
                 float coldScale = Mathf.InverseLerp(WARM_ENGINE_TEMP_C, -10f, ect_C);
                 decay = Mathf.Lerp(1.0f, decay, coldScale);
                 lambda *= decay;
