@@ -403,7 +403,7 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
                     break;
 
                 case EngineConfiguration.V6_90:
-                    CreateCylinders(6, new[] { 0f, 120f, 240f, 360f, 480f, 600f },
+                    CreateCylinders(6, new[] { 0f, 150f, 240f, 390f, 480f, 630f },
                         new[] { 0, 1, 0, 1, 0, 1 }, imbalance);
                     firingIntervals = new[] { 150f, 90f, 150f, 90f, 150f, 90f };
                     firingPattern = "V6 90°: 150°-90°-150°-90° (unique)";
