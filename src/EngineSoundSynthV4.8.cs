@@ -38,7 +38,7 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
         private DCBlocker dc;
         private float lastDist;
         private int sr;
-        public OutputStage(int sampleRate) { sr = sampleRate; distLpf = new BiQuadFilter(); presence = new BiQuadFilter(); cabinLpf = new BiQuadFilter(); dc = new DCBlocker(); presence.SetPeaking(2500, 1.0f, 1.5f, sr); cabinLpf.SetLowpass(800, 0.7f, sr); }
+        public OutputStage(int sampleRate) { sr = sampleRate; distLpf = new BiQuadFilter(); presence = new BiQuadFilter(); cabinLpf = new BiQuadFilter(); dc = new DCBlocker(); distLpf.SetLowpass(10000, 0.7f, sr); presence.SetPeaking(2500, 1.0f, 1.5f, sr); cabinLpf.SetLowpass(800, 0.7f, sr); }
         /// <summary>
         /// The distance filter is redesigned only when distance moves by more than 0.1, which
         /// avoids recomputing coefficients every sample. Cutoff falls from 10000 Hz at distance 0
