@@ -382,7 +382,7 @@ public partial class EngineUIController : MonoBehaviour
 
         // Thresholds are exclusive upper bounds in °C, tested in order. For example, coolant at 90
         // °C is not below 85 but is below 105, so it shows as "temp-warm".
-        UpdateTempBar(tempCoolantFill, coolant, 20f, 120f, new TempRange(60, "temp-cold"), new TempRange(85, "temp-optimal"), new TempRange(105, "temp-warm"), new TempRange(115, "temp-hot"));
+        UpdateTempBar(tempCoolantFill, coolant, 20f, 120f, new TempRange(60, "temp-cold"), new TempRange(85, "temp-optimal"), new TempRange(105, "temp-warm"), new TempRange(float.MaxValue, "temp-hot"));
         UpdateTempBar(tempIATFill, iat, 0f, 80f, new TempRange(20, "temp-cold"), new TempRange(40, "temp-optimal"), new TempRange(60, "temp-warm"), new TempRange(float.MaxValue, "temp-hot"));
         UpdateTempBar(tempOilFill, oil, 20f, 150f, new TempRange(80, "temp-cold"), new TempRange(110, "temp-optimal"), new TempRange(130, "temp-warm"), new TempRange(float.MaxValue, "temp-hot"));
         // These bands start at "temp-optimal", so head, block, exhaust and clutch never show as
