@@ -263,6 +263,15 @@ public class FlexiblePipe : MonoBehaviour
                 _cumCompliance[i] = (float)i / (_cumCompliance.Length - 1); // neutral: uniform anchors
         for (int i = 0; i < bones.Length; i++)
             _boneAnchor[i] = PipeFlexProfile.EvaluateCumulative(_cumCompliance, _boneArc[i]);
+        if (!_bound) return;
+        _restCurve.Build(_restA_pos, _restA_rot, TangentA(1f), _restB_pos, _restB_rot, TangentB(1f));
+        for (int i = 0; i < bones.Length; i++)
+        {
+            PipeCurve.Frame f = _restCurve.SampleByArc(_boneAnchor[i]);
+            Quaternion inv = Quaternion.Inverse(f.rotation);
+            _restLocalPos[i] = inv * (_restBoneWorldPos[i] - f.position);
+            _restLocalRot[i] = inv * _restBoneWorldRot[i];
+        }
     }
 
     /// <summary>Editor aid: put the chain back to its rest pose before an edit/rebind.</summary>
