@@ -18,6 +18,7 @@ public class FuelPressureSimulation
 
     private float currentPressure_bar;
     private float primeTimer_s;
+    private bool primeCompleted;
     private FuelPumpState pumpState;
     private float liftPumpPressure_bar;
     private const float DIESEL_LIFT_PUMP_TARGET = 5.0f;
@@ -81,13 +82,14 @@ public class FuelPressureSimulation
                 pumpState = FuelPumpState.Off;
 
             primeTimer_s = 0f;
+            primeCompleted = false;
         }
         else if (cranking || engineRunning)
         {
             pumpState = FuelPumpState.Running;
             primeTimer_s = 0f;
         }
-        else if (pumpState == FuelPumpState.Off || pumpState == FuelPumpState.HoldingPressure)
+        else if (!primeCompleted && (pumpState == FuelPumpState.Off || pumpState == FuelPumpState.HoldingPressure))
         {
             pumpState = FuelPumpState.Priming;
             primeTimer_s = this.primeTime_s;
@@ -96,7 +98,10 @@ public class FuelPressureSimulation
         {
             primeTimer_s -= dt;
             if (primeTimer_s <= 0f)
+            {
                 pumpState = FuelPumpState.HoldingPressure;
+                primeCompleted = true;
+            }
         }
 
         if (pumpState != oldState)
@@ -231,6 +236,7 @@ public class FuelPressureSimulation
         currentPressure_bar = 0f;
         liftPumpPressure_bar = 0f;
         primeTimer_s = 0f;
+        primeCompleted = false;
         pumpState = FuelPumpState.Off;
     }
 

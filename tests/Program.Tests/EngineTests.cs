@@ -53,6 +53,9 @@ public class EngineTests
         using var game = FreeTune();
         game.Do("key E tap");
         Assert.True(Engine.ignitionOn);
+        // The key primes the fuel pump once, then the rail holds its pressure.
+        game.Do("wait 2.5");
+        Assert.Equal(FuelPressureSimulation.FuelPumpState.HoldingPressure, Engine.GetFuelPumpState());
         game.Do("key R down", "frames 6");
         Assert.Equal("CRANKING", Text(game, "engine-state-label"));
         game.Do("wait 1.5", "key R up", "wait 2.5");
