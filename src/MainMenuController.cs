@@ -41,6 +41,7 @@ public class MainMenuController : MonoBehaviour
     private readonly VisualElement[] _cylinders = new VisualElement[4];
     private readonly VisualElement[] _pistons  = new VisualElement[4];
     private readonly Button[]      _buttons   = new Button[4];
+    private readonly System.Action[] _clickHandlers = new System.Action[4];
     private Slider                 _volumeSlider;
     private MenuBackground         _background;
 
@@ -78,7 +79,8 @@ public class MainMenuController : MonoBehaviour
             int captured = i;
             _buttons[i].RegisterCallback<MouseEnterEvent>(_ => OnHoverEnter(captured));
             _buttons[i].RegisterCallback<MouseLeaveEvent>(_ => OnHoverLeave());
-            _buttons[i].clicked += () => OnButtonClick(captured);
+            _clickHandlers[i] = () => OnButtonClick(captured);
+            _buttons[i].clicked += _clickHandlers[i];
         }
 
         // UI Toolkit layout is async — geometry is zero at top-level OnEnable.
@@ -120,6 +122,9 @@ public class MainMenuController : MonoBehaviour
         // copy on re-enable.
         _background?.RemoveFromHierarchy();
         _background = null;
+        // The click handlers are detached too, as OnEnable attaches them again.
+        for (int i = 0; i < 4; i++)
+            if (_buttons[i] != null) _buttons[i].clicked -= _clickHandlers[i];
     }
 
     // ─── AnimationLoop ────────────────────────────────────────────────────────────

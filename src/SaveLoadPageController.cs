@@ -73,9 +73,9 @@ public class SaveLoadPageController : MonoBehaviour
         modalNo = root.Q<Button>("sl-modal-no");
         // Capture then hide-and-invoke, so the callback is still the one that was set when clicked.
         // Do NOT clear the callbacks before invoking them — that would wipe what we just fetched.
-        if (modalYes != null) modalYes.clicked += () => { var cb = _onYes; HideModal(); cb?.Invoke(); };
-        if (modalExtra != null) modalExtra.clicked += () => { var cb = _onExtra; HideModal(); cb?.Invoke(); };
-        if (modalNo != null) modalNo.clicked += () => { var cb = _onNo; HideModal(); cb?.Invoke(); };
+        if (modalYes != null) modalYes.clicked += OnModalYesClicked;
+        if (modalExtra != null) modalExtra.clicked += OnModalExtraClicked;
+        if (modalNo != null) modalNo.clicked += OnModalNoClicked;
 
         if (tuneManager != null)
         {
@@ -84,8 +84,7 @@ public class SaveLoadPageController : MonoBehaviour
     }
 
     /// <summary>
-    /// Only the TuneManager event is detached; the button handlers stay attached to the same
-    /// elements.
+    /// The TuneManager event and the button handlers are detached; OnEnable attaches them again.
     /// </summary>
     private void OnDisable()
     {
@@ -93,7 +92,16 @@ public class SaveLoadPageController : MonoBehaviour
         {
             tuneManager.OnConfirmRequested -= OnTuneManagerConfirm;
         }
+        if (saveConfirmButton != null) saveConfirmButton.clicked -= OnSaveClicked;
+        if (loadRefreshButton != null) loadRefreshButton.clicked -= RefreshLoadPage;
+        if (modalYes != null) modalYes.clicked -= OnModalYesClicked;
+        if (modalExtra != null) modalExtra.clicked -= OnModalExtraClicked;
+        if (modalNo != null) modalNo.clicked -= OnModalNoClicked;
     }
+
+    private void OnModalYesClicked() { var cb = _onYes; HideModal(); cb?.Invoke(); }
+    private void OnModalExtraClicked() { var cb = _onExtra; HideModal(); cb?.Invoke(); }
+    private void OnModalNoClicked() { var cb = _onNo; HideModal(); cb?.Invoke(); }
 
     // --- Save page ---
 
