@@ -140,6 +140,7 @@ public class ThermalManager : MonoBehaviour
     
     private float tickInterval;
     private float timeSinceLastTick;
+    private float pendingClutchSlipHeat_J;
     
     // =================================================================
     // ENGINE DAMAGE INPUTS
@@ -320,6 +321,9 @@ public class ThermalManager : MonoBehaviour
         CoolantNode?.BeginTick();
         OilNode?.BeginTick();
         ClutchNode?.BeginTick();
+        // Clutch slip heat gathered since the last tick goes in after the accumulators are cleared.
+        ClutchNode?.AddEnergy(pendingClutchSlipHeat_J);
+        pendingClutchSlipHeat_J = 0f;
         
         // Step 2: Calculate heat generation BEFORE transfers (heat added to current temps)
         ApplyHeatGeneration(scaledDt);
@@ -889,9 +893,8 @@ public class ThermalManager : MonoBehaviour
     public void AddClutchSlipHeat(float heat_W, float dt)
     {
         // Outside callers pass real time, which is scaled here to match ThermalTick. This heat
-        // goes into the current accumulator, so it lands in the next EndTick only if it arrives
-        // after BeginTick; heat added between ticks is wiped by the next BeginTick.
+        // is held until the next ThermalTick, which adds it after BeginTick.
         float scaledDt = dt * EffectiveTimeScalar;
-        ClutchNode?.AddHeatRate(heat_W, scaledDt);
+        pendingClutchSlipHeat_J += heat_W * scaledDt;
     }
 }

@@ -153,6 +153,12 @@ public class EngineTests
         game.Do("key Space up", "frames 1");
         Assert.Equal("0%", Text(game, "clutch-percent"));
         Assert.Equal(1, Engine.currentGear);
+
+        // Taking off in 1st slips the clutch, and the slip heats it.
+        game.Do("key Space down");
+        Start(game);
+        game.Do("set throttle-slider 40", "wait 1", "key Space up", "wait 3");
+        Assert.True(Engine.drivetrain.clutch.temperature_C > 40f, $"clutch {Engine.drivetrain.clutch.temperature_C} °C");
     }
 
     [Fact]
