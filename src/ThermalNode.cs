@@ -180,7 +180,9 @@ public class ThermalNode
         // than twice the capacity, the error grows each tick.
         float transfer = coefficient_Wm2C * area * tempDiff * dt;
         
-        // No clamp: ambient temp is constant (not a node).
+        // Cap at the energy that brings this node to ambient (ambient temp is constant, not a node).
+        float maxAllowed = Mathf.Abs(tempDiff) * ThermalCapacity_JperC;
+        transfer = Mathf.Clamp(transfer, -maxAllowed, maxAllowed);
         accumulatedHeat_J -= transfer;
         HeatOutputRate_W = Mathf.Max(HeatOutputRate_W, transfer / dt);
         
