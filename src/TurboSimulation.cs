@@ -57,7 +57,8 @@ public class TurboSimulation
     {
         // Heavier rotors get a lower speed ceiling: 1e-5 kg·m² allows 190000 rpm, 0.001 allows
         // 90000 rpm, linear in between and clamped outside.
-        float s = Mathf.InverseLerp(1e-5f, 0.001f, forcedInduction.turboInertia_kgm2);
+        float s = Mathf.InverseLerp(1e-5f, 0.001f,
+            forcedInduction != null ? forcedInduction.turboInertia_kgm2 : 1e-4f);
         float maxRpm = Mathf.Lerp(190000f, 90000f, s);
         return maxRpm * Mathf.PI * 2f / 60f;
     }
