@@ -99,9 +99,9 @@ public class WallFilmCompensation
         // nothing, so the release is never counted twice.
         if (!_evaluated || dt <= 0f) return;
         _evaluated = false;
-        // Fuel is delivered above cranking RPM, so film is added at X and released at the clamped
-        // wall rate. The result is floored at zero.
-        if (rpm > FILM_MIN_RPM && delivered_gps > 0f)
+        // Above cranking RPM, film is added at X of what was delivered (zero on a cut step) and
+        // released at the clamped wall rate. The result is floored at zero.
+        if (rpm > FILM_MIN_RPM)
             _film_g = Mathf.Max(0f, _film_g + (delivered_gps * _x - _fromWall_gps) * dt);
         else
             _film_g *= Mathf.Exp(-dt / (_tau * 8f));
