@@ -59,13 +59,11 @@ public partial class Curve1DGridElement : VisualElement
     private VisualElement headerRowContainer;
     private VisualElement valueRowElement;
 
-    // MARK: curve_binding_v1
     private Curve1D boundCurve;
     UnitQuantity inputQuantity = UnitQuantity.None;
     private Label inputAxisLabel;
     private int unitsRevision = -1;
     public bool IsBound => boundCurve != null;
-    // _curvebind_v1
     #endregion
 
     #region Events
@@ -93,7 +91,6 @@ public partial class Curve1DGridElement : VisualElement
         schedule.Execute(CheckDisplayUnits).Every(250);
     }
 
-    // MARK: curve_binding_v1 + time formatting
     void CheckDisplayUnits()
     {
         // Skips work unless the unit revision changed; nothing updates before a curve is bound.
@@ -130,7 +127,6 @@ public partial class Curve1DGridElement : VisualElement
 
     #region Public API
 
-    // MARK: curve_binding_v1
     /// <summary>
     /// Binds the grid to a curve: copies its breakpoints and outputs, rebuilds the cells
     /// and writes every edited value straight back to the curve's outputs.
@@ -165,7 +161,6 @@ public partial class Curve1DGridElement : VisualElement
         RefreshInputAxisText();
     }
 
-    // MARK: curve_binding_v1
     /// <summary>
     /// Updates the tracker dot position and the highlighted header column
     /// for the current input value.
@@ -177,7 +172,6 @@ public partial class Curve1DGridElement : VisualElement
         UpdateColumnHighlight(inputVal);
     }
 
-    // _curvebind_v1
     #endregion
 
     #region Layout Construction
@@ -533,7 +527,7 @@ public partial class Curve1DGridElement : VisualElement
             valueLabels[idx].text = val.ToString(fmt);
         }
 
-        // MARK: curve_binding_v1 — write straight through to the bound curve (no accessors, no snapshot)
+        // Write straight through to the bound curve (no accessors, no snapshot)
         if (boundCurve?.outputs != null && idx < boundCurve.outputs.Length)
         {
             boundCurve.outputs[idx] = val;
