@@ -177,7 +177,7 @@ public class BatterySimulation
         }
         
         // Alternator cut-in and building curve
-        float rpmScale = Mathf.Clamp01((rpm - ALTERNATOR_CUTIN_RPM) / (2500f - ALTERNATOR_CUTIN_RPM));
+        float rpmScale = Mathf.Clamp01((rpm - ALTERNATOR_CUTIN_RPM) / (ALTERNATOR_FULL_RPM - ALTERNATOR_CUTIN_RPM));
         
         // Voltage regulation: as terminal voltage increases toward setpoint, reduce output
         float volt_normalized = Mathf.Clamp01((ALTERNATOR_VOLTAGE_SETPOINT - terminalVoltage_V) / 2f);
