@@ -886,8 +886,7 @@ public class DamageSimulation : MonoBehaviour
         seizureRampTimer += dt;
         float t = Mathf.Clamp01(seizureRampTimer / seizureRampDuration);
         // Ease-in: the friction builds slowly, then rises steeply toward lock-up.
-        float d = t * t * 500f;
-        seizureFrictionRamp = d;
+        seizureFrictionRamp = t * t * 500f;
 
         if (t >= 1f)
         {
