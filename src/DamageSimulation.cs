@@ -606,8 +606,8 @@ public class DamageSimulation : MonoBehaviour
         {
             // Fires only when lambda is below 0.75 above 3000 rpm, scaled by the fraction of
             // redline. At lambda 0.65 and 3500 of 7000 rpm this gives 0.05.
-            float leanSeverity = (0.75f - lambda) * RPMWearFactor(rpm);
-            state.AddStressPeak(leanSeverity * 0.01f * stressRateMultiplier * dt);
+            float richSeverity = (0.75f - lambda) * RPMWearFactor(rpm);
+            state.AddStressPeak(richSeverity * 0.01f * stressRateMultiplier * dt);
         }
 
         // Overboost loads intake manifold gasket
@@ -1030,24 +1030,24 @@ public class DamageSimulation : MonoBehaviour
         }
 
         // Effective gasket leak: 0 at or above head health 0.6.
-        float hHead = Pow15(Mathf.InverseLerp(0.6f, 0.15f, GetHealth("head")));
-        if (HasFailed("head")) hHead = 1f; // breached gasket is full on
+        float headGasketLeak = Pow15(Mathf.InverseLerp(0.6f, 0.15f, GetHealth("head")));
+        if (HasFailed("head")) headGasketLeak = 1f; // breached gasket is full on
 
-        float hPist = Pow15(Mathf.InverseLerp(0.7f, 0.1f, GetHealth("pistons")));
-        if (HasFailed("pistons")) hPist = 1f;
+        float ringBlowBy = Pow15(Mathf.InverseLerp(0.7f, 0.1f, GetHealth("pistons")));
+        if (HasFailed("pistons")) ringBlowBy = 1f;
 
         float redlineRPM = Mathf.Max(_redlineRPM, 1000f);
 
         // Coolant loss is a head-seal event, growing with load;
         // plus a small slow loss from a damaged radiator even at idle.
-        coolantLevel -= coolantLossRate * hHead * (0.3f + throttleOpen) * dt;
+        coolantLevel -= coolantLossRate * headGasketLeak * (0.3f + throttleOpen) * dt;
         // A radiator below health 0.4 leaks up to 0.002 per second, with the engine running or
         // not.
         coolantLevel -= 0.002f * Mathf.InverseLerp(0.4f, 0f, GetHealth("radiator")) * dt;
 
         // Oil burn eases in below piston health 0.7, scaled by engine speed.
         // Plus a small loss from a badly worn block.
-        oilLevel -= oilBurnRate * hPist * Mathf.Clamp01(rpm / redlineRPM) * dt;
+        oilLevel -= oilBurnRate * ringBlowBy * Mathf.Clamp01(rpm / redlineRPM) * dt;
         oilLevel -= 0.001f * Mathf.InverseLerp(0.4f, 0f, GetHealth("block")) * dt;
 
         // Levels never go below 0 or above 1.
