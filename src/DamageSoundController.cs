@@ -387,8 +387,8 @@ public class DamageSoundController
 
         // Metallic 1 gives tone weight 1.0 and noise-tail weight 0.4; metallic 0 gives 0.25 and
         // 1.1.
-        float hitNoiseMix = 0.25f + 0.75f * st.clatterMetallic;
-        float hitRingMix = 1.1f - 0.7f * st.clatterMetallic;
+        float hitToneMix = 0.25f + 0.75f * st.clatterMetallic;
+        float hitNoiseTailMix = 1.1f - 0.7f * st.clatterMetallic;
 
         float noiseLp = 0f;
         float bpLow = 0f;
@@ -432,8 +432,8 @@ public class DamageSoundController
                 bounceTail += Mathf.Exp(-30f * dt) * bigAmp[k];
             }
 
-            float dry = hits * 0.55f * hitNoiseMix
-                      + noiseLp * hitTail * hitRingMix
+            float dry = hits * 0.55f * hitToneMix
+                      + noiseLp * hitTail * hitNoiseTailMix
                       + bounces
                       + bpLow * bounceTail * 1.2f;
             data[i] = (float)Math.Tanh(dry * 1.3f) * 0.85f;
