@@ -176,9 +176,9 @@ public class DamageVisualManager : MonoBehaviour
     {
         var exhaust = _evm != null ? _evm.GetExhaustInstance() : null;
         if (exhaust == null) return null;
-        var mat = DamageSurfaceSampler.FindExhaustSmoke(exhaust.transform);
-        if (mat == null) return null;
-        var r = mat.GetComponent<ParticleSystemRenderer>();
+        var smoke = DamageSurfaceSampler.FindExhaustSmoke(exhaust.transform);
+        if (smoke == null) return null;
+        var r = smoke.GetComponent<ParticleSystemRenderer>();
         return r ? r.sharedMaterial : null;
     }
 

@@ -709,7 +709,7 @@ public class DebugCaptureEngine
         float warmup = 1f, oilVF = 1f;
 
         // Coolant temperature fed to the knock model (90C when no thermal manager)
-        float thermostatOpening = 90f;
+        float knockCoolantTemp = 90f;
         bool fanActive = false;
         if (thermal != null)
         {
@@ -718,7 +718,7 @@ public class DebugCaptureEngine
             exhaust = thermal.ExhaustTemp_C;
             head = thermal.HeadTemp_C;
             iat = thermal.GetIAT_C();
-            thermostatOpening = thermal.CoolantTemp_C;
+            knockCoolantTemp = thermal.CoolantTemp_C;
             warmup = thermal.GetWarmupEnrichment();
             oilVF = thermal.GetOilViscosityFactor();
             fanActive = thermal.FanActive;
@@ -744,7 +744,7 @@ public class DebugCaptureEngine
         float mbt = EngineSimulation.Physics.Calculators.CombustionCalculator.MBT(config, physics.rpm, manifoldNormalized, resid);
         float knockLimit = EngineSimulation.Physics.Calculators.KnockCalculator.CalculateLimit(
             config.compressionRatio, config.fuelOctaneRating, physics.mapKPa, config.baroKPa,
-            physics.actualLambda, thermostatOpening, iat,
+            physics.actualLambda, knockCoolantTemp, iat,
             physics.rpm, config.bore_mm);
 
         // Ignition and knock (if petrol)

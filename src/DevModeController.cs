@@ -325,16 +325,16 @@ public class DevModeController : MonoBehaviour
         string cutName = cfg.revLimiterCutMode == LimiterCutMode.Fuel ? "FUEL" : "SPARK";
         window.SetTruthValue("rl.cfg", $"{cfg.revLimiterRPM:F0} / {(softBand ? $"{cfg.revLimiterSoftBandRPM:F0} soft" : "hard")} / {cutName}");
         float cutNow  = physics.RevLimiterCutFraction;
-        float dutyGap = physics.LimiterCutDuty;
+        float measuredDuty = physics.LimiterCutDuty;
         window.SetTruthValue("rl.cut", cutNow > 0f
                 ? $"{cutName} — {physics.LimiterEngagedTime_s*1000f:F0}ms, min {physics.LimiterMinRPM:F0} rpm"
                 : "off",
             cutNow > 0f ? DevSeverity.Warn : DevSeverity.Neutral);
         // The row is green when the measured cut duty is within 0.25 of the demanded cut fraction,
         // and red otherwise; it stays neutral while no cut is demanded.
-        window.SetTruthValue("rl.duty", $"{cutNow:F2} vs {dutyGap:F2}",
+        window.SetTruthValue("rl.duty", $"{cutNow:F2} vs {measuredDuty:F2}",
             cutNow <= 0f ? DevSeverity.Neutral
-            : Mathf.Abs(dutyGap - cutNow) < 0.25f ? DevSeverity.Ok : DevSeverity.Bad);
+            : Mathf.Abs(measuredDuty - cutNow) < 0.25f ? DevSeverity.Ok : DevSeverity.Bad);
         window.SetTruthValue("rl.ep", physics.LimiterEpisodeCount > 0
                 ? $"#{physics.LimiterEpisodeCount}: {physics.LimiterLastDuration_s*1000f:F0}ms, " +
                   $"{physics.LimiterLastPeakRPM:F0}→{physics.LimiterLastReleaseRPM:F0} rpm, " +
