@@ -202,7 +202,7 @@ public class DebugCaptureEngine
         maxDynoPower = float.MinValue;
 
         // Capture header legend with invariant culture
-        var prev2 = PushInvariantCulture();
+        var prev = PushInvariantCulture();
         try
         {
             if (includeHeaderLegend)
@@ -213,7 +213,7 @@ public class DebugCaptureEngine
         }
         finally
         {
-            CultureInfo.CurrentCulture = prev2;
+            CultureInfo.CurrentCulture = prev;
         }
 
         LastStatus = "CAPTURING";
