@@ -1330,10 +1330,9 @@ public class DebugCaptureEngine
 
         // Fuel/Air checks — only when combustion active (not during DFCO or any cut mode)
         float lambda = physics.actualLambda;
-        bool cutActiveForFuel = cutActive;
         // Lambda checks need fuel actually flowing (above 0.01 g/s) and no cut, so lean readings
         // during DFCO or a limiter cut are not flagged.
-        if (rpm > 500f && ecu.fuelRate_gps > 0.01f && !cutActiveForFuel)
+        if (rpm > 500f && ecu.fuelRate_gps > 0.01f && !cutActive)
         {
             if (lambda < 0.7f)
                 issues.Add("VERY_RICH");
