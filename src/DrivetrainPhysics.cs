@@ -81,9 +81,7 @@ public class DrivetrainPhysics
         float curGearRatio = currentGear == 0 ? 0f : gearbox.GetCurrentRatio(currentGear);
 
         // Dyno computes actual RPM, damping, brake load
-        float result = dyno.Update(gearboxOutputTorque, diffTorque, engineRPM, engineAngularVelocity, engineInertia, curGearRatio, clutchLocked, clutchEngaged, dt);
-
-        return result;
+        return dyno.Update(gearboxOutputTorque, diffTorque, engineRPM, engineAngularVelocity, engineInertia, curGearRatio, clutchLocked, clutchEngaged, dt);
     }
 
     public ClutchSimulation.ClutchState GetClutchState() => clutch.currentState;

@@ -332,9 +332,8 @@ public class DynoSimulation
      public float Update(float inputTorque_Nm, float grossInputTorque_Nm, float engineRPM, float engineAngularVelocity, float engineInertia, float gearRatio, bool clutchLocked, bool clutchEngaged, float dt)
     {
         drumTorque_Nm = inputTorque_Nm;
-        // Despite its name this holds the incoming engine velocity, and it is returned unchanged;
-        // the dyno never alters the engine speed.
-        float prevAngularVelocity = engineAngularVelocity;
+        // The incoming engine velocity is returned unchanged; the dyno never alters the engine
+        // speed.
         // Update control mode (PID run, ramp etc.)
         UpdateControlMode(engineRPM, dt);
 
@@ -440,7 +439,7 @@ public class DynoSimulation
             measuredTorque_Nm = 0f;
         }
 
-        return prevAngularVelocity;
+        return engineAngularVelocity;
     }
 
     /// <summary>Run the control mode logic before physics</summary>
