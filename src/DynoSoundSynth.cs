@@ -103,7 +103,7 @@ public class DynoSoundSynth : MonoBehaviour
         float kLoad = 1f - Mathf.Exp(-1f / (_sr * Mathf.Max(0.01f, loadSmoothTime)));
         // The envelope gate is on or off only, so crossing minActivationRPM starts an attack or a
         // release rather than scaling the level.
-        float englishAmpTarget = targetDrumRPM > minActivationRPM ? 1f : 0f;
+        float gateTarget = targetDrumRPM > minActivationRPM ? 1f : 0f;
         float attackCoefficient = Mathf.Exp(-1f / (_sr * attackTime));
         float releaseCoefficient = Mathf.Exp(-1f / (_sr * releaseTime));
 
@@ -125,15 +125,15 @@ public class DynoSoundSynth : MonoBehaviour
             _sPower += (_powerNorm - _sPower) * kLoad;
             // Attack coefficient while rising toward the gate target, release coefficient while
             // falling.
-            float envelopeTarget = _envelope < englishAmpTarget ? attackCoefficient : releaseCoefficient;
-            _envelope = envelopeTarget * _envelope + (1f - envelopeTarget) * englishAmpTarget;
+            float envelopeCoeff = _envelope < gateTarget ? attackCoefficient : releaseCoefficient;
+            _envelope = envelopeCoeff * _envelope + (1f - envelopeCoeff) * gateTarget;
             // Frames with the envelope below the floor are written as zero and skip the
             // oscillators, so their phases pause until the sound returns.
             if (_envelope < 0.0004f) { for (int j = 0; j < channels; j++) data[i + j] = 0f; continue; }
 
-            float normalizedWhiteNoise = Mathf.Clamp01(_sDrumRPM / _maxRPMRef);
-            float loadedDynamicFactor = Mathf.Max(_sExcit, _sBrake);
-            float whineDrive = Mathf.Clamp01(loadedDynamicFactor * 0.7f + _sPower * 0.5f);
+            float speedNorm = Mathf.Clamp01(_sDrumRPM / _maxRPMRef);
+            float loadNorm = Mathf.Max(_sExcit, _sBrake);
+            float whineDrive = Mathf.Clamp01(loadNorm * 0.7f + _sPower * 0.5f);
 
             float drumHz = _sDrumRPM / 60f;
             _shaftPhase += drumHz / _sr; if (_shaftPhase >= 1f) _shaftPhase -= 1f;
@@ -156,7 +156,7 @@ public class DynoSoundSynth : MonoBehaviour
             _whinePhase2 += whineFreq * 1.006f / _sr; if (_whinePhase2 >= 1f) _whinePhase2 -= 1f;
             // Load raises the rolloff so the harmonic series gets brighter under load; the lower
             // clamp reuses AR_RHO as 0.3.
-            float rolloff = Mathf.Clamp(whineRolloff + loadedDynamicFactor * 0.14f, AR_RHO, 0.92f);
+            float rolloff = Mathf.Clamp(whineRolloff + loadNorm * 0.14f, AR_RHO, 0.92f);
             float blade1 = 0f, blade2 = 0f, bladeNorm = 1f, harmAmp = 0f;
             // Harmonics above the ceiling are dropped to avoid aliasing; the sum is divided by the
             // summed weights so its peak stays within 1.
@@ -165,9 +165,9 @@ public class DynoSoundSynth : MonoBehaviour
                 blade2 += Mathf.Sin(_whinePhase2 * h % 1f * 6.2831855f) * bladeNorm;
                 harmAmp += bladeNorm; bladeNorm *= rolloff; }
             if (harmAmp > 0f) { blade1 /= harmAmp; blade2 /= harmAmp; }
-            float whieSubharmonic = blade1 * 0.7f + blade2 * AR_RHO;
-            float whineSigma = (0.25f + 0.75f * Mathf.Pow(normalizedWhiteNoise, 0.7f)) * (0.55f + 0.45f * loadedDynamicFactor);
-            float whineOut = whieSubharmonic * whineLevel * whineSigma;
+            float whineMix = blade1 * 0.7f + blade2 * AR_RHO;
+            float whineSigma = (0.25f + 0.75f * Mathf.Pow(speedNorm, 0.7f)) * (0.55f + 0.45f * loadNorm);
+            float whineOut = whineMix * whineLevel * whineSigma;
             // Both body bandpasses run in parallel on the same whine and are blended wet against
             // dry by bodyResonanceAmount.
             float whineB = _body1.Process(whineOut) + _body2.Process(whineOut);
@@ -177,30 +177,30 @@ public class DynoSoundSynth : MonoBehaviour
             float gearHz = drumHz * gearMeshVanes * driftFactor;
             // The gear phase advances only while this branch runs, so it holds its value while the
             // tone is gated off.
-            if (gearHz < halfSr && normalizedWhiteNoise > 0.02f)
+            if (gearHz < halfSr && speedNorm > 0.02f)
             {
                 _gearPhase += gearHz / _sr; if (_gearPhase >= 1f) _gearPhase -= 1f;
                 float gear = Mathf.Sin(_gearPhase * Mathf.PI * 2f);
                 if (gearHz * 2f < halfSr) gear += 0.35f * Mathf.Sin(_gearPhase * Mathf.PI * 4f);
-                float gearSigma = Mathf.Pow(normalizedWhiteNoise, 0.9f) * (0.6f + 0.4f * loadedDynamicFactor);
+                float gearSigma = Mathf.Pow(speedNorm, 0.9f) * (0.6f + 0.4f * loadNorm);
                 signalSample += gear * gearWhineLevel * gearSigma;
             }
 
             // Bearing ring
-            if (normalizedWhiteNoise > 0.02f)
+            if (speedNorm > 0.02f)
             {
                 float ring = _bearingBP.Process(White());
                 // Bearing noise is amplitude-modulated 12% at shaft rate, one ripple per drum
                 // revolution.
                 ring *= 1f + 0.12f * Mathf.Sin(_shaftPhase * Mathf.PI * 2f);
-                signalSample += ring * bearingRingLevel * (normalizedWhiteNoise * normalizedWhiteNoise);
+                signalSample += ring * bearingRingLevel * (speedNorm * speedNorm);
             }
 
             // Windage hiss
-            if (normalizedWhiteNoise > 0.03f)
+            if (speedNorm > 0.03f)
             {
                 float windageNoise = _windageLP.Process(White());
-                float windageSigma = normalizedWhiteNoise * normalizedWhiteNoise * (0.7f + AR_RHO * whineDrive);
+                float windageSigma = speedNorm * speedNorm * (0.7f + AR_RHO * whineDrive);
                 signalSample += windageNoise * windageLevel * windageSigma;
             }
 
@@ -209,7 +209,7 @@ public class DynoSoundSynth : MonoBehaviour
             float rumble = Mathf.Sin(_rumblePhase * Mathf.PI * 2f) * 0.5f + Mathf.Sin(_rumblePhase * Mathf.PI * 4f) * AR_RHO;
             float rumbleNoise = _rumbleLP.Process(White());
             float rumbleSample = rumble * 0.6f + rumbleNoise * 0.4f;
-            float rumbleSigma = (AR_RHO + 0.7f * normalizedWhiteNoise) * (0.6f + 0.4f * whineDrive);
+            float rumbleSigma = (AR_RHO + 0.7f * speedNorm) * (0.6f + 0.4f * whineDrive);
             signalSample += rumbleSample * rumbleLevel * rumbleSigma;
 
             // Load Drone
@@ -220,7 +220,7 @@ public class DynoSoundSynth : MonoBehaviour
                 // Rectified sine, rescaled to -1..1, adds an edge at twice the drone frequency.
                 float droneSquare = Mathf.Abs(droneWave) * 2f - 1f;
                 float droneTone = droneWave * 0.6f + droneSquare * 0.4f;
-                signalSample += droneTone * loadDroneLevel * _sExcit * (0.4f + 0.6f * normalizedWhiteNoise);
+                signalSample += droneTone * loadDroneLevel * _sExcit * (0.4f + 0.6f * speedNorm);
                 if (emBuzzLevel > 0f)
                 {
                     float emFreq = whineFreq * 2f;
@@ -230,7 +230,7 @@ public class DynoSoundSynth : MonoBehaviour
                         // The sine is overdriven 1.8 times then hard clipped, giving a flat-topped
                         // buzz an octave above the whine.
                         float emBuzz = Mathf.Clamp(Mathf.Sin(_emPhase * Mathf.PI * 2f) * 1.8f, -1f, 1f);
-                        signalSample += emBuzz * emBuzzLevel * _sExcit * Mathf.Sqrt(normalizedWhiteNoise);
+                        signalSample += emBuzz * emBuzzLevel * _sExcit * Mathf.Sqrt(speedNorm);
                     }
                 }
             }
