@@ -43,7 +43,7 @@ public class DynoSoundSynth : MonoBehaviour
     System.Random _rng;
     float _arState;                       // AR1Next state
     const float AR_RHO = 0.3f;
-    readonly float AR_SCALE = Mathf.Sqrt(1f - 0.3f * 0.3f);
+    readonly float AR_SCALE = Mathf.Sqrt(1f - AR_RHO * AR_RHO);
     float _dcX1, _dcY1;
     const float DC_R = 0.995f;
     float _maxRPMRef = 8000f;
