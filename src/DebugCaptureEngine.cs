@@ -202,7 +202,7 @@ public class DebugCaptureEngine
         maxDynoPower = float.MinValue;
 
         // Capture header legend with invariant culture
-        var prev2 = PushInvariantCulture();
+        var prev = PushInvariantCulture();
         try
         {
             if (includeHeaderLegend)
@@ -213,7 +213,7 @@ public class DebugCaptureEngine
         }
         finally
         {
-            CultureInfo.CurrentCulture = prev2;
+            CultureInfo.CurrentCulture = prev;
         }
 
         LastStatus = "CAPTURING";
@@ -709,7 +709,7 @@ public class DebugCaptureEngine
         float warmup = 1f, oilVF = 1f;
 
         // Coolant temperature fed to the knock model (90C when no thermal manager)
-        float thermostatOpening = 90f;
+        float knockCoolantTemp = 90f;
         bool fanActive = false;
         if (thermal != null)
         {
@@ -718,7 +718,7 @@ public class DebugCaptureEngine
             exhaust = thermal.ExhaustTemp_C;
             head = thermal.HeadTemp_C;
             iat = thermal.GetIAT_C();
-            thermostatOpening = thermal.CoolantTemp_C;
+            knockCoolantTemp = thermal.CoolantTemp_C;
             warmup = thermal.GetWarmupEnrichment();
             oilVF = thermal.GetOilViscosityFactor();
             fanActive = thermal.FanActive;
@@ -744,7 +744,7 @@ public class DebugCaptureEngine
         float mbt = EngineSimulation.Physics.Calculators.CombustionCalculator.MBT(config, physics.rpm, manifoldNormalized, resid);
         float knockLimit = EngineSimulation.Physics.Calculators.KnockCalculator.CalculateLimit(
             config.compressionRatio, config.fuelOctaneRating, physics.mapKPa, config.baroKPa,
-            physics.actualLambda, thermostatOpening, iat,
+            physics.actualLambda, knockCoolantTemp, iat,
             physics.rpm, config.bore_mm);
 
         // Ignition and knock (if petrol)
@@ -1330,10 +1330,9 @@ public class DebugCaptureEngine
 
         // Fuel/Air checks — only when combustion active (not during DFCO or any cut mode)
         float lambda = physics.actualLambda;
-        bool cutActiveForFuel = cutActive;
         // Lambda checks need fuel actually flowing (above 0.01 g/s) and no cut, so lean readings
         // during DFCO or a limiter cut are not flagged.
-        if (rpm > 500f && ecu.fuelRate_gps > 0.01f && !cutActiveForFuel)
+        if (rpm > 500f && ecu.fuelRate_gps > 0.01f && !cutActive)
         {
             if (lambda < 0.7f)
                 issues.Add("VERY_RICH");
