@@ -454,13 +454,13 @@ public class EngineController : MonoBehaviour
         float currentVoltage = battery?.GetVoltage_V() ?? 12.6f;
 
         // Update fuel pressure simulation
-        // Convert fuel consumption from g/s to L/min
-        float fuelFlow_L_per_min = 0f;
+        // Convert fuel consumption from g/s to cc/min
+        float fuelFlow_ccPerMin = 0f;
         if (ecu.fuelRate_gps > 0.0f)
         {
-            // g/s divided by kg/L gives a number 1000 times too large for L/s unless fuelDensity
-            // is in g/L. The ×60 converts per second to per minute. This is left as written.
-            fuelFlow_L_per_min = (ecu.fuelRate_gps / config.fuelDensity_kgPerL) * 60.0f;
+            // g/s divided by kg/L gives cc/s, because kg/L equals g/cc.
+            // The ×60 converts per second to per minute.
+            fuelFlow_ccPerMin = (ecu.fuelRate_gps / config.fuelDensity_kgPerL) * 60.0f;
         }
         
         fuelPressure.Update(
@@ -468,7 +468,7 @@ public class EngineController : MonoBehaviour
             cranking,
             combustionEnabled,
             physics.rpm,
-            fuelFlow_L_per_min,
+            fuelFlow_ccPerMin,
             currentVoltage,
             dt
         );
