@@ -691,7 +691,7 @@ public class EngineController : MonoBehaviour
         if (ecu is PetrolECU fuelCommitEcu)
             fuelCommitEcu.CommitDeliveredFuel(deliveredFuelRate, physics.rpm, dt);
 
-        bool clearFloodActive = ecu is PetrolECU pEcu2 && pEcu2.clearFloodActive;
+        bool clearFloodActive = ecu is PetrolECU clearFloodEcu && clearFloodEcu.clearFloodActive;
 
         physics.Step(
             physicsThrottle,
