@@ -120,8 +120,8 @@ namespace EngineSimulation.Physics.Calculators
                 if (loadRatio > 1f)
                 {
                     // Boost raises charge density; the gain tapers off as the pressure ratio rises.
-                    float referenceFinderDifferentialValves = Mathf.Lerp(1.0f, 0.85f, (loadRatio - 1f) / 1.5f);
-                    ve *= loadRatio * referenceFinderDifferentialValves;
+                    float boostGainTaper = Mathf.Lerp(1.0f, 0.85f, (loadRatio - 1f) / 1.5f);
+                    ve *= loadRatio * boostGainTaper;
                 }
             }
             // The wider 180 cap allows boosted VE above the naturally aspirated 125 hard max.
@@ -167,29 +167,29 @@ namespace EngineSimulation.Physics.Calculators
             float exhaustBackPressureKPa = (exhaust != null ? exhaust.backPressure_kPa : 4f);
             // Ratio of exhaust-side pressure to MAP. Back-pressure scales with the square of rpm
             // relative to 4000 rpm.
-            float torqueDifferentialMultiple = (exhaustKPa + exhaustBackPressureKPa * rpmNorm * rpmNorm) / p;
+            float exhaustToMapRatio = (exhaustKPa + exhaustBackPressureKPa * rpmNorm * rpmNorm) / p;
             // Clearance share, 1/(CR-1). The floor of 1 avoids division by zero or by a negative
             // for CR of 2 or less.
-            float surfaceFinish = 1.0f / Mathf.Max(compressionRatio - 1f, 1f);
+            float clearanceShare = 1.0f / Mathf.Max(compressionRatio - 1f, 1f);
             // Residual re-expansion only counts when exhaust pressure exceeds MAP. Under boost
             // this term is 0.
-            float expanded = Mathf.Pow(Mathf.Max(torqueDifferentialMultiple, 1.0f), 1.0f / RESIDUAL_POLYTROPIC_N);
-            float dwellScav = surfaceFinish * (expanded - 1f);
+            float expanded = Mathf.Pow(Mathf.Max(exhaustToMapRatio, 1.0f), 1.0f / RESIDUAL_POLYTROPIC_N);
+            float dwellScav = clearanceShare * (expanded - 1f);
 
             // Overlap backflow grows with the square of overlap and with the pressure margin, and falls with rpm.
             float ovp = cam.GetValveOverlap_deg();
             float overlapBackflow = 0f;
             // Backflow only when exhaust-side pressure exceeds MAP, which excludes most boosted
             // running.
-            if (ovp > 0f && torqueDifferentialMultiple > 1.0f)
+            if (ovp > 0f && exhaustToMapRatio > 1.0f)
             {
                 float overlapNorm = ovp / OVERLAP_REFERENCE_DEG;
                 overlapNorm *= overlapNorm;
                 // The 1000/rpm term gives less time for backflow at speed. The rpm floor caps this
                 // at 10.
-                float product = 1000f / rpm;
-                float backpressureMargin = Mathf.Sqrt(torqueDifferentialMultiple - 1f);
-                overlapBackflow = OVERLAP_BACKFLOW_SCALE * overlapNorm * product * backpressureMargin;
+                float backflowTime = 1000f / rpm;
+                float backpressureMargin = Mathf.Sqrt(exhaustToMapRatio - 1f);
+                overlapBackflow = OVERLAP_BACKFLOW_SCALE * overlapNorm * backflowTime * backpressureMargin;
             }
 
             return Mathf.Clamp(dwellScav + overlapBackflow, 0f, RESIDUAL_MAX);
@@ -214,17 +214,17 @@ namespace EngineSimulation.Physics.Calculators
             }
 
             // Port flow coefficient is part of the cylinder head spec.
-            float flowCollarCoefficient = head.intakePortFlowCoefficient / REFERENCE_FLOW_COEFFICIENT;
+            float portFlowRatio = head.intakePortFlowCoefficient / REFERENCE_FLOW_COEFFICIENT;
 
             // sqrt keeps the port term from dominating the other factors.
-            float flowFactor = Mathf.Sqrt(Mathf.Max(0f, valveRatio * flowCollarCoefficient));
-            float liftCollar = cam.intakeLift_mm / REFERENCE_CAM_LIFT_MM;
+            float flowFactor = Mathf.Sqrt(Mathf.Max(0f, valveRatio * portFlowRatio));
+            float liftFactor = cam.intakeLift_mm / REFERENCE_CAM_LIFT_MM;
             // Lift at 0.8 of the reference maps to 0.9 and lift at 1.2 to 1.1. Lerp clamps, so the
             // later 0.85..1.15 clamp cannot bind.
-            liftCollar = Mathf.Lerp(0.9f, 1.1f, (liftCollar - 0.8f) / 0.4f);
-            liftCollar = Mathf.Clamp(liftCollar, 0.85f, 1.15f);
+            liftFactor = Mathf.Lerp(0.9f, 1.1f, (liftFactor - 0.8f) / 0.4f);
+            liftFactor = Mathf.Clamp(liftFactor, 0.85f, 1.15f);
             float valveCountFactor = head.valvesPerCylinder >= 4 ? 1.0f : 0.95f;
-            return flowFactor * liftCollar * valveCountFactor;
+            return flowFactor * liftFactor * valveCountFactor;
         }
 
         /// <summary>Valve float: above the head's max rpm, VE falls off linearly to VALVE_FLOAT_FLOOR over
@@ -258,15 +258,15 @@ namespace EngineSimulation.Physics.Calculators
         private static float CalculateCamTimingFactor(Camshaft cam, float rpm, float cylinderVolume_L)
         {
             // Peak-VE rpm from intake duration; bigger cylinders peak lower.
-            float venueRpm = cam.intakeDuration_deg * 25f;
+            float peakRpm = cam.intakeDuration_deg * 25f;
             if (cylinderVolume_L > 0.01f)
             {
                 // Cube-root scaling: a cylinder twice the reference volume peaks at about 0.79
                 // times the rpm.
-                venueRpm *= Mathf.Pow(REFERENCE_CYLINDER_L / cylinderVolume_L, 1f / 3f);
+                peakRpm *= Mathf.Pow(REFERENCE_CYLINDER_L / cylinderVolume_L, 1f / 3f);
             }
-            float breadth = venueRpm * (0.4f + cam.aggressiveness * 0.2f);           // more aggressive cams widen the band
-            float lobe = Mathf.Exp(-((rpm - venueRpm) * (rpm - venueRpm)) / (2f * breadth * breadth));
+            float breadth = peakRpm * (0.4f + cam.aggressiveness * 0.2f);           // more aggressive cams widen the band
+            float lobe = Mathf.Exp(-((rpm - peakRpm) * (rpm - peakRpm)) / (2f * breadth * breadth));
             // Away from the peak VE drops to 0.75. This reuses RESIDUAL_MAX, so changing that
             // ceiling also changes this floor.
             float liftCurve = Mathf.Lerp(RESIDUAL_MAX, 1.0f, lobe);
@@ -337,9 +337,9 @@ namespace EngineSimulation.Physics.Calculators
             float collectorCountFactor = Mathf.Lerp(1f - (cylinders - 4) * 0.02f, 1f + (cylinders - 4) * 0.01f, Mathf.Clamp01((rpm - 3000f) / 4000f));
             // Lerp clamps, so a single primary gives 1.05 and six or more give 0.95.
             float pulseCountFactor = Mathf.Lerp(1.05f, 0.95f, (pulsesPerCollector - 1f) / 5f);
-            float resonanceDamper = tunedRpm * 0.2f * collectorFactor;
-            float rpmCorrection = tunedRpm - rpm;
-            float resonance = (exhaust.collectorType == ExhaustHeader.CollectorType.LogStyle ? 0.02f : 0.05f) * Mathf.Exp(-(rpmCorrection * rpmCorrection) / (2f * resonanceDamper * resonanceDamper));
+            float resonanceWidth = tunedRpm * 0.2f * collectorFactor;
+            float rpmOffset = tunedRpm - rpm;
+            float resonance = (exhaust.collectorType == ExhaustHeader.CollectorType.LogStyle ? 0.02f : 0.05f) * Mathf.Exp(-(rpmOffset * rpmOffset) / (2f * resonanceWidth * resonanceWidth));
             // Lerp clamps, so back-pressure of 10 kPa or more costs the full 5%.
             float backPressureFactor = Mathf.Lerp(1.0f, 0.95f, exhaust.backPressure_kPa / 10f);
             return (1f + resonance) * backPressureFactor * collectorCountFactor * pulseCountFactor;
