@@ -206,11 +206,10 @@ namespace EngineSimulation.Physics.Calculators
                 // gives about 1.22.
                 valveRatio *= Mathf.Sqrt(intakeValves / 2f);
             }
-            float referenceBore = REFERENCE_BORE_MM;
             // A non-positive or unset bore skips the normalization rather than dividing by it.
             if (bore_mm > 1f)
             {
-                valveRatio *= referenceBore / bore_mm;
+                valveRatio *= REFERENCE_BORE_MM / bore_mm;
             }
 
             // Port flow coefficient is part of the cylinder head spec.
