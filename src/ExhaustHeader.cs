@@ -130,8 +130,8 @@ public class ExhaustHeader : EngineComponent
     {
         // Millimetre inputs give mm³, and dividing by 1000 gives cc. For example, a 38 mm by 700
         // mm primary is π·19²·700/1000 ≈ 794 cc.
-        float radiusMeters = (primaryDiameter_mm / 2f);
-        return Mathf.PI * radiusMeters * radiusMeters * primaryLength_mm / 1000f;
+        float radius_mm = (primaryDiameter_mm / 2f);
+        return Mathf.PI * radius_mm * radius_mm * primaryLength_mm / 1000f;
     }
 
     /// <summary>
