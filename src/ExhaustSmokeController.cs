@@ -196,8 +196,8 @@ public class ExhaustSmokeController : MonoBehaviour
         Vector3 b = Vector3.Cross(dir, a).normalized;
         Vector3 c = Vector3.Cross(dir, b);
         // Offsets of up to tan(12°) ≈ 0.21 on each perpendicular axis tilt the direction by about
-        // 12° at most. The literal matches PlumeConeHalfAngle.
-        Vector2 p = Random.insideUnitCircle * Mathf.Tan(12f * Mathf.Deg2Rad);
+        // 12° at most.
+        Vector2 p = Random.insideUnitCircle * Mathf.Tan(PlumeConeHalfAngle * Mathf.Deg2Rad);
         return (dir + b * p.x + c * p.y).normalized * speed;
     }
 
