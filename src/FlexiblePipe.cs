@@ -333,14 +333,14 @@ public class FlexiblePipe : MonoBehaviour
         // When the ends come closer than at rest, both tangents are scaled up together so the
         // body bows out; when they move apart, the tangents shrink.
         float tanScale = 1f;
-        float slipGain = profile != null ? profile.slackBulge : 0f;
-        if (slipGain > 0f)
+        float slackGain = profile != null ? profile.slackBulge : 0f;
+        if (slackGain > 0f)
         {
             float sep  = Vector3.Distance(defEndA_pos, defEndB_pos);
             float tn   = sep / _restEndSeparation;                    // normalized separation (1 = rest, <1 = pulled in)
             // With gain 1 and ends pulled to 80% of rest, the scale is 1.2; the clamp keeps
             // tangents between a quarter and four times nominal.
-            tanScale   = Mathf.Clamp(1f + (1f - tn) * slipGain, 0.25f, 4f);
+            tanScale   = Mathf.Clamp(1f + (1f - tn) * slackGain, 0.25f, 4f);
         }
 
         // ----- deformed curve + bone placement -----
