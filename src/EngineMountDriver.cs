@@ -146,15 +146,15 @@ public class EngineMountDriver : MonoBehaviour
 
         // Axes: the twist axis is the roll axis; the cylinder axis is
         // orthogonalised against it, and the third axis completes the set.
-        Vector3 up = mountTwistAxis.sqrMagnitude > 1e-6f ? mountTwistAxis.normalized : Vector3.right;
+        Vector3 twistAx = mountTwistAxis.sqrMagnitude > 1e-6f ? mountTwistAxis.normalized : Vector3.right;
         // Removes the twist-axis component so the bore axis stays perpendicular to it; the
         // fallbacks cover a cylinder axis parallel to the twist axis.
-        Vector3 crankAx = cylinderAxis - up * Vector3.Dot(cylinderAxis, up);
-        if (crankAx.sqrMagnitude < 1e-6f) crankAx = Vector3.up - up * Vector3.Dot(Vector3.up, up);
+        Vector3 cylinderAx = cylinderAxis - twistAx * Vector3.Dot(cylinderAxis, twistAx);
+        if (cylinderAx.sqrMagnitude < 1e-6f) cylinderAx = Vector3.up - twistAx * Vector3.Dot(Vector3.up, twistAx);
         // Reached only when the twist axis is parallel to world up as well.
-        if (crankAx.sqrMagnitude < 1e-6f) crankAx = Vector3.forward;
-        crankAx.Normalize();
-        Vector3 boreAx = Vector3.Cross(up, crankAx);
+        if (cylinderAx.sqrMagnitude < 1e-6f) cylinderAx = Vector3.forward;
+        cylinderAx.Normalize();
+        Vector3 foreAftAx = Vector3.Cross(twistAx, cylinderAx);
 
         // ------------------------------------------------------------
         // RENDER-ALIASING GUARD
@@ -239,7 +239,7 @@ public class EngineMountDriver : MonoBehaviour
 
         // Rotation is set outright, not combined with the rest rotation, so any authored local
         // rotation on the block root is replaced.
-        blockRoot.localRotation = Quaternion.AngleAxis(_smoothedAngle + fireRoll, up);
+        blockRoot.localRotation = Quaternion.AngleAxis(_smoothedAngle + fireRoll, twistAx);
 
         // Decays at e^-8 per second, about 0.00034 after one second; the threshold skips the
         // multiply once the jolt is negligible.
@@ -250,9 +250,9 @@ public class EngineMountDriver : MonoBehaviour
         // POSITION: vibration along the cylinder axis, fore/aft noise plus
         // the share of the firing roll that leaks into it, and a small
         // share along the twist axis.
-        Vector3 translation = crankAx * vibY
-                            + boreAx * (vibX + fireRoll * foreAftCoupling * 0.01f)
-                            + up     * vibZ;
+        Vector3 translation = cylinderAx * vibY
+                            + foreAftAx * (vibX + fireRoll * foreAftCoupling * 0.01f)
+                            + twistAx * vibZ;
 
         // Position is rebuilt from the rest base each frame, so nothing accumulates except the
         // decaying jolt.
