@@ -39,10 +39,10 @@ public struct AxisConfig
     {
         // The redline is held to 1500..5000 before it acts as a floor. A 9000 RPM redline
         // therefore gives no more than 5000 as the floor.
-        float mechDing = Mathf.Min(5000f, Mathf.Max(mechanicalRedlineRPM, 1500f));
+        float redlineFloor = Mathf.Min(5000f, Mathf.Max(mechanicalRedlineRPM, 1500f));
         // Example: limiter 6800 and redline 7200 (held to 5000) give max 6800, which rounds up to
         // 7000. Limiter 7000 stays at 7000.
-        float ceiling = Mathf.Ceil(Mathf.Max(revLimiterRPM, mechDing) / 500f) * 500f;
+        float ceiling = Mathf.Ceil(Mathf.Max(revLimiterRPM, redlineFloor) / 500f) * 500f;
         return new AxisConfig { label = "RPM", units = "RPM", minValue = 500f, maxValue = ceiling };
     }
 
