@@ -423,8 +423,8 @@ public class PetrolECU : IECU, IEngineControl
         float rho_kg_m3 = airDensitySTP_kg_m3 * densityFactor;
 
         // Displacement (L → m³) per crank rev for a 4-stroke, then density-corrected.
-        float cylVolume_L = config.displacementL / 1000f / 2f;
-        float effectiveCylVolume_L = cylVolume_L * rho_kg_m3;
+        float cylVolume_m3 = config.displacementL / 1000f / 2f;
+        float cylAirMass_kg = cylVolume_m3 * rho_kg_m3;
 
         // Volumetric efficiency: VE table if present, else the VE calculator.
         float etaV;
@@ -433,7 +433,7 @@ public class PetrolECU : IECU, IEngineControl
         else
             etaV = VECalculator.Calculate(config, rpm, mapKPa);
         // VE is taken as a percentage, so 85 becomes 0.85.
-        float airMass_kPerRev = effectiveCylVolume_L * (etaV / 100f);
+        float airMass_kPerRev = cylAirMass_kg * (etaV / 100f);
 
         // Convert to kg/s.
         float revPerS = rpm / 60f;

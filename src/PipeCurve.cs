@@ -151,15 +151,14 @@ public class PipeCurve
 
         if (Mathf.Abs(endTwist) > SmallTwistDeg)
         {
-            // Guards the division below on a near-zero curve; despite the name this is the length
-            // itself, not its inverse.
-            float invLen = Mathf.Max(TotalLength, MinimumLength);
+            // Guards the division below on a near-zero curve.
+            float safeLen = Mathf.Max(TotalLength, MinimumLength);
 
             for (int i = 1; i < _sampleCount; i++)
             {
                 // Twist grows with arc fraction: with a 30 degree end twist, the sample at half
                 // the length is turned 15 degrees and the last sample the full 30.
-                float u = _arc[i] / invLen;
+                float u = _arc[i] / safeLen;
                 _nrm[i] = Quaternion.AngleAxis(endTwist * u, _tan[i]) * _nrm[i];
             }
         }
