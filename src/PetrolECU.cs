@@ -6,7 +6,7 @@ public class PetrolECU : IECU, IEngineControl
 {
     private readonly EngineConfig config;
 
-    // --- Layer 1 air-density model ---
+    // --- Air-density model ---
     // ρ_air = ρ_STP · (MAP/P_baro) · (T_std/T_IAT). The MAP reference is ambient pressure (baroKPa).
     private const float airDensitySTP_kg_m3 = 1.225f;
     private const float stdTempK = 288.15f;      // 15 °C
@@ -51,10 +51,10 @@ public class PetrolECU : IECU, IEngineControl
     public bool injectorMaxedOut { get; private set; } = false;
     public bool clearFloodActive { get; private set; }
     
-    // Phase 3: Enrichment modules (ordered by priority)
+    // Enrichment modules (ordered by priority)
     private readonly List<IEnrichmentModule> enrichmentModules = new List<IEnrichmentModule>();
     
-    // Phase 3: Wall film compensation
+    // Wall film compensation
     private readonly WallFilmCompensation wallFilm = new WallFilmCompensation();
     public WallFilmCompensation WallFilm => wallFilm;
     public IReadOnlyList<IEnrichmentModule> EnrichmentModules => enrichmentModules;
@@ -193,7 +193,6 @@ public class PetrolECU : IECU, IEngineControl
     public float KnockRetard => knockRetard_deg;
     public int KnockCount => knockCount;
 
-    // --- Layer 1.2 / 1.5 state ---
     public float KnockSensitivity   // 0.5 – 2.0, 1.0 = stock
     {
         get => knockSensitivity;
@@ -270,7 +269,7 @@ public class PetrolECU : IECU, IEngineControl
 
     public void UpdateKnockControl(float rpm, float map_kPa, float ect_C, float iat_C, float actualLambda, bool combusting, float dt)
     {
-        // Layer 1.3: no combustion (cranking) → no detonation possible.
+        // No combustion (cranking) → no detonation possible.
         if (!combusting)
         {
             // Existing retard is kept, not recovered, while there is no combustion.
@@ -298,7 +297,7 @@ public class PetrolECU : IECU, IEngineControl
             retardedSpark, config.compressionRatio, config.fuelOctaneRating, map_kPa,
             config.baroKPa, actualLambda, ect_C, iat_C, rpm, config.bore_mm);
 
-        // Layer 1.5: above the cutoff RPM the sensor filters out sub-threshold knock.
+        // Above the cutoff RPM the sensor filters out sub-threshold knock.
         if (knockCutoffRPM > 0f && rpm > knockCutoffRPM)
         {
             // Above the cutoff, retard neither grows nor recovers; it stays wherever it was.
@@ -309,7 +308,7 @@ public class PetrolECU : IECU, IEngineControl
         }
         KnockSensorActive = true;
 
-        // Layer 1.2: detected = (raw + noise) × sensitivity; RAW KnockIndex unchanged.
+        // Detected = (raw + noise) × sensitivity; RAW KnockIndex unchanged.
         float tNoise = Mathf.Clamp01((rpm - 4000f) / (7000f - 4000f));
         SignalNoiseLevel = tNoise;
         float noiseAmp = tNoise * 0.3f * knockSensitivity;
@@ -417,7 +416,7 @@ public class PetrolECU : IECU, IEngineControl
         // The return value is discarded; the IAT curve has no effect on fueling here.
         iatCorrectionCurve.Evaluate(iatC);
         
-        // --- Layer 1.1: physical air density model ---
+        // --- Physical air density model ---
         // ρ_air = ρ_STP · (MAP/P_baro) · (T_std/T_IAT).
         airDensityCorrection = etaDensityK;
         float rho_kg_m3 = airDensitySTP_kg_m3 * densityFactor;
@@ -451,10 +450,10 @@ public class PetrolECU : IECU, IEngineControl
         // Trim is applied before enrichment, so enrichment scales the trimmed fuel.
         fuelMass *= 1f + shortTermFuelTrim;
 
-        // --- Layer 1.4: multiplier stack — enrichment modules, wall film ---
+        // --- Multiplier stack — enrichment modules, wall film ---
         warmupEnrichment = warmupEnrichmentCurve.Evaluate(ectC);
 
-        // Phase 3: Apply enrichment module stack
+        // Apply enrichment module stack
         totalEnrichmentMultiplier = 1f;  // Start fresh
 
         // 5) Sensor-derived multipliers flow only through the enrichment modules.
@@ -473,7 +472,7 @@ public class PetrolECU : IECU, IEngineControl
 
         // 6) The warmup curve value is exposed for diagnostics only; it does not scale fuel demand.
 
-        // Phase 3: Apply wall film compensation (multiplicative correction)
+        // Apply wall film compensation (multiplicative correction)
         fuelRate_gps = fuelMass * totalEnrichmentMultiplier;  // gps
         float beforeWallFilm = fuelRate_gps;
         fuelRate_gps = wallFilm.Compensate(
@@ -487,7 +486,7 @@ public class PetrolECU : IECU, IEngineControl
         // The wall-film factor is folded into the exposed multiplier so it reconciles with actual fuel.
         totalEnrichmentMultiplier *= wallFilm.LastMultiplier;
 
-        // Layer 1.8 clear-flood: cranking with driver demand above 75% near cranking RPM.
+        // Clear-flood: cranking with driver demand above 75% near cranking RPM.
         clearFloodActive = _lastEngineState.cranking &&
                            _lastEngineState.driverDemand > 0.75f &&
                            rpm < config.crankingRPM + 100f;
@@ -509,7 +508,7 @@ public class PetrolECU : IECU, IEngineControl
 
         fuelRate_gps *= pFactor;
 
-        // Layer 1.8: hard injector cap.
+        // Hard injector cap.
         if (config.injectorMaxFuel_gps > 0.001f)
         {
             // Duty here is requested fuel over maximum fuel and can exceed 1 before the cap is
@@ -566,7 +565,7 @@ public class PetrolECU : IECU, IEngineControl
     }
 
     /// <summary>
-    /// Phase 3: Tick enrichment modules with current engine state.
+    /// Tick enrichment modules with current engine state.
     /// Called every FixedUpdate from EngineSim._UpdateECU().
     /// </summary>
     public void TickEnrichment(float deltaTime, EngineState state)
@@ -593,7 +592,7 @@ public class PetrolECU : IECU, IEngineControl
         => wallFilm.Commit(delivered_gps, rpm, dt);
     
     /// <summary>
-    /// Phase 3: Notify enrichment modules that engine started.
+    /// Notify enrichment modules that engine started.
     /// </summary>
     public void NotifyEngineStarted(EngineState state)
     {
@@ -604,7 +603,7 @@ public class PetrolECU : IECU, IEngineControl
     }
     
     /// <summary>
-    /// Phase 3: Notify enrichment modules that engine stopped.
+    /// Notify enrichment modules that engine stopped.
     /// </summary>
     public void NotifyEngineStopped()
     {
@@ -678,7 +677,7 @@ public class PetrolECU : IECU, IEngineControl
         return coldIdleTarget;
     }
     
-    // ===== Phase 4: Tune serialization =====
+    // ===== Tune serialization =====
     
     public TunePayload CaptureTune()
     {
