@@ -48,8 +48,7 @@ public class IntakeManifold : EngineComponent
         // Millimetre inputs give mm³, and dividing by 1000 gives cc. For example, 42 mm by 300 mm
         // is π·21²·300/1000 ≈ 416 cc.
         float radius_mm = (runnerDiameter_mm / 2f); 
-        float length_mm = runnerLength_mm;
-        return Mathf.PI * radius_mm * radius_mm * length_mm / 1000f; 
+        return Mathf.PI * radius_mm * radius_mm * runnerLength_mm / 1000f; 
     }
 
     /// <summary>

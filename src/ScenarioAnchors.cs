@@ -109,8 +109,7 @@ public static class ScenarioAnchors
         if (name == null) return null;
         // Q returns the first element with this name, so duplicate names in the UXML resolve to
         // the first one.
-        var el = root.Q(name);
-        return el;
+        return root.Q(name);
     }
 
     /// <summary>
