@@ -66,7 +66,7 @@ public partial class LiveDynoGraphElement : VisualElement
     private DynoPull previousPull = new DynoPull();
     private float minRPM = 0f;
     private float maxRPM = 8000f;
-    private float maxY = 200f;
+    private float maxY = INITIAL_Y_MAX;
     private int unitsRevision;
 
     // Constants for margins (as percentage of control size)
