@@ -716,9 +716,9 @@ public class SetupPageController : MonoBehaviour
         string inductionInfo = "Naturally Aspirated";
         if (engineManager.forcedInduction != null && engineManager.forcedInduction.IsBoosted())
         {
-            float boostPSI = (engineManager.forcedInduction.maxBoost_bar - 1f) * 100f;
+            float boostKPa = (engineManager.forcedInduction.maxBoost_bar - 1f) * 100f;
             inductionInfo = $"{engineManager.forcedInduction.forcedInductionType} " +
-                            $"({DisplayUnits.Format(UnitQuantity.PressureGauge, boostPSI, UnitFormat.Coarse)} max)";
+                            $"({DisplayUnits.Format(UnitQuantity.PressureGauge, boostKPa, UnitFormat.Coarse)} max)";
         }
 
         // Calculate rod/stroke ratio
