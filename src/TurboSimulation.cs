@@ -73,11 +73,11 @@ public class TurboSimulation
         float atmBar = baroKPa / 101.3f;
         // Keeps the boost ceiling at least 0.05 bar above ambient so the pressure ratios below
         // stay above 1.
-        float targetBarForOverrun = Mathf.Max(forcedInduction.maxBoost_bar, atmBar + 0.05f);
+        float boostCeiling_bar = Mathf.Max(forcedInduction.maxBoost_bar, atmBar + 0.05f);
         // The spring pressure is held between ambient + 0.05 bar and the ceiling; duty then blends
         // from spring toward the ceiling.
         float wastegateCalibratedBar = Mathf.Clamp(forcedInduction.wastegateSpring_bar,
-                                                    atmBar + 0.05f, targetBarForOverrun);
+                                                    atmBar + 0.05f, boostCeiling_bar);
 
         float dischargeGauge = outletPressure_bar - atmBar;
         bool chargeLifted = throttle01 < BOV_THROTTLE_MAX
@@ -98,7 +98,7 @@ public class TurboSimulation
         {
             // Surge model.
             float shaftNorm = shaftSpeed_rads / MaxShaftSpeed_rads();
-            float PR = targetBarForOverrun / atmosphericPressure_bar;
+            float PR = boostCeiling_bar / atmosphericPressure_bar;
             float Ps_inlet = atmBar * shaftNorm * shaftNorm * (PR - 1f);
 
             // Surge fires once per lift; surgeArmed is only restored by reopening the throttle
@@ -127,7 +127,7 @@ public class TurboSimulation
 
             // A floor of 0.3 bar stops low-boost setups from saturating surge intensity on tiny
             // pressures.
-            float capGauge = Mathf.Max(0.3f, targetBarForOverrun - atmosphericPressure_bar);
+            float capGauge = Mathf.Max(0.3f, boostCeiling_bar - atmosphericPressure_bar);
             float surgeTarget = surgeActive
                 ? Mathf.Clamp01(Ps_inlet / capGauge) * surgeEnergy
                 : 0f;
@@ -141,22 +141,22 @@ public class TurboSimulation
         bool surgeVenting = surgeIntensity > 0.02f;
 
         // Wastegate opens as outlet pressure exceeds the duty-blended target.
-        float overrunTarget = wastegateCalibratedBar
-            + Mathf.Clamp01(wastegateDuty) * (targetBarForOverrun - wastegateCalibratedBar);
+        float wastegateTarget_bar = wastegateCalibratedBar
+            + Mathf.Clamp01(wastegateDuty) * (boostCeiling_bar - wastegateCalibratedBar);
         // The wastegate ramps from closed to fully open over 0.15 bar above the target.
-        wastegateOpenFraction = Mathf.Clamp01((outletPressure_bar - overrunTarget) / 0.15f);
+        wastegateOpenFraction = Mathf.Clamp01((outletPressure_bar - wastegateTarget_bar) / 0.15f);
 
         // Turbine map (velocity-ratio × AR here instead of A/R).
         float VR = 0.06f + CHARGE_PIPE_TAU_S * forcedInduction.turbineAR;
-        float wastegateBypassKg =
+        float turbineFlow_kps =
             exhaustFlow_kps * (1f - 0.85f * wastegateOpenFraction);
-        float U_over_C = wastegateBypassKg / VR;
+        float U_over_C = turbineFlow_kps / VR;
         float sqrtTerm = 1f + U_over_C * U_over_C;
         float rpmSpool = Mathf.Lerp(600f, 1150f, Mathf.Clamp01(rpm / 6500f));
         float specificWork = 1150f * rpmSpool
             * (1f - Mathf.Pow(1f / sqrtTerm, GAMMA_EXP));
 
-        float turbinePowerW = wastegateBypassKg * specificWork
+        float turbinePowerW = turbineFlow_kps * specificWork
             * forcedInduction.turbineEfficiency;
 
         // Compressor load from the current pressure ratio.
@@ -193,7 +193,7 @@ public class TurboSimulation
 
         // Outlet pressure target rises with the square of the normalised shaft speed.
         float omegaNorm = shaftSpeed_rads / MaxShaftSpeed_rads();
-        float PR_limit = targetBarForOverrun / atmosphericPressure_bar;
+        float PR_limit = boostCeiling_bar / atmosphericPressure_bar;
         // At half the maximum shaft speed the target gives only a quarter of the full boost above
         // ambient.
         float PR_limited = 1f + omegaNorm * omegaNorm * (PR_limit - 1f);
@@ -212,7 +212,7 @@ public class TurboSimulation
                 1f - Mathf.Exp(-dt / CHARGE_PIPE_TAU_S));
         }
         // Outlet pressure always stays between ambient and the boost ceiling.
-        outletPressure_bar = Mathf.Clamp(outletPressure_bar, atmBar, targetBarForOverrun);
+        outletPressure_bar = Mathf.Clamp(outletPressure_bar, atmBar, boostCeiling_bar);
         // Returns kPa using 101.3 kPa per bar, matching the conversion on input.
         return outletPressure_bar * 101.3f;
     }
