@@ -186,16 +186,16 @@ public static class TuneCodec
                     // is not finite; a saved value is clamped to 400-3000. Example: abs 1300 at a
                     // target of 850 gives an offset of 450.
                     float tgt = 850f;
-                    if (payload.TryGetScalar(S_IDLE_TARGET_RPM, out float ttgt))
-                        tgt = Clamp(ttgt, 400, 3000, 850);
+                    if (payload.TryGetScalar(S_IDLE_TARGET_RPM, out float savedTarget))
+                        tgt = Clamp(savedTarget, 400, 3000, 850);
                     // This writes onto the live DisplayCurve object directly, replacing its inputs
                     // and outputs arrays.
                     Curve1D offs = cit.DisplayCurve;
                     offs.inputs = (float[])abs.inputs.Clone();
-                    float[] oout = new float[abs.outputs.Length];
-                    for (int o = 0; o < oout.Length; ++o)
-                        oout[o] = Mathf.Max(0f, abs.outputs[o] - tgt);
-                    offs.outputs = oout;
+                    float[] offsetOutputs = new float[abs.outputs.Length];
+                    for (int o = 0; o < offsetOutputs.Length; ++o)
+                        offsetOutputs[o] = Mathf.Max(0f, abs.outputs[o] - tgt);
+                    offs.outputs = offsetOutputs;
                 }
             }
         }
