@@ -124,7 +124,7 @@ public class TuneManager : MonoBehaviour
     public TuneFile BuildCurrentTuneFile(string displayName, string author, string description)
     {
         TuneFile f = new TuneFile();
-        f.schemaVersion = 1;
+        f.schemaVersion = TuneFile.CURRENT_SCHEMA_VERSION;
         f.gameVersion = Application.version;
         // An empty or whitespace name falls back to "Untitled Tune", so two unnamed saves share
         // one on-disk file.

@@ -160,7 +160,7 @@ public static class TuneSaveLoadManager
                     entry.corrupt = true;
                     entry.error = "Empty or unreadable file.";
                 }
-                else if (parsed.schemaVersion > 1)
+                else if (parsed.schemaVersion > TuneFile.CURRENT_SCHEMA_VERSION)
                 {
                     // Still listed, but flagged: loading it would silently drop
                     // whatever the newer version added.
@@ -218,7 +218,7 @@ public static class TuneSaveLoadManager
                 return null;
             }
 
-            if (f.schemaVersion > 1)
+            if (f.schemaVersion > TuneFile.CURRENT_SCHEMA_VERSION)
             {
                 schemaTooNew = true;
                 error = "This tune was saved with a newer version of the game.";
