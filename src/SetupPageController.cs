@@ -716,7 +716,7 @@ public class SetupPageController : MonoBehaviour
         string inductionInfo = "Naturally Aspirated";
         if (engineManager.forcedInduction != null && engineManager.forcedInduction.IsBoosted())
         {
-            float boostKPa = (engineManager.forcedInduction.maxBoost_bar - 1f) * 100f;
+            float boostKPa = (engineManager.forcedInduction.maxBoost_bar - 1f) * UnitConstants.KPA_PER_BAR;
             inductionInfo = $"{engineManager.forcedInduction.forcedInductionType} " +
                             $"({DisplayUnits.Format(UnitQuantity.PressureGauge, boostKPa, UnitFormat.Coarse)} max)";
         }

@@ -153,7 +153,7 @@ public static class UnitCatalog
         [UnitQuantity.Displacement] = new[] {
             new UnitDef("L",   "L",        "litres",     1f,              2),
             new UnitDef("cc",  "cc",       "cc",         1000f,           0),
-            new UnitDef("ci",  "ci",       "cubic inches",61.023743f,     0),
+            new UnitDef("ci",  "ci",       "cubic inches",UnitConstants.CUBIC_INCH_PER_LITRE, 0),
         },
         [UnitQuantity.Length] = new[] {
             new UnitDef("mm",  "mm",       "mm",         1f,              1),
