@@ -8,7 +8,7 @@ using System.Globalization;
 
 public partial class EngineUIController : MonoBehaviour
 {
-    // Fuel page helpers (map-fuel-page)
+    // Fuel page helpers
     void UpdateThrottleDisplay()
     {
         if (engineController == null) return;
@@ -94,7 +94,7 @@ public partial class EngineUIController : MonoBehaviour
         }
     }
 
-    // Transmission (manual-gearbox-v0)
+    // Transmission
     void UpdateGear()
     {
         if (engineController == null) return;
@@ -270,7 +270,7 @@ public partial class EngineUIController : MonoBehaviour
         return torqueNm * rpm * 2f * Mathf.PI / 44742f; // = × 2π/60/1000 × 1000/745.7
     }
 
-    // ── re-skin-ecu-workbench: shared parameter-grid helpers ──────────────
+    // ── shared parameter-grid helpers ──────────────
 
     void ConfigureGrid(ECUGridElement grid, LookupTable2D table, float minValue, float maxValue,
         int decimals, float step, float largeStep, UnitQuantity valueQuantity = UnitQuantity.None)
@@ -328,7 +328,7 @@ public partial class EngineUIController : MonoBehaviour
                    System.Globalization.CultureInfo.InvariantCulture, out value);
     }
 
-    // ── re-skin-ecu-workbench: fuel tab wiring ────────────────────
+    // ── fuel tab wiring ────────────────────
 
     /// <summary>
     /// Wire a table's op bar: axis-step ±, direct set, % scale, interpolate, smooth.
@@ -542,7 +542,7 @@ public partial class EngineUIController : MonoBehaviour
         // before config.veTable is read.
         var config = engineController.ecu.GetConfig();
 
-        // VE parameter grid (X-090 parameter-grid-reskin: table + op bar)
+        // VE parameter grid (table + op bar)
         ConfigureGrid(veGridElement, config.veTable, 0f, 120f, 0, 1f, 5f);
 
         // Warmup enrichment curve
