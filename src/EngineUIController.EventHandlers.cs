@@ -88,13 +88,13 @@ public partial class EngineUIController : MonoBehaviour {
             };
 
         // ── Overboost margin ──
-        var overrunMinusBtn = root.Q<Button>("overboost-margin-minus");
-        if (overrunMinusBtn != null)
-            overrunMinusBtn.clicked += () => AdjustOverboostMargin(-1);
+        var overboostMarginMinusBtn = root.Q<Button>("overboost-margin-minus");
+        if (overboostMarginMinusBtn != null)
+            overboostMarginMinusBtn.clicked += () => AdjustOverboostMargin(-1);
 
-        var overrunPlusBtn = root.Q<Button>("overboost-margin-plus");
-        if (overrunPlusBtn != null)
-            overrunPlusBtn.clicked += () => AdjustOverboostMargin(1);
+        var overboostMarginPlusBtn = root.Q<Button>("overboost-margin-plus");
+        if (overboostMarginPlusBtn != null)
+            overboostMarginPlusBtn.clicked += () => AdjustOverboostMargin(1);
 
         // ── Other page close buttons ──
         Button closeLambda = root.Q<Button>("close-lambda-button");

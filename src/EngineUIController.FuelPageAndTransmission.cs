@@ -38,8 +38,8 @@ public partial class EngineUIController : MonoBehaviour
             if (cfg != null && cfg.fuelDensity_kgPerL > 0f)
             {
                 // fuelRate_gps(g/s) / fuelDensity(kg/L=g/mL) = mL/s, ×60 = mL/min = cc/min
-                float fuelMmPerRev = (ecu.fuelRate_gps / cfg.fuelDensity_kgPerL) * 60f;
-                throttleFuelValue.text = DisplayUnits.Format(UnitQuantity.FuelFlow, fuelMmPerRev);
+                float fuelCcPerMin = (ecu.fuelRate_gps / cfg.fuelDensity_kgPerL) * 60f;
+                throttleFuelValue.text = DisplayUnits.Format(UnitQuantity.FuelFlow, fuelCcPerMin);
             }
         }
 
@@ -160,23 +160,23 @@ public partial class EngineUIController : MonoBehaviour
         float clutchPos    = engineController.clutchPosition;
         // This is 0 when fully released and 1 when fully engaged. The Lerp calls below expect it
         // in 0..1 and clamp anything outside that range.
-        float engagemental = 0f;
+        float engagement = 0f;
         if (engineController.engineManager?.clutch != null)
         {
-            engagemental = engineController.engineManager.clutch.GetEngagementFactor(clutchPos);
+            engagement = engineController.engineManager.clutch.GetEngagementFactor(clutchPos);
         }
         else
         {
             // This assumes clutchPosition 0 means fully engaged. It is inverted so it matches the
             // engagement factor.
-            engagemental = 1f - clutchPos; // legacy fallback if EngineManager unavailable
+            engagement = 1f - clutchPos; // legacy fallback if EngineManager unavailable
         }
 
-        Color targetBg   = Color.Lerp(parchment, ink, engagemental);
-        Color targetText = Color.Lerp(textOnActive, textRestCalc, engagemental);
+        Color targetBg   = Color.Lerp(parchment, ink, engagement);
+        Color targetText = Color.Lerp(textOnActive, textRestCalc, engagement);
 
         // Near full engagement, hover uses the raised ink styling.
-        if (clutchButtonHovered && engagemental > 0.8f)
+        if (clutchButtonHovered && engagement > 0.8f)
         {
             targetBg   = inkRaised;       // #34322f = .clutch-button:hover background
             targetText = textRestCalc;    // #e3e0d1 = .clutch-button:hover text
@@ -253,7 +253,7 @@ public partial class EngineUIController : MonoBehaviour
         var dyno = engineController.drivetrain.dyno;
         var cfg = engineController.engineManager?.runtimeConfig;
         float rpm = physics.rpm;
-        float hp = dyno.measuredPower_kW;
+        float powerKW = dyno.measuredPower_kW;
         float tq = dyno.measuredTorque_Nm;
         // Below 200 rpm the graph treats the engine as not firing, even with combustion enabled.
         bool firing = engineController.combustionEnabled && rpm > 200f;
@@ -261,7 +261,7 @@ public partial class EngineUIController : MonoBehaviour
         float redline = cfg != null ? cfg.revLimiterRPM : 7000f;
         float throttle = engineController.driverDemand;
 
-        liveDynoGraph.UpdateData(rpm, hp, tq, firing, redline, throttle);
+        liveDynoGraph.UpdateData(rpm, powerKW, tq, firing, redline, throttle);
     }
 
     private float CalculateHP(float torqueNm, float rpm)

@@ -118,8 +118,8 @@ public partial class EngineUIController : MonoBehaviour
                 cssClass = "cl-open-auto";
                 // This field is a multiplier and not a percent. It falls back to 1.0 when the ECU
                 // is not a PetrolECU.
-                float enrichPct = (ecu as PetrolECU)?.totalEnrichmentMultiplier ?? 1f;
-                reason = $"Not correcting: extra fuel in use (x{enrichPct:F2})";
+                float enrichMultiplier = (ecu as PetrolECU)?.totalEnrichmentMultiplier ?? 1f;
+                reason = $"Not correcting: extra fuel in use (x{enrichMultiplier:F2})";
                 break;
 
             default:
@@ -272,15 +272,15 @@ public partial class EngineUIController : MonoBehaviour
             float maxPressure = engineController.GetMaxFuelPressureDisplay_bar();
             // The return value is discarded; nothing below reads the target pressure.
             engineController.GetTargetFuelPressure_bar();
-            // The value is in kPa despite the variable name: bar times 100, so 3 bar passes 300.
+            // The value is in kPa: bar times 100, so 3 bar passes 300.
             // DisplayUnits converts it to the chosen unit from here on.
-            float pressurePsi = currentPressure * 100f; // bar → kPa. Unit conversion is DisplayUnits' job from here.
+            float pressureKPa = currentPressure * 100f; // bar → kPa. Unit conversion is DisplayUnits' job from here.
             // High-pressure systems show a whole number; the rest a coarse reading.
             valueFuelPressureText.text =
                 maxPressure > 100f
                     ? DisplayUnits.FormatShown(UnitQuantity.PressureGauge,
-                        DisplayUnits.ToDisplay(UnitQuantity.PressureGauge, pressurePsi), 0)
-                    : DisplayUnits.Format(UnitQuantity.PressureGauge, pressurePsi, UnitFormat.Coarse);
+                        DisplayUnits.ToDisplay(UnitQuantity.PressureGauge, pressureKPa), 0)
+                    : DisplayUnits.Format(UnitQuantity.PressureGauge, pressureKPa, UnitFormat.Coarse);
 
             // maxPressure must be non-zero. A zero value gives NaN or infinity before the clamp.
             float normalized = Mathf.Clamp01(currentPressure / maxPressure);

@@ -356,9 +356,9 @@ public partial class EngineUIController : MonoBehaviour
                 if (engineController?.thermalManager == null) return;
                 // FanOnTemp is stored in °C; Nudge moves it one step in the current display unit,
                 // and the result is written back.
-                float display = DisplayUnits.Nudge(UnitQuantity.Temperature,   // stored °C
-                                                    engineController.thermalManager.FanOnTemp, +1);
-                engineController.thermalManager.SetFanOnTemp(display);
+                float fanOnTempC = DisplayUnits.Nudge(UnitQuantity.Temperature,   // stored °C
+                                                       engineController.thermalManager.FanOnTemp, +1);
+                engineController.thermalManager.SetFanOnTemp(fanOnTempC);
                 UpdateFanThresholdLabel();
             };
         }
@@ -369,9 +369,9 @@ public partial class EngineUIController : MonoBehaviour
             fanThresholdDown.clicked += () =>
             {
                 if (engineController?.thermalManager == null) return;
-                float display = DisplayUnits.Nudge(UnitQuantity.Temperature,   // stored °C
-                                                    engineController.thermalManager.FanOnTemp, -1);
-                engineController.thermalManager.SetFanOnTemp(display);
+                float fanOnTempC = DisplayUnits.Nudge(UnitQuantity.Temperature,   // stored °C
+                                                       engineController.thermalManager.FanOnTemp, -1);
+                engineController.thermalManager.SetFanOnTemp(fanOnTempC);
                 UpdateFanThresholdLabel();
             };
         }
@@ -663,10 +663,10 @@ public partial class EngineUIController : MonoBehaviour
         HandleKeyboardDyno();
 
         // Keep display-unit conversions in step with the loaded tune's stoich AFR.
-        EngineConfig __cfg = engineController?.ecu?.GetConfig();
+        EngineConfig cfg = engineController?.ecu?.GetConfig();
         // The stoich AFR is copied every frame so that unit conversions follow whichever tune is
         // loaded.
-        if (__cfg != null) DisplayUnits.StoichAFR = __cfg.stoichAFR;
+        if (cfg != null) DisplayUnits.StoichAFR = cfg.stoichAFR;
 
         // Refresh unit-bearing editor text when the display unit changes.
         if (_unitsRevision != DisplayUnits.Revision)

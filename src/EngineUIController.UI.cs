@@ -26,10 +26,10 @@ public partial class EngineUIController : MonoBehaviour
         EnsureGridBound(veGridElement, cfg?.veTable);
 
         // ---- VE surface ----
-        float vacuumVE = TableLoadSignal(cfg?.veTable);
+        float load = TableLoadSignal(cfg?.veTable);
         if (veGridElement != null)
         {
-            veGridElement.UpdateTracer(physics.rpm, vacuumVE);
+            veGridElement.UpdateTracer(physics.rpm, load);
         }
 
         if (veCurrentRPM != null)
@@ -45,7 +45,7 @@ public partial class EngineUIController : MonoBehaviour
         {
             // Sampled only when the table is present and valid. If not, the label keeps its last
             // text.
-            float currentVE = cfg.veTable.Sample(physics.rpm, vacuumVE);
+            float currentVE = cfg.veTable.Sample(physics.rpm, load);
             veCurrentVE.text = Inv(currentVE, 0) + "%";
         }
 
