@@ -207,7 +207,7 @@ public partial class EngineUIController : MonoBehaviour
         if (boost == null || config == null) return;
 
         float oldTrim = config.boostTrim_kPa;
-        float newTrim = DisplayUnits.Nudge(UnitQuantity.PressureGauge, oldTrim, dir, 5f);
+        float newTrim = DisplayUnits.Nudge(UnitQuantity.PressureGauge, oldTrim, dir, BOOST_ADJUST_STEP_KPA);
         boost.AdjustTrim(newTrim - oldTrim); // delta relative to the saved trim
         RefreshBoostTrimLabels();
     }
