@@ -149,7 +149,7 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
         }
         // Publish the frame snapshot for the audio thread — after every phys value
         // above is final for this frame, so the synth never reads a half-updated
-        // state (Phase 5).
+        // state.
         PublishAcousticState(phys, ecu, cfg, peakPressureScale);
 
         _firingTimer += Time.deltaTime;
@@ -341,7 +341,7 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
 
         float nominalFuel_gps = 2.5f * Mathf.Max(cfg.displacementL, 0.5f);
         a.injectorTickNorm = Mathf.Clamp01(ecu.fuelRate_gps / nominalFuel_gps);
-		// Phase 2.5: the simulator's own mechanical events.
+		// The simulator's own mechanical events.
 		a.mechEvents = _mechEventTable;
 		// Combustion flow: intake/exhaust rushing air (0..1).
 		a.flowNorm = Mathf.Clamp01(rpm / redline) * Mathf.Clamp01(mapKPa / baroKPa);
