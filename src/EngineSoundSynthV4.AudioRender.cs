@@ -39,7 +39,7 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
                 float rmsSumOff = 0f;
                 for (int i = 0; i < data.Length; i += channels)
                 {
-                    float turbo = _turboLayer.Process(out float turboOffR) * turboWhineLevel + turboOffR;
+                    float turbo = _turboLayer.Process(out float turboOffAirNoise) * turboWhineLevel + turboOffAirNoise;
                     float outL = Mathf.Clamp(_outputL.Process(turbo, listenerDistance, cabinMix) * outGain, -1f, 1f);
                     float outR = Mathf.Clamp(_outputR.Process(turbo, listenerDistance, cabinMix) * outGain, -1f, 1f);
                     if (channels >= 2)
@@ -133,7 +133,7 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
         mech.load = pressureNorm;
         mech.rodKnock = state.rodKnock;
 
-        float[] singleCylinderBuffer = _cylPulseBuf;
+        float[] cylinderPulses = _cylPulseBuf;
 
         // Intake parameters
         IntakeModelParams intake = default;
@@ -217,7 +217,7 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
             if (combustionActive)
             {
                 _cylinders.Process(currentAngle, lastAngle, crankDelta, pressureNorm, pulseAttack, pulseDuration,
-                    pulseHardness, loadSensitivity, instantRpm, _crank, pulse, singleCylinderBuffer,
+                    pulseHardness, loadSensitivity, instantRpm, _crank, pulse, cylinderPulses,
                     _parcelFuel, _parcelO2, _parcelFlame, out exhL, out exhR, out firedCyl);
                 // A negative firedCyl means no cylinder fired on this sample.
                 if (firedCyl >= 0)
@@ -226,12 +226,12 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
                     dbgLastFiredCylinder = firedCyl;
                 }
             }
-            else if (singleCylinderBuffer != null)
+            else if (cylinderPulses != null)
             {
                 // No combustion: clear the pulse buffer
-                for (int k = 0; k < singleCylinderBuffer.Length; k++)
+                for (int k = 0; k < cylinderPulses.Length; k++)
                 {
-                    singleCylinderBuffer[k] = 0f;
+                    cylinderPulses[k] = 0f;
                 }
             }
 
@@ -239,15 +239,15 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
             _motorGain += (motorTarget - _motorGain) * motoringCoef;
 
             // Motoring layer (skipped while its gain is negligible)
-            float motorRawL = 0f;
-            float motorRawR = 0f;
+            float motorPuff = 0f;
+            float motorThump = 0f;
             // Skips the motoring source once the crossfade has decayed to an inaudible gain.
             if (_motoring != null && _motorGain > 0.0003f)
             {
                 _motoring.Process(currentAngle, lastAngle, crankDelta, instantRpm, compression,
-                    out motorRawL, out motorRawR);
-                motorRawL *= _motorGain;
-                motorRawR *= _motorGain;
+                    out motorPuff, out motorThump);
+                motorPuff *= _motorGain;
+                motorThump *= _motorGain;
             }
 
             // Throttle blip: a sharp throttle rise retriggers the envelope, which then decays
@@ -263,11 +263,11 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
             float blipEnv = combustionActive ? _blipEnv : 0f;
 
             // Motoring signal fed into the exhaust
-            float motorExhL = motorRawL * motoringLevel;
-            float motorExhR = motorRawL * motoringLevel;
+            float motorExhL = motorPuff * motoringLevel;
+            float motorExhR = motorPuff * motoringLevel;
 
             // Exhaust pipe processing
-            _exhaust.ProcessStereo(singleCylinderBuffer, motorExhL, motorExhR, exhaustMerge, afterfireParams,
+            _exhaust.ProcessStereo(cylinderPulses, motorExhL, motorExhR, exhaustMerge, afterfireParams,
                 _parcelFuel, _parcelO2, _parcelFlame, out float exhSigL, out float exhSigR);
 
             // Synthetic stereo delay when there is no right bank
@@ -332,18 +332,18 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
             intakeSum += intakeSound * intakeSound;
 
             // Turbo acoustics layer
-            float turboLayerMono = 0f;
-            float turboLayerR = 0f;
+            float turboWhine = 0f;
+            float turboAirNoise = 0f;
             if (turboActive)
             {
-                turboLayerMono = _turboLayer.Process(out turboLayerR);
+                turboWhine = _turboLayer.Process(out turboAirNoise);
             }
 
-            turboSum += (turboLayerMono + turboLayerR) * (turboLayerMono + turboLayerR);
+            turboSum += (turboWhine + turboAirNoise) * (turboWhine + turboAirNoise);
 
             // Motoring intake voice and thump
-            float motoringIntakeSound = motorRawL * motoringIntakeMix * intakeLevel + motorRawR * motoringThumpLevel;
-            intakeSum += motorRawL * motorRawL;
+            float motoringIntakeSound = motorPuff * motoringIntakeMix * intakeLevel + motorThump * motoringThumpLevel;
+            intakeSum += motorPuff * motorPuff;
 
             // Load- and rpm-shaped levels
             float revNorm = Mathf.Clamp01(instantRpm / 7000f);
@@ -375,13 +375,13 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
 
             // Full mix: exhaust plus every other source
             float sharedMix = runPressure * formantLevel + mechOut * mechLevelEff + intakeSound * intakeLevelEff +
-                              turboLayerMono * turboWhineLevel + turboLayerR + motoringIntakeSound + detonation + shake;
+                              turboWhine * turboWhineLevel + turboAirNoise + motoringIntakeSound + detonation + shake;
             float fullL = exhSigL * exhaustLevelDyn + sharedMix;
             float fullR = exhSigR * exhaustLevelDyn + sharedMix;
 
             // Reduced-exhaust mix, blended with the full mix by exhaustMix
             float formantQuiet = runPressure * formantLevel * 0.55f;
-            float turboMix = turboLayerMono * turboWhineLevel + turboLayerR;
+            float turboMix = turboWhine * turboWhineLevel + turboAirNoise;
             float quietL = mechOut * 0.5f + intakeSound * 0.4f + exhSigL * 0.2f + formantQuiet +
                            motoringIntakeSound + turboMix + detonation;
             float quietR = mechOut * 0.5f + intakeSound * 0.4f + exhSigR * 0.2f + formantQuiet +
@@ -530,7 +530,7 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
         float expectedFirings = rpmRev * (_cylinders.Count / 2f);
 
         // Turbo readout is shown as inactive when the engine has no turbo
-        bool isDiesel = engine == null || engine.turbo == null;
+        bool noTurbo = engine == null || engine.turbo == null;
 
         GUILayout.BeginArea(new Rect(10, 10, 520, 380));
         GUI.color = Color.white;
@@ -566,8 +566,8 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
         GUILayout.Label($"MECH     RMS: {_dbgMechRMS:F4}  [level: {mechanicalLevel:F2}]");
         GUILayout.Label($"INTAKE   RMS: {_dbgIntakeRMS:F4}  [level: {intakeLevel:F2}]");
         GUILayout.Label($"AFTERFIRE RMS: {_dbgAfterfireRMS:F4}  [ign/s: {(_exhaust?.LeftAfterfire.dbgIgnitionsPerSec ?? 0f):F1}]");
-        GUI.color = isDiesel ? Color.grey : Color.white;
-        GUILayout.Label($"TURBO    RMS: {_dbgTurboRMS:F4}  [whine: {turboWhineLevel:F2}]  {(isDiesel ? "(NO TURBO — inactive)" : "")}");
+        GUI.color = noTurbo ? Color.grey : Color.white;
+        GUILayout.Label($"TURBO    RMS: {_dbgTurboRMS:F4}  [whine: {turboWhineLevel:F2}]  {(noTurbo ? "(NO TURBO — inactive)" : "")}");
         GUI.color = Color.white;
         GUILayout.Space(4);
 
