@@ -378,16 +378,16 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
                     // angles, banks alternating.
                     float[] crossOffsets = { 90f, 150f, 30f, 180f, 90f, 150f, 30f, 180f };
                     int[] crossBanks = { 0, 1, 0, 1, 0, 1, 0, 1 };
-                    float[] cregAngles = new float[8];
+                    float[] crossAngles = new float[8];
                     float cpos = 0f;
                     for (int k = 0; k < 8; k++)
                     {
                         // Each angle is the running sum of the offsets before it, wrapped into [0,
                         // 720).
-                        cregAngles[k] = cpos % 720f;
+                        crossAngles[k] = cpos % 720f;
                         cpos += crossOffsets[k];
                     }
-                    CreateCylinders(8, cregAngles, crossBanks, imbalance);
+                    CreateCylinders(8, crossAngles, crossBanks, imbalance);
                     // firingIntervals holds this same array instance, not a copy, and GetIntervals
                     // hands it out.
                     firingIntervals = crossOffsets;

@@ -439,10 +439,10 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
             // Without a header the defaults assume a catalyst, a 2 L header, a 15 L silencer and 4
             // kPa of back pressure.
             bool hasCat = header == null || header.hasCatalyst;
-            bool header1Turbo = header != null && header.isTurboHeader;
+            bool turboHeader = header != null && header.isTurboHeader;
             hasCatalyst = hasCat;
             volume_L[Z_HEADER] = headerVol;
-            volume_L[Z_CAT] = (hasCat ? 2.5f : 1.0f) + (header1Turbo ? 0.5f : 0f);
+            volume_L[Z_CAT] = (hasCat ? 2.5f : 1.0f) + (turboHeader ? 0.5f : 0f);
             volume_L[Z_SILENCER] = header != null ? header.GetSilencerVolume_L() : 15f;
 
             wallScale[Z_HEADER] = 1.00f;

@@ -381,7 +381,7 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
                 runnerSum += _runner[2].Process(driveSrc) * 0.2f;
             }
             float helmholtz = _helmBPF.Process(driveSrc);
-            float backfire = (_gAirbox > 0.002f) ? _airboxBPF.Process(driveSrc) : 0f;
+            float airbox = (_gAirbox > 0.002f) ? _airboxBPF.Process(driveSrc) : 0f;
             float voice = 0f;
             if (_gVoice > 0.003f && rpm > 120f)
             {
@@ -402,7 +402,7 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
             // A one-pole smoother with about a 500-sample time constant avoids zipper noise when
             // MAP changes.
             _radGainSm += (_radGainTarget - _radGainSm) * 0.002f;
-            float mixed = (pulseSrc * _gPulse + runnerSum * _gRunner + helmholtz * _gHelm + backfire * _gAirbox
+            float mixed = (pulseSrc * _gPulse + runnerSum * _gRunner + helmholtz * _gHelm + airbox * _gAirbox
                          + rushSrc * _gRoar + airflowSrc * _gAirflow + voice * _gVoice + revSum * _gRev) * _radGainSm
                          + hissSrc * _gHiss;
             if (blipEnv > 0.001f)

@@ -90,12 +90,12 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
         // ==================== WAVEGUIDE & EXHAUST ==================
         float comp = cfg.compressionRatio > 0f ? cfg.compressionRatio : 9.0f;
         int cyls = _cylinders != null ? Mathf.Max(1, _cylinders.Count) : 4;
-        float boreStroke = (cfg.displacementL > 0f ? cfg.displacementL : 2.0f) / cyls;
+        float displacementPerCyl = (cfg.displacementL > 0f ? cfg.displacementL : 2.0f) / cyls;
         
         // The reference is 9:1 compression and 0.5 L per cylinder, each factor giving 1.0 at that
         // point. A diesel adds up to 50% more, and the product is clamped to 0.5–2.5.
         float mechLoad = Mathf.Clamp(comp / 9.0f, 0.6f, 2.2f);
-        float mechCyl  = Mathf.Clamp(boreStroke / 0.5f, 0.6f, 2f);
+        float mechCyl  = Mathf.Clamp(displacementPerCyl / 0.5f, 0.6f, 2f);
         float peakPressureScale = Mathf.Clamp(mechLoad * mechCyl * (1f + 0.5f * dieselCharacter), 0.5f, 2.5f);
         
         if (autoDetectExhaustTemp) {
@@ -251,8 +251,8 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
         // This is the air mass in one revolution's worth of cylinder filling (half the
         // displacement for a four-stroke) at 95% VE, converted to fuel mass at stoichiometric AFR.
         // The AFR is floored at 5 to avoid a blow-up.
-        float denom = (cfg.displacementL / 1000f) * 0.5f * rho_m * 0.95f / Mathf.Max(cfg.stoichAFR, 5f);
-        float torqueRef = denom * cfg.fuelLHV_JperKg * eta * (1f / (2f * Mathf.PI));
+        float fuelPerRev_kg = (cfg.displacementL / 1000f) * 0.5f * rho_m * 0.95f / Mathf.Max(cfg.stoichAFR, 5f);
+        float torqueRef = fuelPerRev_kg * cfg.fuelLHV_JperKg * eta * (1f / (2f * Mathf.PI));
         // A reference of 1 N·m or less, such as a zero displacement, yields a load of 0 instead of
         // a huge ratio.
         a.load = torqueRef > 1f ? Mathf.Clamp(phys.T_indicated / torqueRef, 0f, 1.5f) : 0f;
