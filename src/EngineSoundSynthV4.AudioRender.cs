@@ -544,9 +544,8 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
         EngineAcousticState acousticState = _acousticState;
         GUILayout.Label($"Crank Angle: {dbgCrankAngle:F1}° | Load: {acousticState.load:F2} (MAP {acousticState.mapKPa:F0} kPa) | Throttle: {acousticState.throttle:F2}");
 
-        var pEVO = acousticState.pEVO_kPa;
         string evoState = acousticState.fuelBurning ? "BURN" : (acousticState.dfcoActive ? "DFCO" : "PUMP");
-        GUILayout.Label($"pEVO: {pEVO:F0} kPa | blowdown: {acousticState.blowdownNorm:F2} | choke: {acousticState.chokeFactor:F2} | {evoState}");
+        GUILayout.Label($"pEVO: {acousticState.pEVO_kPa:F0} kPa | blowdown: {acousticState.blowdownNorm:F2} | choke: {acousticState.chokeFactor:F2} | {evoState}");
         // dbgLastFiredCylinder is zero-based and is shown one-based here.
         GUILayout.Label($"Last Fired: Cylinder {dbgLastFiredCylinder + 1}");
         GUILayout.Space(4);
