@@ -602,11 +602,11 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
 
         private float _rmsPower;
 
-        private readonly float[] _F = new float[3];
-        private readonly float[] _O = new float[3];
-        private readonly float[] _Tg = new float[3];
-        private readonly float[] _flame = new float[3];
-        private readonly float[] _carried = new float[3];
+        private readonly float[] _F = new float[ZoneSet.ZONES];
+        private readonly float[] _O = new float[ZoneSet.ZONES];
+        private readonly float[] _Tg = new float[ZoneSet.ZONES];
+        private readonly float[] _flame = new float[ZoneSet.ZONES];
+        private readonly float[] _carried = new float[ZoneSet.ZONES];
 
         private volatile int _pendingTestZone = -1;
 
@@ -627,14 +627,14 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
             _wallCoup = _dtTick / WALL_TAU_S;
 
             // Gas temperature starts at E_REF_MG (20), the same value Reset restores.
-            for (int z = 0; z < 3; z++) _Tg[z] = E_REF_MG;
+            for (int z = 0; z < ZoneSet.ZONES; z++) _Tg[z] = E_REF_MG;
         }
 
         public void RequestTestSlug(int zone) => _pendingTestZone = Mathf.Clamp(zone, 0, 2);
 
         public void Reset()
         {
-            for (int z = 0; z < 3; z++)
+            for (int z = 0; z < ZoneSet.ZONES; z++)
             {
                 _F[z] = 0f; _O[z] = 0f; _Tg[z] = E_REF_MG;
                 _flame[z] = 0f; _carried[z] = 0f;
@@ -657,9 +657,9 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
                     // Out-of-range slots are skipped; the fuel and O2 arrays must be at least as
                     // long as the fuel array, because only parcelFuel's length is checked.
                     if (s < 0 || s >= parcelFuel.Length) continue;
-                    _F[0] += parcelFuel[s];
-                    _O[0] += parcelO2[s];
-                    if (parcelFlame[s] > _carried[0]) _carried[0] = parcelFlame[s];
+                    _F[ZoneSet.Z_HEADER] += parcelFuel[s];
+                    _O[ZoneSet.Z_HEADER] += parcelO2[s];
+                    if (parcelFlame[s] > _carried[ZoneSet.Z_HEADER]) _carried[ZoneSet.Z_HEADER] = parcelFlame[s];
                     // Each parcel is consumed exactly once: it is cleared after it is added to the
                     // header zone.
                     parcelFuel[s] = 0f; parcelO2[s] = 0f; parcelFlame[s] = 0f;
@@ -714,7 +714,7 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
             if (pass0to1 > _carried[ZoneSet.Z_CAT]) _carried[ZoneSet.Z_CAT] = pass0to1;
             if (pass1to2 > _carried[ZoneSet.Z_SILENCER]) _carried[ZoneSet.Z_SILENCER] = pass1to2;
 
-            for (int z = 0; z < 3; z++)
+            for (int z = 0; z < ZoneSet.ZONES; z++)
             {
                 _carried[z] *= _carryDecay;
                 _flame[z] *= _flameDecay;
@@ -740,7 +740,7 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
             }
 
             int fired = 0;
-            for (int z = 0; z < 3; z++)
+            for (int z = 0; z < ZoneSet.ZONES; z++)
             {
                 float fuel = _F[z];
                 float oxy  = _O[z];
