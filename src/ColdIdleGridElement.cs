@@ -196,10 +196,11 @@ public partial class ColdIdleGridElement : VisualElement
             }, TrickleDown.TrickleDown);
 
             // While ApplyEditField runs, focus moves away from the field; the flag stops this
-            // handler from cancelling halfway through the commit.
-            tf.RegisterCallback<FocusOutEvent>((_) =>
+            // handler from cancelling halfway through the commit. Focus moving to the grid itself
+            // is a click on it, which commits the edit in OnGridMouseDown.
+            tf.RegisterCallback<FocusOutEvent>((evt) =>
             {
-                if (!isApplyingValue && editingIndex == capturedI)
+                if (!isApplyingValue && editingIndex == capturedI && evt.relatedTarget != this)
                     CancelEdit(capturedI);
             });
 

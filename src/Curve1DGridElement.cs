@@ -259,13 +259,14 @@ public partial class Curve1DGridElement : VisualElement
                 }
             }, TrickleDown.TrickleDown);
 
-            // Blur (click outside) cancels the edit unless a value is being applied
+            // Blur (click outside) cancels the edit unless a value is being applied; focus moving
+            // to this grid is a click on it, which commits the edit in the mouse-down handler
             textField.RegisterCallback<FocusOutEvent>(evt =>
             {
                 // ApplyEditField hides the field and moves focus, which raises this blur; the flag
                 // keeps that blur from cancelling the edit being applied.
                 if (isApplyingValue) return;
-                if (editingIndex == idx)
+                if (editingIndex == idx && evt.relatedTarget != this)
                 {
                     CancelEdit(idx);
                 }

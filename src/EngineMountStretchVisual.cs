@@ -9,7 +9,6 @@ using UnityEngine;
 /// </summary>
 public class EngineMountStretchVisual : MonoBehaviour
 {
-    [Tooltip("Which local axis runs along the length of the rubber cylinder mesh.")]
     public enum StretchAxis { X, Y, Z }
 
     public Transform blockAnchor;
@@ -17,6 +16,7 @@ public class EngineMountStretchVisual : MonoBehaviour
 
     public Transform rubberMesh;
 
+    [Tooltip("Which local axis runs along the length of the rubber cylinder mesh.")]
     public StretchAxis primaryAxis = StretchAxis.Y;
 
     [Tooltip("How much the two secondary axes follow the stretch. 0 = primary only, 1 = uniform. Try 0.2-0.3.")]

@@ -375,8 +375,8 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
                     break;
                 case EngineConfiguration.V8_Crossplane:
                     // Uneven cross-plane intervals accumulated into firing
-                    // angles, banks alternating.
-                    float[] crossOffsets = { 90f, 150f, 30f, 180f, 90f, 150f, 30f, 180f };
+                    // angles, banks alternating. They total one 720° cycle.
+                    float[] crossOffsets = { 72f, 120f, 24f, 144f, 72f, 120f, 24f, 144f };
                     int[] crossBanks = { 0, 1, 0, 1, 0, 1, 0, 1 };
                     float[] crossAngles = new float[8];
                     float cpos = 0f;
@@ -391,7 +391,7 @@ public partial class EngineSoundSynthV4 : MonoBehaviour
                     // firingIntervals holds this same array instance, not a copy, and GetIntervals
                     // hands it out.
                     firingIntervals = crossOffsets;
-                    firingPattern = "V8 Cross: 90°-150°-30°-180° (BURBLE)";
+                    firingPattern = "V8 Cross: 72°-120°-24°-144° (BURBLE)";
                     break;
 
                 // ---- V8 FLATPLANE: classic V8, alternating banks at 90° ----

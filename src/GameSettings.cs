@@ -214,11 +214,11 @@ public static class GameSettings
             starterSound.outputVolume = 0.55f * MasterVolume * StarterVolume;
 
         Screen.fullScreen = Fullscreen;
-        QualitySettings.vSyncCount = VSync ? 1 : 0;
-        // Set the preset first, because it overwrites the shadow and antialiasing values set below
-        // it.
+        // Set the preset first, because it overwrites the VSync, shadow and antialiasing values set
+        // below it.
         if (QualityLevel >= 0 && QualityLevel < QualityNames.Length)
             QualitySettings.SetQualityLevel(QualityLevel, applyExpensiveChanges: true);
+        QualitySettings.vSyncCount = VSync ? 1 : 0;
         if (ShadowLevel >= 0 && ShadowLevel < ShadowResValues.Length)
         {
             if (ShadowLevel == 0)

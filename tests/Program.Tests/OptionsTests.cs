@@ -162,6 +162,10 @@ public class OptionsTests
         game.Do("set opt-shadow-quality High");
         Assert.Equal(ShadowQuality.All, QualitySettings.shadows);
         Assert.Equal(ShadowResolution.High, QualitySettings.shadowResolution);
+
+        // A quality preset keeps the VSync choice.
+        game.Do("set opt-quality-level High");
+        Assert.Equal(0, QualitySettings.vSyncCount);
     }
 
     [Fact]

@@ -233,6 +233,13 @@ public class TableEditingTests
         Assert.Contains(".cit-selected", cells[6]);
         Assert.Equal(0f, offsets.outputs[6], 3);
         Assert.Equal(start + 50f, offsets.outputs[3], 3);
+
+        // A number typed into a cell's editor is kept when another cell is clicked.
+        game.Do(CurveCell("cold-idle-grid", "down", 2), CurveCell("cold-idle-grid", "up", 2),
+            CurveCell("cold-idle-grid", "down", 2), CurveCell("cold-idle-grid", "up", 2),
+            "wait 0.1", "key Alpha7 tap", "key Alpha0 tap", "key Alpha0 tap");
+        game.Do(CurveCell("cold-idle-grid", "down", 1), CurveCell("cold-idle-grid", "up", 1));
+        Assert.Equal(700f, offsets.outputs[2], 3);
     }
 
     [Fact]

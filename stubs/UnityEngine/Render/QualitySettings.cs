@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine API (not Unity's code): quality settings held as set, with four
-// presets ("Low", "Medium", "High", "Ultra") that set shadows and antialiasing.
+// presets ("Low", "Medium", "High", "Ultra") that set VSync, shadows and
+// antialiasing.
 namespace UnityEngine
 {
     public enum ShadowQuality { Disable = 0, HardOnly = 1, All = 2 }
@@ -14,10 +15,11 @@ namespace UnityEngine
         public static ShadowResolution shadowResolution { get; set; } = ShadowResolution.High;
         public static float shadowDistance { get; set; } = 50f;
 
-        /// <summary>Applies the preset: shadows, shadow resolution and antialiasing.</summary>
+        /// <summary>Applies the preset: VSync, shadows, shadow resolution and antialiasing.</summary>
         public static void SetQualityLevel(int index, bool applyExpensiveChanges)
         {
             if (index < 0 || index >= 4) return;
+            vSyncCount = index == 0 ? 0 : 1;
             shadows = index == 0 ? ShadowQuality.HardOnly : ShadowQuality.All;
             shadowResolution = (ShadowResolution)index;
             antiAliasing = index == 0 ? 0 : 1 << index;
